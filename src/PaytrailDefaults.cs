@@ -1,0 +1,109 @@
+using System.Globalization;
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment;
+
+public static class PaytrailDefaults
+{
+    public static string ApiBaseUrl => "https://services.paytrail.com";
+
+    //test
+    public static int TestMerchantId => 375917;
+    public static string TestSecretKey => "SAIPPUAKAUPPIAS";
+    public static string Algorithm => "HmacSHA256";
+    public static string PlatformName => "PayTrail-Official";
+    public static string UserAgent => "PayTrail-Official-Nopcommerce-Plugin/" + decimal.One.ToString("0.00", CultureInfo.InvariantCulture) + "-beta";
+
+    public static int RequestTimeoutSeconds => 30;
+    public static string Currency => "EUR";
+    public static long MaxAmountMinor => 99999998; // 999 999.98 €
+
+    // Session
+    public static string SessionToken => "PaytrailPayment.Token";
+
+    // Localization resource keys / names
+    public static string ProviderFieldName => "Payment.Plugin.Paytrail.ProviderId";
+    public static string ProviderCustomValue => "__PAYTRAIL__";
+
+    // Provider cache
+    public static string ProvidersCacheKey => "Payment.Paytrail.PaymentProviders.{0}.{1}";
+    public static string AllProvidersCacheKey => "Payment.Paytrail.PaymentProviders.All.{0}";
+    public static int ProvidersCacheMinutes => 10;
+
+    public static string[] GroupOrder => ["mobile", "bank", "creditcard", "jokeri", "other"];
+
+    // Redirect handler
+    public static string RedirectHandlerRoute => "Plugins/Paytrail/RedirectHandler";
+    public static string RedirectHandlerUrl => "/plugins/paytrail/redirecthandler/";
+
+    // Start payment
+    public static string StartPaymentRoute => "Plugins/Paytrail/StartPayment";
+    public static string StartPaymentUrl => "/plugins/paytrail/startpayment/";
+
+    // Return
+    public static string ReturnSuccessRoute => "Plugins/Paytrail/ReturnSuccess";
+    public static string ReturnSuccessUrl => "/plugins/paytrail/returnsuccess/";
+    public static string ReturnCancelRoute => "Plugins/Paytrail/ReturnCancel";
+    public static string ReturnCancelUrl => "/plugins/paytrail/returncancel/";
+
+    // Callback
+    public static string CallbackSuccessRoute => "Plugins/Paytrail/CallbackSuccess";
+    public static string CallbackSuccessUrl => "/plugins/paytrail/callbacksuccess/";
+    public static string CallbackCancelRoute => "Plugins/Paytrail/CallbackCancel";
+    public static string CallbackCancelUrl => "/plugins/paytrail/callbackcancel/";
+
+    // Refund
+    public static string RefundCallbackSuccessRoute => "Plugins/Paytrail/RefundCallbackSuccess";
+    public static string RefundCallbackSuccessUrl => "/plugins/paytrail/refundcallbacksuccess/";
+    public static string RefundCallbackCancelRoute => "Plugins/Paytrail/RefundCallbackCancel";
+    public static string RefundCallbackCancelUrl => "/plugins/paytrail/refundcallbackcancel/";
+
+    public static int PendingRefreshSeconds => 3;
+    public static int PendingMaxAttempts => 10;
+
+    /// <summary>
+    /// Duration for which a stored PaymentId (Paytrail transactionId) remains reusable if the user retries checkout before payment completion.
+    /// </summary>
+    public static int OrderGuidReuseMinutes => 120;
+
+    // Create order locking
+    public static string CreateOrderLockKey => "PaytrailPayment.CreateOrder";
+    public static int CreateOrderLockSeconds => 60;
+    public static int CreateOrderWaitRetries => 20;
+    public static int CreateOrderWaitDelayMs => 500;
+    public static int MaxOrderAttempts => 3;
+
+    public static int OrderLookupRetries => 6;
+    public static int OrderLookupDelayMs => 500;
+
+    public static string TaskType => "MelveVo.Plugin.Payments.PaytrailPayment.PaytrailReconciliationTask";
+    public static string TaskName => "Paytrail reconciliation";
+    public static int TaskSeconds => 600;
+    public static int ReconcileMinAgeMinutes => 10;
+    public static int ReconcileMaxAgeHours => 48;
+    public static int ReconcileBatchSize => 50;
+    public static int ReconcilePendingMaxAgeDays => 14;
+
+    // Delayed callback processing
+    public static int MaxCallbackDelay => 900;
+    public static int DefaultCallbackDelay => 30;
+
+    public static int RefundDoubleClickSeconds => 60;
+
+    // Field length constraints
+    public static int StampMaxLength => 200;
+    public static int ReferenceMaxLength => 200;
+    public static int EmailMaxLength => 200;
+    public static int NameMaxLength => 50;
+    public static int PhoneMaxLength => 30;
+    public static int CompanyNameMaxLength => 100;
+    public static int StreetAddressMaxLength => 50;
+    public static int PostalCodeMaxLength => 15;
+    public static int CityMaxLength => 30;
+    public static int CountyMaxLength => 200;
+    public static int ProductCodeMaxLength => 100;
+    public static int ItemDescriptionMaxLength => 1000;
+    public static int CategoryMaxLength => 100;
+    public static int RedirectUrlMaxLength => 300;
+    public static int CallbackUrlMaxLength => 300;
+    public static int ProviderIdMaxLength => 50;
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment;
+
+public static class PluginLog
+{
+    public const int ReleaseVersion = 100; //1.00
+
+    public static string SystemName { get { return "MelveVo.PaytrailPayment"; } }
+    public static string SystemName2 { get { return "MelveVo.Plugin.Payments.PaytrailPayment"; } }
+    public static string SystemName2All { get { return $"{SystemName2}.dll"; } }
+    public static string SystemName3 { get { return "Payments.PaytrailPayment"; } }
+    public static string Folder { get { return "PaytrailPayment"; } }
+
+    public static DateTime NopCommerceReleaseDate { get { return new DateTime(2026, 10, 27); } }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
+{
+    public class NoFoundOrderException:Exception
+    {
+        public NoFoundOrderException()
+        {
+        }
+
+        public NoFoundOrderException(string message) : base(message)
+        {
+        }
+
+        public NoFoundOrderException(string message, Exception err) : base(message, err)
+        {
+        }
+    }
+}

@@ -1,0 +1,139 @@
+using System.Security.Cryptography;
+using System.Xml.Serialization;
+using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
+using MelveVo.Plugin.Payments.PaytrailPayment.Helpers;
+using MelveVo.Plugin.Payments.PaytrailPayment.Infrastructure;
+using Microsoft.AspNetCore.Http;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Html;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Shipping;
+
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment.Services;
+
+public partial class PaytrailPaymentManager(
+    ISettingService settingService,
+    IPaytrailPaymentHttpClient paytrailHttpClient,
+    ILogger logger,
+    IAddressService addressService,
+    ICountryService countryService,
+    IPaytrailTransactionService paytrailTransactionService,
+    ILocalizationService localizationService,
+    IOrderProcessingService orderProcessingService,
+    IOrderService orderService,
+    IStateProvinceService stateProvinceService,
+    IOrderTotalCalculationService? orderTotalCalculationService = null,
+    ICheckoutAttributeParser? checkoutAttributeParser = null
+    ) : IPaytrailPaymentManager
+{
+    #region Refund return
+
+    /// <summary>
+    /// Handles the refund return callback.
+    /// </summary>
+    public async Task<PaytrailCallbackResult> ProcessRefundReturnAsync(IQueryCollection? query, string? result)
+    {
+        if (query == null)
+            return PaytrailCallbackResult.BadRequest;
+        var refundStampR = query[PaytrailDefaults.R.RefundStampParam].ToString();
+        var returningRefund = await paytrailTransactionService.GetRefundByStampAsync(refundStampR);
+        if (returningRefund == null)
+        {
+            returningRefund = await paytrailTransactionService.GetRefundByRefundTransactionIdAsync(query[PaytrailDefaults.R.RefundTransactionIdParam].ToString());
+        }
+        if (returningRefund == null)
+        {
+            await WriteLogAsync($"Paytrail refund return: unknown refund stamp '{refundStampR}'.");
+            return PaytrailCallbackResult.Ok;
+        }
+        var returningSettings = await LoadSettingsAsync(returningRefund.StoreId);
+        if (!HasCredentials(returningSettings))
+            return PaytrailCallbackResult.Ok;
+        if (!await VerifyQueryAsync(query, returningSettings))
+        {
+            var invalidMessage = $"Paytrail refund return: invalid checksum for '{refundStampR}'. Keys: " +
+                string.Join(", ", query.Select(q => $"{q.Key}={q.Value}"));
+            await logger.WarningAsync(invalidMessage);
+            await WriteLogAsync(invalidMessage);
+            return PaytrailCallbackResult.BadRequest;
+        }
+        var returningTransaction = returningRefund.TransactionId > 0
+            ? await paytrailTransactionService.GetTransactionByIdAsync(returningRefund.TransactionId)
+            : null;
+        var returningOrder = returningRefund.OrderId > 0
+            ? await orderService.GetOrderByIdAsync(returningRefund.OrderId)
+            : null;
+        using var returningLocker = await PaytrailOrderLock.LockAsync(returningOrder?.OrderGuid ?? returningTransaction?.OrderGuid ?? Guid.Empty, 30000);
+        if (!returningLocker.Entered)
+            return PaytrailCallbackResult.Retry;
+        // Duplicate callbacks/lock waiters must observe the current state, not the stale snapshot above.
+        returningRefund = await paytrailTransactionService.GetRefundByStampAsync(returningRefund.RefundStamp) ?? returningRefund;
+        if (returningRefund.Status == PaytrailRefundStatus.Completed || returningRefund.Status == PaytrailRefundStatus.Rejected)
+            return PaytrailCallbackResult.Ok;
+        var resultR = query[PaytrailDefaults.S.ResultParam].ToString();
+        var resultStatusR = (resultR ?? "").Trim().ToLowerInvariant();
+        var amountText = PaytrailAmount.Format(returningRefund.Amount);
+        if (string.IsNullOrWhiteSpace(returningRefund.RefundTransactionId))
+        {
+            var refundTxn = query[PaytrailDefaults.R.RefundTransactionIdParam].ToString();
+            if (!string.IsNullOrWhiteSpace(refundTxn))
+                returningRefund.RefundTransactionId = refundTxn.Trim();
+        }
+        if (resultStatusR == PaytrailDefaults.A.Ok)
+        {
+            returningRefund.Status = PaytrailRefundStatus.Completed;
+            returningRefund.Message = PaytrailDefaults.A.OkMsg;
+            await paytrailTransactionService.UpdateRefundAsync(returningRefund);
+            if (returningRefund.Automatic)
+            {
+                await CompleteAutomaticRefundAsync(returningRefund, returningTransaction, returningOrder, true);
+            }
+            else if (!returningRefund.Booked && returningRefund.OrderId > 0)
+            {
+                await BookRefundAsync(returningRefund);
+            }
+            else if (returningOrder != null)
+            {
+                await SaveOrderNoteAsync(returningOrder,
+                    $"{BuildRefundNoteHeader(returningRefund)} {amountText}{PaytrailDefaults.A.RePfxL}");
+            }
+        }
+        else if (resultStatusR == PaytrailDefaults.A.Fail || string.Equals(result, PaytrailDefaults.A.Cancel, StringComparison.OrdinalIgnoreCase))
+        {
+            returningRefund.Status = PaytrailRefundStatus.Rejected;
+            returningRefund.Message = $"{PaytrailDefaults.A.FailMsgP}{resultStatusR}{PaytrailDefaults.A.FailMsgS}";
+            await paytrailTransactionService.UpdateRefundAsync(returningRefund);
+            if (returningRefund.Automatic)
+            {
+                await CompleteAutomaticRefundAsync(returningRefund, returningTransaction, returningOrder, false);
+            }
+            else if (returningRefund.Booked && returningOrder != null)
+            {
+                await SaveOrderNoteAsync(returningOrder,
+                    $"{PaytrailDefaults.A.RePfx}{returningRefund.RefundStamp}{PaytrailDefaults.A.RePfxO} {amountText}{PaytrailDefaults.A.RePfxR}", true);
+            }
+            else if (returningOrder != null)
+            {
+                await SaveOrderNoteAsync(returningOrder,
+                    $"{PaytrailDefaults.A.RePfx}{returningRefund.RefundStamp}{PaytrailDefaults.A.RePfxO} {amountText}{PaytrailDefaults.A.RePfxL}");
+            }
+        }
+        else
+        {
+            await WriteLogAsync($"Paytrail refund return: refund '{returningRefund.RefundStamp}' has unhandled status '{resultStatusR}'.");
+        }
+        return PaytrailCallbackResult.Ok;
+    }
+    #endregion
+}

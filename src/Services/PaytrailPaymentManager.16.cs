@@ -1,0 +1,346 @@
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Media;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Discounts;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
+using MelveVo.Plugin.Payments.PaytrailPayment.Helpers;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
+{
+    public partial class PaytrailPaymentManager : IPaytrailPaymentManager
+    {
+        public async Task<PaytrailConfirmResult> ConfirmPaymentAsync(PaytrailPaymentData data, int transactionId, string source)
+        {
+            var transaction = await paytrailPaymentService.GetTransactionByIdAsync(transactionId);
+            if (transaction == null)
+                return PaytrailConfirmResult.Final("Plugins.MelveVo.PaytrailPayment.Order.Errors.NoFoundTransaction", null);
+
+            var storeSettings = await LoadSettingsAsync(transaction.StoreId);
+
+            if (DebugMode)
+                await LogAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: {transaction.Status} ({transaction.Mode.ToString()}).\nPaytrail status {data.Status} from {data.Origin}, TransactionId {data.TransactionId}, amount {PaytrailAmount.Format(data.Amount, PaytrailDefaults.DateTimeFormat)}, provider {data.Provider}");
+
+            switch (transaction.Status)
+            {
+                case PaytrailTransactionStatus.Paid:
+                    return PaytrailConfirmResult.Paid(await GetNopCommerceOrderAsync(transaction));
+                case PaytrailTransactionStatus.Duplicate:
+                case PaytrailTransactionStatus.Refunded:
+                    var existingNote = transaction.Note;
+
+                    return PaytrailConfirmResult.Final(existingNote, await GetNopCommerceOrderAsync(transaction));
+                case PaytrailTransactionStatus.OrderFailed:
+                    if (transaction.OrderAttempts >= PaytrailDefaults.MaxOrderAttempts)
+                        return PaytrailConfirmResult.Failed([transaction.Note], false);
+                    break;
+                case PaytrailTransactionStatus.Failed:
+                    if (data.IsFail)
+                        return PaytrailConfirmResult.NotPaid(await GetNopCommerceOrderAsync(transaction));
+                    break;
+            }
+
+            if (!string.IsNullOrWhiteSpace(data.TransactionId) &&
+                (!string.IsNullOrWhiteSpace(transaction.PaytrailTransactionId) &&
+                 !string.Equals(data.TransactionId.Trim(), transaction.PaytrailTransactionId, StringComparison.OrdinalIgnoreCase)))
+            {
+                var hashMismatchNote = $"HMAC TransactionId '{data.TransactionId}' for stamp {transaction.Stamp} does not match paytrail TransactionId '{transaction.PaytrailTransactionId}'.";
+
+                await logger.WarningAsync($"{PluginLog.LogName} {hashMismatchNote}");
+
+                return PaytrailConfirmResult.Final(hashMismatchNote, await GetNopCommerceOrderAsync(transaction));
+            }
+
+            if (!string.IsNullOrWhiteSpace(data.TransactionId) && string.IsNullOrWhiteSpace(transaction.PaytrailTransactionId))
+            {
+                transaction.PaytrailTransactionId = data.TransactionId.Trim();
+
+                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+            }
+
+            if (data.IsNew)
+                return PaytrailConfirmResult.NotPaid(await GetNopCommerceOrderAsync(transaction));
+
+            if (data.IsFail)
+            {
+                var failedOrder = await GetNopCommerceOrderAsync(transaction);
+                if (transaction.Status is PaytrailTransactionStatus.Created or PaytrailTransactionStatus.Expired or PaytrailTransactionStatus.Pending or PaytrailTransactionStatus.Error)
+                {
+                    var wasPending = transaction.Status == PaytrailTransactionStatus.Pending;
+                    transaction.Status = PaytrailTransactionStatus.Failed;
+                    transaction.PaytrailStatus = data.Status;
+
+                    if (!string.IsNullOrWhiteSpace(data.Provider))
+                        transaction.PaidProvider = data.Provider.Trim();
+
+                    await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+                    if (failedOrder != null)
+                    {
+                        if (wasPending)
+                        {
+                            await SaveOrderNoteAsync(failedOrder, $"Paytrail {PrimaryIdentity(transaction)}: Payment failed, reverted to Pending. Customer redirected for new payment attempt.", true);
+                        }
+                        else
+                        {
+                            await SaveOrderNoteAsync(failedOrder, $"Paytrail {PrimaryIdentity(transaction)}: Payment failed, provider '{(string.IsNullOrWhiteSpace(transaction.PaidProvider) ? PaytrailDefaults.Unknown : transaction.PaidProvider)}'.");
+                        }
+                    }
+                }
+
+                return PaytrailConfirmResult.NotPaid(failedOrder);
+            }
+
+            if (!data.IsStarted)
+            {
+                await logger.WarningAsync($"Unexpected Paytrail status '{data.Status}' for {PrimaryIdentity(transaction)} from {source}.");
+
+                var handlingNotes = $"Unexpected Paytrail statuse '{data.Status}' handling: treat as not paid.";
+
+                var order = await GetNopCommerceOrderAsync(transaction);
+
+                return PaytrailConfirmResult.Final(handlingNotes, order);
+            }
+
+            if (data.Amount > 0 && data.Amount != transaction.Amount)
+            {
+                transaction.Status = PaytrailTransactionStatus.Error;
+                transaction.PaytrailStatus = data.Status;
+                transaction.Note = $"Amount mismatch: Paytrail {PaytrailAmount.Format(data.Amount, PaytrailDefaults.DateTimeFormat)} vs transaction {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}.";
+
+                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+                var note = $"Paytrail {PrimaryIdentity(transaction)}: {transaction.Note}";
+
+                await logger.ErrorAsync(note);
+
+                await LogAsync(note);
+
+                var errorOrder = await GetNopCommerceOrderAsync(transaction);
+
+                if (errorOrder != null)
+                    await SaveOrderNoteAsync(errorOrder, note);
+
+                return PaytrailConfirmResult.Final(transaction.Note, errorOrder);
+            }
+
+            var nopOrder = await GetNopCommerceOrderAsync(transaction);
+
+            if (nopOrder == null && transaction.Mode == CreateOrderMode.BeforePayment)
+            {
+                nopOrder = await GetNopCommerceOrderAsync(transaction.OrderGuid);
+
+                if (nopOrder == null)
+                    throw new NoFoundOrderException($"Paytrail {PrimaryIdentity(transaction)}: no nopCommerce order found for order guid {transaction.OrderGuid}.");
+            }
+
+            if (nopOrder == null)
+            {
+                var refunds = await paytrailPaymentService.GetRefundsByTransactionIdAsync(transaction.Id);
+
+                if (refunds.Any(r => r.Status != PaytrailRefundStatus.Rejected))
+                {
+                    await LogAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: no nopCommerce order, already refunded: {string.Join("; ", refunds.Select(r => $"{r.RefundStamp}: {r.Status}"))}.");
+
+                    return PaytrailConfirmResult.Failed([transaction.Note], refunds.Any(r => r.Status is PaytrailRefundStatus.Completed or PaytrailRefundStatus.Requested));
+                }
+
+                var (resolvedOrder, systemNotes, _) = await TryResolveMissingOrderAsync(transaction);
+
+                if (resolvedOrder == null)
+                {
+                    transaction.Status = PaytrailTransactionStatus.OrderFailed;
+                    transaction.OrderAttempts++;
+                    transaction.PaytrailStatus = data.Status;
+
+                    if (!string.IsNullOrWhiteSpace(data.Provider))
+                        transaction.PaidProvider = data.Provider.Trim();
+
+                    transaction.Note = string.Join('\n', systemNotes.Where(w => !string.IsNullOrWhiteSpace(w)));
+
+                    await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+                    var resolvedOrderFailNote = new StringBuilder();
+                    resolvedOrderFailNote.AppendLine($"Paytrail {PrimaryIdentity(transaction)}: order creation failed. Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}. Paytrail status {data.Status}.\nCustomer {transaction.CustomerId}, order guid {transaction.OrderGuid}, store {transaction.StoreId}.\nOrder attempts: {transaction.OrderAttempts}/{PaytrailDefaults.MaxOrderAttempts}, source {source}.");
+
+                    foreach (var w in systemNotes)
+                        resolvedOrderFailNote.AppendLine($"Note: {w}");
+
+                    var refunded = false;
+
+                    if (storeSettings.AutoRefundUnusedPayments && data.IsOk)
+                        refunded = await TryRefundAsync(transaction, "Order could not be created for the payment.");
+
+                    resolvedOrderFailNote.AppendLine(refunded
+                        ? "Refund initiated."
+                        : "No refund, retry on next cron poll shall be attempted.");
+
+                    if (transaction.OrderAttempts <= 1 || refunded)
+                        await logger.ErrorAsync("Order missing for paid transaction. " + resolvedOrderFailNote);
+                    else
+                        await logger.WarningAsync(resolvedOrderFailNote.ToString());
+
+                    await LogAsync(resolvedOrderFailNote.ToString());
+
+                    return PaytrailConfirmResult.Failed(systemNotes, refunded);
+                }
+
+                nopOrder = resolvedOrder;
+
+                transaction.OrderId = nopOrder.Id;
+
+                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+            }
+
+            nopOrder = await orderService.GetOrderByIdAsync(nopOrder.Id);
+
+            if (!string.Equals(nopOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
+            {
+                var orderPaymentMethodNopOrderNotes = $"Paytrail {PrimaryIdentity(transaction)}: Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}. Nop.Commerce order {nopOrder.Id} but the payment method is '{nopOrder.PaymentMethodSystemName}' with no order record. Manual refund of transaction to be considered.";
+
+                await logger.WarningAsync($"{PluginLog.LogName} {orderPaymentMethodNopOrderNotes}");
+
+                transaction.Status = PaytrailTransactionStatus.Duplicate;
+                transaction.PaytrailStatus = data.Status;
+                transaction.Note = orderPaymentMethodNopOrderNotes;
+                transaction.OrderId = nopOrder.Id;
+
+                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+                await SaveOrderNoteAsync(nopOrder, orderPaymentMethodNopOrderNotes);
+
+                return PaytrailConfirmResult.Final(orderPaymentMethodNopOrderNotes, nopOrder);
+            }
+
+            var paidByOtherTransaction = (await paytrailPaymentService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid))
+                .Concat(await paytrailPaymentService.GetTransactionsByOrderIdAsync(nopOrder.Id))
+                .Any(txn => txn.Id != transaction.Id && txn.Status == PaytrailTransactionStatus.Paid);
+            var orderAlreadyPaid = nopOrder.PaymentStatus is PaymentStatus.Paid or PaymentStatus.PartiallyRefunded or PaymentStatus.Refunded;
+            var orderCancelled = nopOrder.Deleted || nopOrder.OrderStatus == OrderStatus.Cancelled;
+
+            if (orderCancelled || paidByOtherTransaction || (orderAlreadyPaid && transaction.Status != PaytrailTransactionStatus.Pending))
+            {
+                var duplicateNotes = orderCancelled ? "Ambiguity NopOrder with order status cancelled, flagged to avoid duplicate." : "Already processed Stamp guard active.";
+
+                transaction.Status = PaytrailTransactionStatus.Duplicate;
+                transaction.PaytrailStatus = data.Status;
+
+                if (!string.IsNullOrWhiteSpace(data.Provider))
+                    transaction.PaidProvider = data.Provider.Trim();
+
+                transaction.OrderId = nopOrder.Id;
+                transaction.Note = duplicateNotes;
+
+                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+                var refundedDuplicate = storeSettings.AutoRefundUnusedPayments && data.IsOk && await TryRefundAsync(transaction, duplicateNotes);
+
+                await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)} Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}. {(refundedDuplicate ? "Refund initiated." : "Refund skipped.")}", true);
+
+                return (orderAlreadyPaid || paidByOtherTransaction) ? PaytrailConfirmResult.Paid(nopOrder) : PaytrailConfirmResult.Final(duplicateNotes, nopOrder);
+            }
+
+            if (data.IsPending)
+            {
+                var statusChanged = transaction.Status != PaytrailTransactionStatus.Pending;
+                transaction.Status = PaytrailTransactionStatus.Pending;
+                transaction.PaytrailStatus = data.Status;
+
+                if (!string.IsNullOrWhiteSpace(data.Provider))
+                    transaction.PaidProvider = data.Provider.Trim();
+
+                transaction.OrderId = nopOrder.Id;
+
+                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+                try
+                {
+                    await ApplyOrderDetailsAsync(nopOrder, transaction, data, false);
+
+                    if (statusChanged)
+                    {
+                        await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)} paymentId {data.Status} provider {(string.IsNullOrWhiteSpace(transaction.PaidProvider) ? PaytrailDefaults.Unknown : transaction.PaidProvider)}.");
+                    }
+                }
+                catch (Exception exception)
+                {
+                    await logger.ErrorAsync($"{PluginLog.LogName} Paytrail {PrimaryIdentity(transaction)} {nopOrder.Id}: {exception.Message}", exception);
+                }
+
+                return PaytrailConfirmResult.Pending(nopOrder);
+            }
+
+            // PAID
+            transaction.Status = PaytrailTransactionStatus.Paid;
+            transaction.PaytrailStatus = PaytrailDefaults.MarkedOrderAsPaidStatus;
+
+            if (!string.IsNullOrWhiteSpace(data.Provider))
+                transaction.PaidProvider = data.Provider.Trim();
+
+            transaction.PaidOnUtc = DateTime.UtcNow;
+            transaction.OrderId = nopOrder.Id;
+            transaction.Note = null;
+
+            await paytrailPaymentService.UpdateTransactionAsync(transaction);
+
+            var providerName = await GetProviderNameAsync(transaction.StoreId, transaction.PaidProvider, nopOrder.CustomerLanguageId);
+
+            try
+            {
+                await ApplyOrderDetailsAsync(nopOrder, transaction, data, true);
+                await ApplyShippingDetailsAsync(nopOrder, transaction, providerName, source, storeSettings);
+                await ApplyBillingDetailsAsync(providerName ?? transaction.PaidProvider, nopOrder);
+            }
+            catch (Exception exception)
+            {
+                await logger.ErrorAsync($"{PluginLog.LogName} Paytrail {PrimaryIdentity(transaction)} order {nopOrder.Id}: {exception.Message}", exception);
+            }
+
+            nopOrder = await orderService.GetOrderByIdAsync(nopOrder.Id);
+
+            var orderTotal = await GetOrderTotalAsync(nopOrder, transaction);
+
+            if (Math.Abs(orderTotal - transaction.Amount) <= 1)
+            {
+                if (Math.Abs(orderTotal - transaction.Amount) == 1)
+                    await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)} vs order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.DateTimeFormat)}, rounding difference.", false, false);
+
+                if (orderProcessingService.CanMarkOrderAsPaid(nopOrder))
+                {
+                    await orderProcessingService.MarkOrderAsPaidAsync(nopOrder);
+                }
+            }
+            else
+            {
+                var markasPaid = transaction.Mode == CreateOrderMode.AfterPayment ? " Mark the order as paid manually after checking." : "";
+                await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)} but order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.DateTimeFormat)}{markasPaid}.", true, false);
+            }
+
+            if (DebugMode)
+            {
+                var doneNote = new object[5] { transaction.Stamp, nopOrder.Id, orderTotal, transaction.Amount, (await orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus };
+                await LogAsync(string.Format("Paytrail recovery done. Stamp {0}, order {1}, orderTotal {2}, expected {3}, PaymentStatus {4}.", doneNote));
+            }
+
+            return PaytrailConfirmResult.Paid(nopOrder);
+        }
+    }
+}

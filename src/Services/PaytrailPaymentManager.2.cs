@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
+using MelveVo.Plugin.Payments.PaytrailPayment.Domain.Api;
+using MelveVo.Plugin.Payments.PaytrailPayment.Helpers;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Primitives;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Tax;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Helpers;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using Nop.Services.Tax;
+using Nop.Web.Framework.Models.Extensions;
+using ILogger = Nop.Services.Logging.ILogger;
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
+{
+    /// <summary>
+    /// Implements <see cref="IPaytrailPaymentManager"/>.
+    /// </summary>
+    public partial class PaytrailPaymentManager : IPaytrailPaymentManager
+    {
+        #region Ctor
+
+        public PaytrailPaymentManager(IPaytrailApiClient apiClient,
+            IPaytrailTransactionService transactionService,
+            IAddressService addressService,
+            ICountryService countryService,
+            IStateProvinceService stateProvinceService,
+            ICustomerService customerService,
+            IGenericAttributeService genericAttributeService,
+            IProductService productService,
+            IOrderService orderService,
+            ICurrencyService currencyService,
+            IShoppingCartService shoppingCartService,
+            IOrderTotalCalculationService orderTotalCalculationService,
+            IOrderProcessingService orderProcessingService,
+            IPriceCalculationService priceCalculationService,
+            IPriceFormatter priceFormatter,
+            ITaxService taxService,
+            IGiftCardService giftCardService,
+            IRewardPointService rewardPointService,
+            IPaymentService paymentService,
+            ISettingService settingService,
+            ILocalizationService localizationService,
+            ILanguageService languageService,
+            IStoreService storeService,
+            IStaticCacheManager staticCacheManager,
+            ILocker locker,
+            IHttpContextAccessor httpContextAccessor,
+            IWorkContext workContext,
+            IStoreContext storeContext,
+            IWebHelper webHelper,
+            ILogger logger,
+            CurrencySettings currencySettings,
+            OrderSettings orderSettings,
+            ShippingSettings shippingSettings,
+            ShoppingCartSettings shoppingCartSettings,
+            PaytrailPaymentSettings paytrailPaymentSettings,
+            ZENDATRALogger zendatraLogger)
+        {
+            us = apiClient;
+            ut = transactionService;
+            uu = addressService;
+            uv = countryService;
+            uw = stateProvinceService;
+            ux = customerService;
+            uy = genericAttributeService;
+            uz = productService;
+            va = orderService;
+            vb = currencyService;
+            vc = shoppingCartService;
+            vd = orderTotalCalculationService;
+            ve = orderProcessingService;
+            vf = priceCalculationService;
+            vg = priceFormatter;
+            vh = taxService;
+            vi = giftCardService;
+            vj = rewardPointService;
+            vk = paymentService;
+            vl = settingService;
+            vm = localizationService;
+            vn = languageService;
+            vo = storeService;
+            vp = staticCacheManager;
+            vq = locker;
+            vr = httpContextAccessor;
+            vs = workContext;
+            vt = storeContext;
+            vu = webHelper;
+            vv = logger;
+            vw = currencySettings;
+            vx = orderSettings;
+            ag = shippingSettings;
+            ah = shoppingCartSettings;
+            ai = paytrailPaymentSettings.showDebugInfo;
+            aj = zendatraLogger;
+        }
+
+        #endregion
+
+
+
+        #region Callback
+
+        /// <summary>
+        /// Handles a Paytrail payment notification: verifies the signature, then confirms the order.
+        /// Returning <see cref="PaytrailCallbackResult.Busy"/> asks Paytrail to retry.
+        /// </summary>
+        public virtual async Task<PaytrailCallbackResult> ProcessCallbackAsync(IQueryCollection query)
+        {
+            var stamp = query?[PaytrailDefaults.StampQueryParameterName].ToString();
+            if (string.IsNullOrWhiteSpace(stamp))
+            {
+                // Without the order reference there is nothing we can track.
+                return PaytrailCallbackResult.BadRequest;
+            }
+
+            var transaction = await ut.GetTransactionByStampAsync(stamp);
+            if (transaction == null)
+            {
+                // Not one of our transactions - nothing to do (missing local transaction).
+                await LogDebugAsync(
+                    $"Paytrail callback acknowledged (no OK) because no local transaction exists for stamp {stamp}; nothing to confirm.");
+                return PaytrailCallbackResult.Ok;
+            }
+
+            var settings = await LoadSettingsAsync(transaction.StoreId);
+            if (!HasCredentials(settings))
+            {
+                // Not configured for this store: OK tells Paytrail to stop retrying this notification.
+                await LogDebugAsync(
+                    $"Paytrail callback acknowledged (no OK) for stamp {stamp} because no payment settings/credentials are configured for store {transaction.StoreId}; the notification is ignored and no retry will occur.");
+                return PaytrailCallbackResult.Ok;
+            }
+
+            if (!await VerifyQueryAsync(query, settings))
+            {
+                // Log the received params so a failure can be diagnosed without re-deploying with debug on.
+                var receivedParams = string.Join(", ", query.Select(q => $"{q.Key}={(string)q.Value}"));
+                var badSignatureMessage = $"Paytrail callback failed signature verification for stamp {stamp}. Received params: {receivedParams}";
+                await vv.WarningAsync(badSignatureMessage, null, null);
+                await LogDebugAsync(badSignatureMessage);
+                return PaytrailCallbackResult.BadRequest;
+            }
+
+            var data = GetPaymentDataFromQuery(query);
+
+            data = await ConfirmTestModeDataAsync(settings, transaction, data);
+            if (data == null)
+            {
+                return PaytrailCallbackResult.Ok;
+            }
+
+            var result = await ProcessPaymentResultAsync(transaction, data, "callback");
+
+            // A busy result is retried twice, two seconds apart, before asking for a redelivery.
+            for (var attempt = 0; result.IsBusy && attempt < 2; attempt++)
+            {
+                await Task.Delay(2000);
+                result = await ProcessPaymentResultAsync(transaction, data, "callback");
+            }
+
+            if (ai)
+            {
+                await LogDebugAsync(
+                    $"Paytrail callback for order {stamp}: status={data.Status}, outcome={result.State}, busy={result.IsBusy}, orderId={result.Order?.Id}");
+            }
+
+            return result.IsBusy ? PaytrailCallbackResult.Busy : PaytrailCallbackResult.Ok;
+        }
+
+        #endregion
+
+        #region Reconcile
+
+        /// <summary>
+        /// Sweeps open transactions and confirms the ones whose notification never arrived (missed callback),
+        /// then expires old open transactions and marks long-pending ones as unpaid.
+        /// </summary>
+        public virtual async Task ReconcileAsync()
+        {
+            var now = DateTime.UtcNow;
+            var toDate = now.AddMinutes(-PaytrailDefaults.ReconcileMinAgeMinutes);
+            var settingsByStore = new Dictionary<int, PaytrailPaymentSettings>();
+
+            var transactions = await ut.GetTransactionsToReconcileAsync(
+                now.AddHours(-PaytrailDefaults.ReconcileMaxAgeHours),
+                now.AddDays(-PaytrailDefaults.ReconcilePendingMaxAgeDays),
+                toDate,
+                PaytrailDefaults.ReconcileBatchSize);
+
+            foreach (var transaction in transactions)
+            {
+                try
+                {
+                    var settings = await LoadSettingsForStoreAsync(transaction.StoreId);
+                    if (!HasCredentials(settings))
+                    {
+                        continue;
+                    }
+
+                    var data = await GetPaymentDataAsync(transaction);
+                    if (data == null || data.IsNew)
+                    {
+                        // No confirmed payment yet (or the API could not be queried) - try again on a later sweep.
+                        await ut.UpdateTransactionAsync(transaction);
+                        continue;
+                    }
+
+                    var result = await ProcessPaymentResultAsync(transaction, data, "reconcile");
+
+                    await LogDebugAsync(
+                        $"Paytrail reconcile for order {transaction.Stamp}: status={data.Status}, outcome={result.State}, orderId={result.Order?.Id}");
+
+                    var pendingTransaction = await ut.GetTransactionByIdAsync(transaction.Id);
+                    if (pendingTransaction != null && pendingTransaction.UpdatedOnUtc < now)
+                    {
+                        await ut.UpdateTransactionAsync(pendingTransaction);
+                    }
+                }
+                catch (NoFoundOrderException ex)
+                {
+                    await LogDebugAsync("Paytrail reconcile skipped: " + ex.Message);
+                }
+                catch (Exception ex)
+                {
+                    await vv.ErrorAsync($"Paytrail reconcile failed for order {FormatStamp(transaction)}. {ex.Message}", ex, null);
+                }
+            }
+
+            // Housekeeping: open transactions older than the maximum age are expired.
+            var expired = await ut.ExpireTransactionsAsync(now.AddHours(-PaytrailDefaults.ReconcileMaxAgeHours));
+            if (expired > 0)
+            {
+                await LogDebugAsync($"Paytrail reconcile: expired {expired} open transaction(s) without a completed redirect.");
+            }
+
+            // Transactions still pending past the maximum pending age are expired and noted on the order as unpaid.
+            var stale = await ut.GetStalePendingTransactionsAsync(
+                now.AddDays(-PaytrailDefaults.ReconcilePendingMaxAgeDays),
+                PaytrailDefaults.ReconcileBatchSize);
+
+            foreach (var transaction in stale)
+            {
+                try
+                {
+                    transaction.Status = PaytrailTransactionStatus.Expired;
+                    transaction.Note = $"Payment still pending {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays}d \u2192 Marked as unpaid";
+                    await ut.UpdateTransactionAsync(transaction);
+
+                    var message = $"Marked as unpaid: Paytrail transaction {FormatStamp(transaction)} for amount {PaytrailAmount.Format(transaction.Amount, "F2")} is still {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays} days.";
+                    await vv.WarningAsync($"{message}", null, null);
+
+                    var order = await LoadOrderForTransactionAsync(transaction);
+                    if (order != null)
+                    {
+                        await SaveOrderNoteAsync(order, message, false, false);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    await vv.ErrorAsync($"Paytrail stale recovery failed for order {FormatStamp(transaction)}. {ex.Message}", ex, null);
+                }
+            }
+
+            // Settings are loaded once per store during a sweep.
+            async Task<PaytrailPaymentSettings> LoadSettingsForStoreAsync(int storeId)
+            {
+                if (!settingsByStore.TryGetValue(storeId, out var storeSettings))
+                {
+                    storeSettings = await LoadSettingsAsync(storeId);
+                    settingsByStore[storeId] = storeSettings;
+                }
+
+                return storeSettings;
+            }
+        }
+
+        #endregion
+
+
+
+
+
+        #region Common
+
+        /// <summary>
+        /// Writes a debug message to the log when debug info is on.
+        /// </summary>
+        private async Task LogDebugAsync(string message)
+        {
+            if (!ai)
+            {
+                return;
+            }
+
+            await vv.InformationAsync($"Paytrail (debug): {message}");
+        }
+
+        /// <summary>
+        /// Localized resource, falling back to the resource name itself.
+        /// </summary>
+        private async Task<string> GetResourceAsync(string resource)
+        {
+            return await vm.GetResourceAsync(resource) ?? resource;
+        }
+
+        #endregion
+
+        #region Formatting
+
+        private CacheKey PrepareCacheKey(string key, params object[] parameters)
+        {
+            var cacheKey = vp.PrepareKey(new CacheKey(key), parameters);
+            cacheKey.CacheTime = PaytrailDefaults.ProvidersCacheMinutes;
+            return cacheKey;
+        }
+
+        private string GetStoreUrl()
+        {
+            var url = vu.GetStoreLocation();
+            return !url.EndsWith("/") ? url + "/" : url;
+        }
+
+        private async Task<Currency> GetPrimaryCurrencyAsync()
+        {
+            return await vb.GetCurrencyByIdAsync(vw.PrimaryStoreCurrencyId)
+                ?? throw new NopException($"primary store currency {vw.PrimaryStoreCurrencyId} not configured");
+        }
+
+        /// <summary>
+        /// Only EUR is accepted by Paytrail.
+        /// </summary>
+        private static bool IsSupportedCurrency(string currencyCode)
+        {
+            return string.Equals((currencyCode ?? "").Trim(), PaytrailDefaults.Currency, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Returns the amount when the currency is supported by Paytrail; for any other currency the order is rejected and the product ids are logged.
+        /// </summary>
+        private async Task<decimal> ConvertToPaytrailCurrencyAsync(decimal amount, Currency currency)
+        {
+            if (IsSupportedCurrency(currency.CurrencyCode))
+            {
+                return amount;
+            }
+
+            //Log the exact product ids of the order so the offending item can be identified straight away.
+            var cart = await vc.GetShoppingCartAsync(await vs.GetCurrentCustomerAsync(), ShoppingCartType.ShoppingCart, (await vt.GetCurrentStoreAsync()).Id);
+            var productIds = cart == null ? "unknown" : string.Join(", ", cart.Select(item => $"{item.ProductId}(qty {item.Quantity})"));
+            await aj.LogInformation($"Order placement rejected: currency {currency.CurrencyCode} is not supported by Paytrail (only {PaytrailDefaults.Currency}). Order product id(s): {productIds}. Set the store's primary currency to EUR to allow placing the order.");
+
+            throw new NopException(await GetResourceAsync("Plugins.Payments.PaytrailPayment.UnsupportedCurrency"));
+        }
+
+        /// <summary>
+        /// Builds a reference from the order guid and a new random guid, cut to 41 characters.
+        /// </summary>
+        private static string GetReferenceNumber(Guid paytrailOrderId)
+        {
+            return $"{paytrailOrderId:B}{Guid.NewGuid():B}".Substring(0, 41);
+        }
+
+        /// <summary>
+        /// The first 8 characters of the order guid, upper case.
+        /// </summary>
+        private static string GetMerchantReference(Guid paytrailOrderId)
+        {
+            return paytrailOrderId.ToString("N").Substring(0, 8).ToUpperInvariant();
+        }
+
+        private async Task<Language> GetLanguageAsync(int languageId)
+        {
+            var language = await vn.GetLanguageByIdAsync(languageId);
+            if (language != null && language.Published)
+            {
+                return language;
+            }
+
+            var languages = await vn.GetAllLanguagesAsync(showHidden: true, storeId: (await vt.GetCurrentStoreAsync()).Id);
+            return languages.FirstOrDefault(current => current.Published)
+                ?? languages.FirstOrDefault()
+                ?? throw new NopException($"No published Paytrail language option found for payment provider.");
+        }
+
+        /// <summary>
+        /// The shop amounts are passed to Paytrail in minor units.
+        /// </summary>
+        private async Task<string> GetPaytrailAmountAsync(long amountMinor)
+        {
+            var amount = PaytrailAmount.FormatMinor(amountMinor);
+            await LogDebugAsync($"Paytrail amount passed: {amountMinor} minor units (={amount})");
+            return amount;
+        }
+
+        private async Task<string> GetFormattedOrderTotalAsync(IList<ShoppingCartItem> cart,
+            Customer customer, int storeId, decimal orderTotal, string currencyCode)
+        {
+            var sciOrderTotal = PaytrailAmount.ToMinorUnits(orderTotal);
+            await LogDebugAsync(
+                $"Paytrail order total calculated: {orderTotal:0.00} {currencyCode} ({sciOrderTotal} minor units) for customer {customer?.Id}, store {storeId}, {cart?.Count ?? 0} cart item(s).");
+            return await GetPaytrailAmountAsync(sciOrderTotal);
+        }
+
+        private async Task<PaytrailAddress> PreparePaytrailAddressAsync(Address address)
+        {
+            if (address == null)
+            {
+                return null;
+            }
+
+            var country = await uv.GetCountryByAddressAsync(address);
+            var stateProvince = await uw.GetStateProvinceByAddressAsync(address);
+
+            return new PaytrailAddress
+            {
+                StreetAddress = address.Address1,
+                PostalCode = address.ZipPostalCode,
+                City = address.City,
+                County = stateProvince?.Name,
+                Country = country?.TwoLetterIsoCode
+            };
+        }
+
+        #endregion
+    }
+}
