@@ -187,7 +187,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 		Task<Currency> GetChargeCurrencyAsync(PaytrailPaymentSettings settings, Currency workingCurrency);
 
 		/// <summary>Computes order total and converts to minor units in the charge currency.</summary>
-		Task<(long amountMinor, decimal amount)> GetOrderAmountAsync(Order order, PaytrailPaymentSettings settings);
+		Task<(long amountMinor, decimal currencyRate)> GetOrderAmountAsync(Order order, PaytrailPaymentSettings settings);
 
 		/// <summary>Provider groups available for an amount.</summary>
 		Task<Domain.Api.PaytrailGroupedProvidersResponse> GetCheckoutProvidersAsync(PaytrailPaymentSettings settings, long amountMinor, string language);
@@ -221,13 +221,13 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 		/// Creates the Paytrail payment for an existing order
 		/// and returns both the Transaction and the response (with redirect URL).
 		/// </summary>
-		Task<(Domain.PaytrailTransaction transaction, Domain.Api.PaytrailCreatePaymentResponse response)> CreatePaymentForOrderAsync(
+		Task<(Domain.PaytrailTransaction Transaction, Domain.Api.PaytrailCreatePaymentResponse Response)> CreatePaymentForOrderAsync(
 			Order order, Customer customer, Domain.Api.PaytrailCallbackUrls redirectUrls);
 
 		/// <summary>
 		/// Checkout mode: creates the Paytrail payment for a cart.
 		/// </summary>
-		Task<(Domain.PaytrailTransaction transaction, Domain.Api.PaytrailCreatePaymentResponse response)> CreatePaymentForCartAsync(
+		Task<(Domain.PaytrailTransaction Transaction, Domain.Api.PaytrailCreatePaymentResponse Response)> CreatePaymentForCartAsync(
 			Domain.PaytrailCartQuote quote, IList<ShoppingCartItem> cart, Customer customer, Store store,
 			Domain.Api.PaytrailCallbackUrls redirectUrls, string providerId);
 

@@ -4,14 +4,37 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment;
 
 public static class PaytrailDefaults
 {
-    public static string ApiBaseUrl => "https://services.paytrail.com";
+    public static string ApiBaseUrl => Environment.GetEnvironmentVariable("PAYTRAIL_API_URL") ?? "https://services.paytrail.com";
 
     //test
     public static int TestMerchantId => 375917;
     public static string TestSecretKey => "SAIPPUAKAUPPIAS";
-    public static string Algorithm => "HmacSHA256";
+    public static string Algorithm => "sha256";
     public static string PlatformName => "PayTrail-Official";
     public static string UserAgent => "PayTrail-Official-Nopcommerce-Plugin/" + decimal.One.ToString("0.00", CultureInfo.InvariantCulture) + "-beta";
+
+    // API paths and wire names
+    public static string ProvidersUrl => "/merchants/payment-providers";
+    public static string GroupedProvidersUrl => "/merchants/grouped-payment-providers";
+    public static string PaymentUrl => "/payments";
+    public static string QueryAmount => "amount";
+    public static string HeaderPrefix => "checkout-";
+    public static string HeaderAccount => "checkout-account";
+    public static string HeaderAlgorithm => "checkout-algorithm";
+    public static string HeaderMethod => "checkout-method";
+    public static string HeaderNonce => "checkout-nonce";
+    public static string HeaderTimestamp => "checkout-timestamp";
+    public static string HeaderTransactionId => "checkout-transaction-id";
+    public static string HeaderSignature => "signature";
+    public static string HeaderPlatform => "platform-name";
+    public static string HeaderRequestId => "request-id";
+    public static string ContentType => "application/json";
+    public static string LanguageFallback => "EN";
+    public static string FingerprintSeparator => "|";
+    public static string ProviderIdSeparator => ",";
+    public static string GetPaymentDataOrigin => "Query";
+    public static string MarkedOrderAsPaidStatus => "ok";
+    public static string Unknown => "unknown";
 
     public static int RequestTimeoutSeconds => 30;
     public static string Currency => "EUR";
@@ -30,6 +53,68 @@ public static class PaytrailDefaults
     public static int ProvidersCacheMinutes => 10;
 
     public static string[] GroupOrder => ["mobile", "bank", "creditcard", "jokeri", "other"];
+
+    // Views and store routes
+    public static string PaymentInfoViewComponentName => "PaymentInfo";
+    public static class ViewPaths
+    {
+        public static string Error => "Error";
+        public static string Pending => "Pending";
+        public static string ProviderForm => "ProviderForm";
+    }
+
+    public static string CheckoutConfirmRoute => "CheckoutConfirm";
+    public static string ResumeCheckoutRoute => "Checkout";
+    public static string OpcRouteName => "CheckoutOnePage";
+    public static string TopicPopupRoute => "TopicPopup";
+    public static string TermsOfServiceTopicSystemName => "ConditionsOfUse";
+    public static string RouteNameRouteValueKey => "routeName";
+
+    // Locale resource names
+    public static string DefaultReturnText => "MelveVo.Paytrail.Return.Default";
+    public static string ReturnToCheckout => "MelveVo.Paytrail.Return.Checkout";
+    public static string OrderFailed => "MelveVo.Paytrail.Error.OrderFailed";
+    public static string Refunded => "MelveVo.Paytrail.Error.Refunded";
+    public static string OrderNotFoundOrAlreadyPaid => "MelveVo.Paytrail.Error.OrderNotFoundOrAlreadyPaid";
+    public static string CantGetPaymentInfo => "MelveVo.Paytrail.Error.CantGetPaymentInfo";
+    public static string CantGetPaymentInfoFromSystem => "MelveVo.Paytrail.Error.CantGetPaymentInfoFromSystem";
+    public static string CantGetPaymentSettings => "MelveVo.Paytrail.Error.CantGetPaymentSettings";
+    public static string TermsNotAccepted => "MelveVo.Paytrail.Error.TermsNotAccepted";
+    public static string InvalidReturnCallback => "MelveVo.Paytrail.Error.InvalidReturnCallback";
+    public static string PaymentFailed => "MelveVo.Paytrail.Error.PaymentFailed";
+    public static string PaymentFailedRetry => "MelveVo.Paytrail.Error.PaymentFailedRetry";
+
+    public static class ResourceNames
+    {
+        public static string NoCredentials => "MelveVo.Paytrail.Error.NoCredentials";
+        public static string CartEmpty => "MelveVo.Paytrail.Error.CartEmpty";
+    }
+
+    // Refund callback: query names (R), result query name (S), result values and note fragments (A)
+    public static class R
+    {
+        public static string RefundStampParam => "checkout-stamp";
+        public static string RefundTransactionIdParam => "checkout-transaction-id";
+    }
+
+    public static class S
+    {
+        public static string ResultParam => "checkout-status";
+    }
+
+    public static class A
+    {
+        public static string Ok => "ok";
+        public static string Fail => "fail";
+        public static string Cancel => "cancel";
+        public static string OkMsg => "Refund completed by Paytrail.";
+        public static string FailMsgP => "Refund not completed by Paytrail (status '";
+        public static string FailMsgS => "').";
+        public static string RePfx => "Paytrail refund ";
+        public static string RePfxO => ":";
+        public static string RePfxL => " - refund result received from Paytrail.";
+        public static string RePfxR => " was rejected by Paytrail after it was booked: check the refunded amount of the order.";
+    }
 
     // Redirect handler
     public static string RedirectHandlerRoute => "Plugins/Paytrail/RedirectHandler";

@@ -10,7 +10,8 @@ public static class PluginLog
     public static string SystemName2 { get { return "MelveVo.Plugin.Payments.PaytrailPayment"; } }
     public static string SystemName2All { get { return $"{SystemName2}.dll"; } }
     public static string SystemName3 { get { return "Payments.PaytrailPayment"; } }
-    public static string Folder { get { return "PaytrailPayment"; } }
+    public static string Folder { get { return "~/Plugins/Payments.PaytrailPayment/"; } }
+    public static string LogName { get { return $"[{SystemName}]"; } }
 
     public static DateTime NopCommerceReleaseDate { get { return new DateTime(2026, 10, 27); } }
 }

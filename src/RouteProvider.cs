@@ -10,23 +10,22 @@ public class RouteProvider : BaseRouteProvider, IRouteProvider
     public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
     {
         var pattern = GetLanguageRoutePattern();
-        pattern += "/";
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.CallbackSuccessRoute,
             PaytrailDefaults.CallbackSuccessUrl,
-            new { controller = "PaytrailPayment", action = "Callback", type = "success" });
+            new { controller = "PaytrailPayment", action = "Callback", result = "success" });
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.CallbackCancelRoute,
             PaytrailDefaults.CallbackCancelUrl,
-            new { controller = "PaytrailPayment", action = "Callback", type = "cancel" });
+            new { controller = "PaytrailPayment", action = "Callback", result = "cancel" });
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.RefundCallbackSuccessRoute,
             PaytrailDefaults.RefundCallbackSuccessUrl,
-            new { controller = "PaytrailPayment", action = "RefundCallback", type = "success" });
+            new { controller = "PaytrailPayment", action = "RefundCallback", result = "success" });
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.RefundCallbackCancelRoute,
             PaytrailDefaults.RefundCallbackCancelUrl,
-            new { controller = "PaytrailPayment", action = "RefundCallback", type = "cancel" });
+            new { controller = "PaytrailPayment", action = "RefundCallback", result = "cancel" });
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.RedirectHandlerRoute,
              pattern + PaytrailDefaults.RedirectHandlerUrl,
@@ -38,11 +37,11 @@ public class RouteProvider : BaseRouteProvider, IRouteProvider
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.ReturnSuccessRoute,
             pattern + PaytrailDefaults.ReturnSuccessUrl,
-            new { controller = "PaytrailPayment", action = "ReturnHandler", type = "success" });
+            new { controller = "PaytrailPayment", action = "ReturnHandler", result = "success" });
 
         endpointRouteBuilder.MapControllerRoute(PaytrailDefaults.ReturnCancelRoute,
             pattern + PaytrailDefaults.ReturnCancelUrl,
-            new { controller = "PaytrailPayment", action = "ReturnHandler", type = "cancel" });
+            new { controller = "PaytrailPayment", action = "ReturnHandler", result = "cancel" });
     }
 
     public int Priority => -100;

@@ -261,7 +261,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             {
                 // A recent pending transaction that was already started is processed first, otherwise a create request is sent.
                 var recentPending = (await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
-                    .Where(t => (t.Status == PaytrailTransactionStatus.None || t.Status == PaytrailTransactionStatus.Pending) &&
+                    .Where(t => (t.Status == PaytrailTransactionStatus.Created || t.Status == PaytrailTransactionStatus.Pending) &&
                                 !string.IsNullOrWhiteSpace(t.PaytrailTransactionId))
                     .Take(3)
                     .ToList();
@@ -412,7 +412,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             PaytrailPaymentData? data = null;
             var noPaymentData = false;
 
-            var stampValue = Request.Query[PaytrailDefaults.QueryParamStamp].ToString();
+            var stampValue = Request.Query[PaytrailCodes.QueryStamp].ToString();
             var stamp = stampValue.Trim();
             if (!string.IsNullOrWhiteSpace(stamp))
             {
@@ -609,7 +609,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"ERROR Paytrail callback for stamp {Request.Query[PaytrailDefaults.QueryParamStamp]}, {ex.Message}", ex);
+                await _logger.ErrorAsync($"ERROR Paytrail callback for stamp {Request.Query[PaytrailCodes.QueryStamp]}, {ex.Message}", ex);
                 await LogDebugAsync("Callback processing error: " + ex.Message);
             }
 
@@ -644,7 +644,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"Error Paytrail refund callback for stamp {Request.Query[PaytrailDefaults.QueryParamStamp]}, {ex.Message}", ex);
+                await _logger.ErrorAsync($"Error Paytrail refund callback for stamp {Request.Query[PaytrailCodes.QueryStamp]}, {ex.Message}", ex);
                 await LogDebugAsync("Refund callback processing error: " + ex.Message);
             }
 

@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
 
         private Task LogAsync(string message) => _showDebugInfo ? _zendatraLogger.LogMessageAsync(message) : Task.CompletedTask;
 
-        private string GetPluginViewPath(string viewName) => PluginLog.Folder + "Views/Admin/PaytrailPayment/" + viewName + ".cshtml";
+        private string GetPluginViewPath(string viewName) => PluginLog.Folder + "Views/" + viewName + ".cshtml";
 
         private async Task ShowLicenseErrorAsync()
         {
@@ -445,21 +445,21 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             // A blank secret means "use the value already saved" (the field is submitted blank
             // whenever the active store scope inherits from the default store).
             var secretKey = string.IsNullOrWhiteSpace(model.SecretKey) ? paytrailPaymentSettings.SecretKey : model.SecretKey;
-            PaytrailCredentials? paytrailApiCredentials = model.TestMode ?
-                null : new PaytrailCredentials { MerchantId = model.MerchantId, SecretKey = secretKey };
+            PaytrailCredentials? paytrailApiCredentials = _paytrailManager.GetCredentials(model.TestMode ?
+                new PaytrailPaymentSettings { TestMode = true } : new PaytrailPaymentSettings { MerchantId = model.MerchantId, SecretKey = secretKey });
             var usingSavedSecret = paytrailApiCredentials != null
-                && !string.IsNullOrWhiteSpace(paytrailApiCredentials.SecretKey)
-                && paytrailApiCredentials.MerchantId == paytrailPaymentSettings.MerchantId
-                && string.Equals(paytrailApiCredentials.SecretKey, paytrailPaymentSettings.SecretKey);
+                && !string.IsNullOrWhiteSpace(paytrailApiCredentials.Secret)
+                && paytrailApiCredentials.Account == paytrailPaymentSettings.MerchantId.ToString()
+                && string.Equals(paytrailApiCredentials.Secret, paytrailPaymentSettings.SecretKey);
 
             await LogAsync(usingSavedSecret
                 ? "Paytrail connection test: using the Secret Key already saved in the configuration."
-                : $"Paytrail connection test: sending Merchant ID {paytrailApiCredentials?.MerchantId} with the Secret Key entered in the form.");
+                : $"Paytrail connection test: sending Merchant ID {paytrailApiCredentials?.Account} with the Secret Key entered in the form.");
 
             try
             {
                 // Fetch the methods now; persist the working credentials only after the fetch succeeds.
-                var providers = await _apiClient.GetAllProvidersAsync(paytrailApiCredentials);
+                var providers = await _apiClient.GetProvidersAsync(paytrailApiCredentials, null);
                 paytrailPaymentSettings.MerchantId = model.MerchantId;
                 paytrailPaymentSettings.SecretKey = secretKey;
                 await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.MerchantId);

@@ -16,21 +16,23 @@ public class PaytrailRefundBuilder : NopEntityBuilder<PaytrailRefund>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(PaytrailRefund.StoreId)).AsInt32()
+            .WithColumn(nameof(PaytrailRefund.TransactionId)).AsInt32()
                 .WithColumn(nameof(PaytrailRefund.OrderId)).AsInt32()
-                .WithColumn(nameof(PaytrailRefund.TransactionId)).AsInt32()
-            .WithColumn(nameof(PaytrailRefund.ProviderRefundId)).AsString(100).NotNullable()
-                .WithColumn(nameof(PaytrailRefund.ProviderUrl)).AsString(200).Nullable()
-            .WithColumn(nameof(PaytrailRefund.Email)).AsString(50).Nullable()
-                .WithColumn(nameof(PaytrailRefund.Msisdn)).AsString(50).Nullable()
+                .WithColumn(nameof(PaytrailRefund.StoreId)).AsInt32()
+            .WithColumn(nameof(PaytrailRefund.RefundStamp)).AsString(200).NotNullable()
+                .WithColumn(nameof(PaytrailRefund.RefundReference)).AsString(200).Nullable()
+            .WithColumn(nameof(PaytrailRefund.PaytrailTransactionId)).AsString(50).Nullable()
+                .WithColumn(nameof(PaytrailRefund.RefundTransactionId)).AsString(50).Nullable()
             .WithColumn(nameof(PaytrailRefund.Amount)).AsInt64()
-                .WithColumn(nameof(PaytrailRefund.Currency)).AsString(3).Nullable()
-            .WithColumn(nameof(PaytrailRefund.PriceTotal)).AsDecimal(18, 4)
-                .WithColumn(nameof(PaytrailRefund.Paid)).AsBoolean()
-            .WithColumn(nameof(PaytrailRefund.Cancelled)).AsBoolean()
-                .WithColumn(nameof(PaytrailRefund.NotificationSent)).AsBoolean()
-            .WithColumn(nameof(PaytrailRefund.AttemptCount)).AsInt32()
-                .WithColumn(nameof(PaytrailRefund.Provider)).AsString(50).Nullable()
-            .WithColumn(nameof(PaytrailRefund.Metadata)).AsString(500).Nullable();
+                .WithColumn(nameof(PaytrailRefund.CurrencyCode)).AsString(3).Nullable()
+            .WithColumn(nameof(PaytrailRefund.AmountPrimary)).AsDecimal(18, 4)
+                .WithColumn(nameof(PaytrailRefund.EmailFallback)).AsBoolean()
+            .WithColumn(nameof(PaytrailRefund.Automatic)).AsBoolean()
+                .WithColumn(nameof(PaytrailRefund.StatusId)).AsInt32()
+            .WithColumn(nameof(PaytrailRefund.Provider)).AsString(50).Nullable()
+                .WithColumn(nameof(PaytrailRefund.Message)).AsString(500).Nullable()
+            .WithColumn(nameof(PaytrailRefund.Booked)).AsBoolean()
+                .WithColumn(nameof(PaytrailRefund.CreatedOnUtc)).AsDateTime2()
+            .WithColumn(nameof(PaytrailRefund.UpdatedOnUtc)).AsDateTime2();
     }
 }

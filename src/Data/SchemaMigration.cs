@@ -8,8 +8,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Data;
 [NopMigration("2026/10/19 18:00:00:0000000", "MelveVo.PaytrailPayment base schema", MigrationProcessType.NoMatter)]
 public class SchemaMigration : Migration
 {
-	private const string TableTransaction = $"ZENDATRA_PaytrailTransaction";
-	private const string TableRefund      = $"ZENDATRA_PaytrailRefund";
+	private const string TableTransaction = nameof(PaytrailTransaction);
+	private const string TableRefund      = nameof(PaytrailRefund);
 
 	/// <summary>Collect the UP migration expressions</summary>
 	public override void Up()
@@ -19,17 +19,17 @@ public class SchemaMigration : Migration
 
 		if (!Schema.Table(nameof(PaytrailTransaction)).Index("IX_ZENDATRA_PaytrailTransaction_StampCode").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailTransaction_StampCode").OnTable(nameof(PaytrailTransaction))
-				.OnColumn(nameof(PaytrailTransaction.StampCode)).Ascending()
+				.OnColumn(nameof(PaytrailTransaction.Stamp)).Ascending()
 				.WithOptions().Unique();
 
 		if (!Schema.Table(nameof(PaytrailTransaction)).Index("IX_ZENDATRA_PaytrailTransaction_TransactionId").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailTransaction_TransactionId").OnTable(nameof(PaytrailTransaction))
-				.OnColumn(nameof(PaytrailTransaction.TransactionId)).Ascending()
+				.OnColumn(nameof(PaytrailTransaction.PaytrailTransactionId)).Ascending()
 				.WithOptions().NonClustered();
 
 		if (!Schema.Table(nameof(PaytrailTransaction)).Index("IX_ZENDATRA_PaytrailTransaction_PointOfSale").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailTransaction_PointOfSale").OnTable(nameof(PaytrailTransaction))
-				.OnColumn(nameof(PaytrailTransaction.PointOfSale)).Ascending()
+				.OnColumn(nameof(PaytrailTransaction.StoreId)).Ascending()
 				.WithOptions().NonClustered();
 
 		if (!Schema.Table(nameof(PaytrailTransaction)).Index("IX_ZENDATRA_PaytrailTransaction_OrderId").Exists())
@@ -40,18 +40,18 @@ public class SchemaMigration : Migration
 		if (!Schema.Table(nameof(PaytrailTransaction)).Index("IX_ZENDATRA_PaytrailTransaction_Store_Payment").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailTransaction_Store_Payment").OnTable(nameof(PaytrailTransaction))
 				.OnColumn(nameof(PaytrailTransaction.StoreId)).Ascending()
-				.OnColumn(nameof(PaytrailTransaction.PaymentState)).Ascending()
+				.OnColumn(nameof(PaytrailTransaction.StatusId)).Ascending()
 				.WithOptions().NonClustered();
 
 		if (!Schema.Table(nameof(PaytrailTransaction)).Index("IX_ZENDATRA_PaytrailTransaction_Payment_Updated").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailTransaction_Payment_Updated").OnTable(nameof(PaytrailTransaction))
-				.OnColumn(nameof(PaytrailTransaction.PaymentState)).Ascending()
-				.OnColumn(nameof(PaytrailTransaction.UpdatedUtc)).Ascending()
+				.OnColumn(nameof(PaytrailTransaction.StatusId)).Ascending()
+				.OnColumn(nameof(PaytrailTransaction.UpdatedOnUtc)).Ascending()
 				.WithOptions().NonClustered();
 
 		if (!Schema.Table(nameof(PaytrailRefund)).Index("IX_ZENDATRA_PaytrailRefund_StampCode").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailRefund_StampCode").OnTable(nameof(PaytrailRefund))
-				.OnColumn(nameof(PaytrailRefund.StampCode)).Ascending()
+				.OnColumn(nameof(PaytrailRefund.RefundStamp)).Ascending()
 				.WithOptions().Unique();
 
 		if (!Schema.Table(nameof(PaytrailRefund)).Index("IX_ZENDATRA_PaytrailRefund_OrderId").Exists())
@@ -61,7 +61,7 @@ public class SchemaMigration : Migration
 
 		if (!Schema.Table(nameof(PaytrailRefund)).Index("IX_ZENDATRA_PaytrailRefund_RefundState").Exists())
 			Create.Index("IX_ZENDATRA_PaytrailRefund_RefundState").OnTable(nameof(PaytrailRefund))
-				.OnColumn(nameof(PaytrailRefund.RefundState)).Ascending()
+				.OnColumn(nameof(PaytrailRefund.StatusId)).Ascending()
 				.WithOptions().NonClustered();
 	}
 

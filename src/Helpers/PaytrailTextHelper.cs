@@ -20,6 +20,12 @@ public static class PaytrailTextHelper
         return value.Length <= maxLength ? value : value.Substring(0, maxLength).TrimEnd();
     }
 
+    /// <summary>One line of text for the log: line breaks and runs of white space become single spaces.</summary>
+    public static string Squash(string? value)
+    {
+        return string.IsNullOrWhiteSpace(value) ? "" : Regex.Replace(value, @"\s+", " ").Trim();
+    }
+
     /// <summary>Returns the first candidate that is a valid email within the length limit, or null.</summary>
     public static string PickEmail(params string[] candidates)
     {

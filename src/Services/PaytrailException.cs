@@ -45,6 +45,36 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         }
 
         /// <summary>
+        /// Creates a new instance of PaytrailException for a response or check with the given status.
+        /// </summary>
+        /// <param name="status">HTTP status code, or a sentinel status</param>
+        /// <param name="message">Message</param>
+        public PaytrailException(int status, string message)
+            : base(message)
+        {
+            Status = status;
+        }
+
+        /// <summary>
+        /// Creates a new instance of PaytrailException for a Paytrail response.
+        /// </summary>
+        /// <param name="status">HTTP status code, or a sentinel status</param>
+        /// <param name="message">Message</param>
+        /// <param name="requestId">Paytrail request identifier</param>
+        /// <param name="rawBody">Raw response body</param>
+        public PaytrailException(int status, string message, string requestId, string rawBody)
+            : this(status, message)
+        {
+            RequestId = requestId;
+            RawBody = rawBody;
+        }
+
+        /// <summary>
+        /// Gets the message to show to the admin, or null for a refused credential (the caller shows its own text).
+        /// </summary>
+        public string CreateErrorMessage => IsUnauthorized ? null : Message;
+
+        /// <summary>
         /// Gets the HTTP status code of a Paytrail response, or StatusTransport for a transport failure.
         /// </summary>
         public int Status { get; }

@@ -69,13 +69,13 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         return snapshot;
     }
 
-    protected async Task<string> AsJsonOrNullAsync(long amountMinor)
+    protected async Task<string> ValidateAmountAsync(long amountMinor)
     {
         if (amountMinor <= 0)
-            return await GetLocaleStringAsync("Plugins.Payments.PaytrailPayment.AmountNotPositive");
+            return await GetResourceAsync("Plugins.Payments.PaytrailPayment.AmountNotPositive");
 
         if (amountMinor > PaytrailDefaults.MaxAmountMinor)
-            return await GetLocaleStringAsync("Plugins.Payments.PaytrailPayment.AmountTooLarge");
+            return await GetResourceAsync("Plugins.Payments.PaytrailPayment.AmountTooLarge");
 
         return null;
     }

@@ -1,7 +1,5 @@
 using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
 using MelveVo.Plugin.Payments.PaytrailPayment.Helpers;
-using MelveVo.Plugin.Payments.PaytrailPayment.Options;
-using Microsoft.Extensions.Options;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -113,7 +111,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 await _paytrailTransactionService.UpdateTransactionAsync(transaction);
             }
 
-            await LogInfoAsync(
+            await LogDebugAsync(
                 $"Paytrail refund {refund.RefundStamp} for {amount} (transaction " +
                 $"{refund.PaytrailTransactionId}) sent to Paytrail.");
 
@@ -131,7 +129,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             if (transaction is not null && transaction.Status == PaytrailTransactionStatus.Refunded)
             {
                 transaction.Status = transaction.OrderId > 0
-                    ? PaytrailTransactionStatus.OrderPlaced
+                    ? PaytrailTransactionStatus.Paid
                     : PaytrailTransactionStatus.OrderFailed;
 
                 if (transaction.Status == PaytrailTransactionStatus.OrderFailed)

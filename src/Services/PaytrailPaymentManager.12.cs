@@ -34,7 +34,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         var customer = await this._customerService.GetCustomerByIdAsync(transaction.CustomerId);
         if (customer is null || customer.Deleted)
         {
-            var notFound = await this.GetLocaleStringAsync("ZENDATRA.Paytrail.Checkout.CustomerNotFound");
+            var notFound = await GetResourceAsync("ZENDATRA.Paytrail.Checkout.CustomerNotFound");
             warnings.Add(string.Format(notFound, transaction.CustomerId));
             return (null, warnings, false);
         }
@@ -42,27 +42,14 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         var store = await this._storeService.GetStoreByIdAsync(transaction.StoreId) ?? await this._storeContext.GetCurrentStoreAsync();
         var cartChanged = false;
 
-        var order = await this.ExecuteInCustomerContextAsync<Order>(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
+        var order = await this.ExecuteWithPluginContextAsync<Order>(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
         {
-            var request = new OrderPlacementRequest(transaction.CustomerId, transaction.StoreId, transaction.PaymentMethodSystemName);
-            var orderGuid = transaction.OrderGuid == Guid.Empty ? Guid.NewGuid() : transaction.OrderGuid;
-            var placementResult = await this._guestCheckoutService.PlaceOrderForCustomerAsync(customer, request, orderGuid);
-            if (!placementResult.Success || placementResult.Order == null)
-            {
-                if (placementResult.Errors.Any())
-                    warnings.AddRange(placementResult.Errors.Select(x => x.Message));
-
-                if (placementResult.Warnings.Any())
-                    warnings.AddRange(placementResult.Warnings.Select(x => x.Message));
-
-                if (warnings.Count == 0)
-                    warnings.Add("Guest checkout order could not be placed.");
-
+            var placed = await ProcessAndPlaceOrderAsync(customer, transaction, store, warnings);
+            if (placed == null)
                 return null;
-            }
 
             cartChanged = warnings.Count > 0;
-            return placementResult.Order;
+            return placed;
         });
 
         return (order, warnings, cartChanged);
@@ -81,7 +68,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         if (!this.HasCredentials(settings))
             return null;
 
-        var paymentInfo = await this._apiService.GetPaymentAsync(this.GetCredentials(settings), transactionId);
+        var paymentInfo = await this._client.GetPaymentAsync(this.GetCredentials(settings), transactionId);
         if (paymentInfo == null)
             return null;
 
@@ -108,28 +95,23 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         return (transaction.OrderId <= 0 ? null : await this._orderService.GetOrderByIdAsync(transaction.OrderId)) ?? await this._orderService.GetOrderByGuidAsync(transaction.OrderGuid);
     }
 
-    private async Task<Language> GetLanguageAsync(int languageId)
-    {
-        return (languageId <= 0 ? null : await this._languageService.GetLanguageByIdAsync(languageId)) ?? await this._workContext.GetWorkingLanguageAsync();
-    }
-
     private async Task<long> GetOrderAmountInMinorUnitsAsync(PaytrailTransaction transaction, Order order)
     {
-        var currency = await this.GetCurrentCurrencyAsync();
+        var currency = await GetPrimaryStoreCurrencyAsync();
         var primaryCurrency = await this._currencyService.GetCurrencyByCodeAsync(PaytrailDefaults.Currency) ?? currency;
 
         var amount = order.OrderTotal;
 
-        if (!PaytrailPaymentManager.IsPaytrailCurrency(currency?.CurrencyCode))
+        if (!IsSupportedCurrency(currency?.CurrencyCode))
         {
-            var rate = PaytrailPaymentManager.IsPaytrailCurrency(order.CustomerCurrencyCode) && order.CurrencyRate > 0
+            var rate = IsSupportedCurrency(order.CustomerCurrencyCode) && order.CurrencyRate > 0
                 ? order.CurrencyRate
                 : (transaction.CurrencyRate > 0 ? transaction.CurrencyRate : 1m);
 
             amount = amount * rate;
         }
 
-        amount = await this.ConvertAmountAsync(amount, primaryCurrency);
+        amount = await RoundAmountAsync(amount, primaryCurrency);
         return PaytrailAmount.ToMinor(amount);
     }
 }

@@ -4,7 +4,6 @@
  * helper uses services and flags held by the rest of the partial class.
  */
 using MelveVo.Plugin.Payments.PaytrailPayment.Helpers;
-using MelveVo.Plugin.Payments.PaytrailPayment.Services.Interfaces;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -43,12 +42,12 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         {
             Currency primaryCurrency = await GetPrimaryStoreCurrencyAsync();
             // A euro main currency needs no conversion, so the rate is 1 whatever the order holds.
-            if (IsEuroCurrency(primaryCurrency?.CurrencyCode))
+            if (IsSupportedCurrency(primaryCurrency?.CurrencyCode))
                 return decimal.One;
 
             // The order must not be null here, and a euro order reuses its stored rate only if it
             // is positive.
-            if (IsEuroCurrency(order.CustomerCurrencyCode) && order.CurrencyRate > decimal.Zero)
+            if (IsSupportedCurrency(order.CustomerCurrencyCode) && order.CurrencyRate > decimal.Zero)
                 return order.CurrencyRate;
 
             // A rate that is not positive falls back to 1, so a transactionRate of 0 gives 1.
@@ -58,9 +57,9 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         private async Task LogDebugAsync(string message)
         {
             // When logging is off or there is no logger, the message is dropped without any error.
-            if (_debugLogEnabled && _debugLogger != null)
+            if (_debugMode && _pluginLogger != null)
             {
-                await _debugLogger.LogMessageAsync(message);
+                await _pluginLogger.LogMessageAsync(message);
             }
         }
     }

@@ -22,39 +22,26 @@ using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Services;
 
-public partial class PaytrailPaymentManager(
-    ISettingService settingService,
-    IPaytrailPaymentHttpClient paytrailHttpClient,
-    ILogger logger,
-    IAddressService addressService,
-    ICountryService countryService,
-    IPaytrailTransactionService paytrailTransactionService,
-    ILocalizationService localizationService,
-    IOrderProcessingService orderProcessingService,
-    IOrderService orderService,
-    IStateProvinceService stateProvinceService,
-    IOrderTotalCalculationService? orderTotalCalculationService = null,
-    ICheckoutAttributeParser? checkoutAttributeParser = null
-    ) : IPaytrailPaymentManager
+public partial class PaytrailPaymentManager
 {
     #region Refund return
 
     /// <summary>
     /// Handles the refund return callback.
     /// </summary>
-    public async Task<PaytrailCallbackResult> ProcessRefundReturnAsync(IQueryCollection? query, string? result)
+    public async Task<PaytrailCallbackResult> ProcessRefundCallbackAsync(IQueryCollection? query, string? result)
     {
         if (query == null)
             return PaytrailCallbackResult.BadRequest;
         var refundStampR = query[PaytrailDefaults.R.RefundStampParam].ToString();
-        var returningRefund = await paytrailTransactionService.GetRefundByStampAsync(refundStampR);
+        var returningRefund = await _paytrailTransactionService.GetRefundByStampAsync(refundStampR);
         if (returningRefund == null)
         {
-            returningRefund = await paytrailTransactionService.GetRefundByRefundTransactionIdAsync(query[PaytrailDefaults.R.RefundTransactionIdParam].ToString());
+            returningRefund = await _paytrailTransactionService.GetRefundByRefundTransactionIdAsync(query[PaytrailDefaults.R.RefundTransactionIdParam].ToString());
         }
         if (returningRefund == null)
         {
-            await WriteLogAsync($"Paytrail refund return: unknown refund stamp '{refundStampR}'.");
+            await LogDebugAsync($"Paytrail refund return: unknown refund stamp '{refundStampR}'.");
             return PaytrailCallbackResult.Ok;
         }
         var returningSettings = await LoadSettingsAsync(returningRefund.StoreId);
@@ -64,21 +51,21 @@ public partial class PaytrailPaymentManager(
         {
             var invalidMessage = $"Paytrail refund return: invalid checksum for '{refundStampR}'. Keys: " +
                 string.Join(", ", query.Select(q => $"{q.Key}={q.Value}"));
-            await logger.WarningAsync(invalidMessage);
-            await WriteLogAsync(invalidMessage);
+            await _logger.WarningAsync(invalidMessage);
+            await LogDebugAsync(invalidMessage);
             return PaytrailCallbackResult.BadRequest;
         }
         var returningTransaction = returningRefund.TransactionId > 0
-            ? await paytrailTransactionService.GetTransactionByIdAsync(returningRefund.TransactionId)
+            ? await _paytrailTransactionService.GetTransactionByIdAsync(returningRefund.TransactionId)
             : null;
         var returningOrder = returningRefund.OrderId > 0
-            ? await orderService.GetOrderByIdAsync(returningRefund.OrderId)
+            ? await _orderService.GetOrderByIdAsync(returningRefund.OrderId)
             : null;
         using var returningLocker = await PaytrailOrderLock.LockAsync(returningOrder?.OrderGuid ?? returningTransaction?.OrderGuid ?? Guid.Empty, 30000);
         if (!returningLocker.Entered)
             return PaytrailCallbackResult.Retry;
         // Duplicate callbacks/lock waiters must observe the current state, not the stale snapshot above.
-        returningRefund = await paytrailTransactionService.GetRefundByStampAsync(returningRefund.RefundStamp) ?? returningRefund;
+        returningRefund = await _paytrailTransactionService.GetRefundByStampAsync(returningRefund.RefundStamp) ?? returningRefund;
         if (returningRefund.Status == PaytrailRefundStatus.Completed || returningRefund.Status == PaytrailRefundStatus.Rejected)
             return PaytrailCallbackResult.Ok;
         var resultR = query[PaytrailDefaults.S.ResultParam].ToString();
@@ -94,14 +81,14 @@ public partial class PaytrailPaymentManager(
         {
             returningRefund.Status = PaytrailRefundStatus.Completed;
             returningRefund.Message = PaytrailDefaults.A.OkMsg;
-            await paytrailTransactionService.UpdateRefundAsync(returningRefund);
+            await _paytrailTransactionService.UpdateRefundAsync(returningRefund);
             if (returningRefund.Automatic)
             {
-                await CompleteAutomaticRefundAsync(returningRefund, returningTransaction, returningOrder, true);
+                await ApplyRefundResultAsync(returningRefund, returningTransaction, true, returningOrder);
             }
             else if (!returningRefund.Booked && returningRefund.OrderId > 0)
             {
-                await BookRefundAsync(returningRefund);
+                await RefundOfflineAsync(returningRefund);
             }
             else if (returningOrder != null)
             {
@@ -113,10 +100,10 @@ public partial class PaytrailPaymentManager(
         {
             returningRefund.Status = PaytrailRefundStatus.Rejected;
             returningRefund.Message = $"{PaytrailDefaults.A.FailMsgP}{resultStatusR}{PaytrailDefaults.A.FailMsgS}";
-            await paytrailTransactionService.UpdateRefundAsync(returningRefund);
+            await _paytrailTransactionService.UpdateRefundAsync(returningRefund);
             if (returningRefund.Automatic)
             {
-                await CompleteAutomaticRefundAsync(returningRefund, returningTransaction, returningOrder, false);
+                await ApplyRefundResultAsync(returningRefund, returningTransaction, false, returningOrder);
             }
             else if (returningRefund.Booked && returningOrder != null)
             {
@@ -131,9 +118,17 @@ public partial class PaytrailPaymentManager(
         }
         else
         {
-            await WriteLogAsync($"Paytrail refund return: refund '{returningRefund.RefundStamp}' has unhandled status '{resultStatusR}'.");
+            await LogDebugAsync($"Paytrail refund return: refund '{returningRefund.RefundStamp}' has unhandled status '{resultStatusR}'.");
         }
         return PaytrailCallbackResult.Ok;
+    }
+
+    /// <summary>
+    /// The note prefix of a refund: its stamp, followed by the amount in the note.
+    /// </summary>
+    private static string BuildRefundNoteHeader(PaytrailRefund refund)
+    {
+        return $"{PaytrailDefaults.A.RePfx}{refund.RefundStamp}{PaytrailDefaults.A.RePfxO}";
     }
     #endregion
 }

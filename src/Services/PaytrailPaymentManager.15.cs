@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
 using MelveVo.Plugin.Payments.PaytrailPayment.Domain.Api;
 using MelveVo.Plugin.Payments.PaytrailPayment.Helpers;
-using MelveVo.Plugin.Payments.PaytrailPayment.Services.Api;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Nop.Core;
@@ -50,8 +49,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             //do not refund again when there is already an active refund
             if (refunds.Any(r => r.Status != PaytrailRefundStatus.Rejected))
             {
-                await LogWarningAsync(
-                    $"Transaction {FormatTransaction(transaction)}: the automatic refund is skipped because " +
+                await _logger.WarningAsync(
+                    $"Transaction {GetTransactionLabel(transaction)}: the automatic refund is skipped because " +
                     $"an active refund already exists ({string.Join(", ", refunds.Select(r => $"{r.RefundStamp} - {r.Status}"))}).");
 
                 return refunds.Any(r => r.Status == PaytrailRefundStatus.Completed || r.Status == PaytrailRefundStatus.Requested);
@@ -89,7 +88,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             {
                 var credentials = GetCredentials(settings);
 
-                var response = await _paytrailService.RefundAsync(credentials, transaction.PaytrailTransactionId,
+                var response = await _client.RefundAsync(credentials, transaction.PaytrailTransactionId,
                     new PaytrailRefundRequest
                     {
                         Amount = refund.Amount,
@@ -106,8 +105,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 refund.Status = responseStatus switch
                 {
-                    var status when status == PaytrailDefaults.CallbackStatus.Ok => PaytrailRefundStatus.Completed,
-                    var status when status == PaytrailDefaults.CallbackStatus.Pending => PaytrailRefundStatus.Requested,
+                    var status when status == PaytrailCodes.RefundOk => PaytrailRefundStatus.Completed,
+                    var status when status == PaytrailCodes.RefundPending => PaytrailRefundStatus.Requested,
                     _ => PaytrailRefundStatus.Rejected
                 };
 
@@ -117,8 +116,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 if (refund.Status == PaytrailRefundStatus.Rejected)
                 {
-                    await _nopLogger.ErrorAsync(
-                        $"Transaction {FormatTransaction(transaction)}: the refund for {FormatAmount(transaction.Amount)} was rejected. Reason: {reason}");
+                    await _logger.ErrorAsync(
+                        $"Transaction {GetTransactionLabel(transaction)}: the refund for {PaytrailAmount.Format(transaction.Amount)} was rejected. Reason: {reason}");
 
                     return false;
                 }
@@ -128,8 +127,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
-                await _nopLogger.WarningAsync(
-                    $"Transaction {FormatTransaction(transaction)}: full refund for {FormatAmount(transaction.Amount)} was started. Reason: {reason} - {responseStatus} ({refund.RefundStamp})");
+                await _logger.WarningAsync(
+                    $"Transaction {GetTransactionLabel(transaction)}: full refund for {PaytrailAmount.Format(transaction.Amount)} was started. Reason: {reason} - {responseStatus} ({refund.RefundStamp})");
 
                 return true;
             }
@@ -143,10 +142,118 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 await _paytrailTransactionService.UpdateRefundAsync(refund);
 
-                await _nopLogger.ErrorAsync(
-                    $"Transaction {FormatTransaction(transaction)}: the refund for {FormatAmount(transaction.Amount)} failed. Reason: {reason} - {exception.Message}", exception);
+                await _logger.ErrorAsync(
+                    $"Transaction {GetTransactionLabel(transaction)}: the refund for {PaytrailAmount.Format(transaction.Amount)} failed. Reason: {reason} - {exception.Message}", exception);
 
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Refunds an order's paid Paytrail payment from the admin, in whole or in part.
+        /// Errors are returned when Paytrail did not take the refund, so nopCommerce books only taken refunds.
+        /// </summary>
+        /// <param name="refundPaymentRequest">Refund request of nopCommerce</param>
+        /// <returns>Refund result</returns>
+        public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
+        {
+            var result = new RefundPaymentResult();
+            var order = refundPaymentRequest.Order;
+
+            var transaction = (await _paytrailTransactionService.GetTransactionsByOrderIdAsync(order.Id))
+                .Concat(await _paytrailTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
+                .FirstOrDefault(t => t.Status == PaytrailTransactionStatus.Paid && !string.IsNullOrWhiteSpace(t.PaytrailTransactionId));
+            if (transaction == null)
+            {
+                result.AddError($"No paid Paytrail payment found for order #{order.Id}.");
+                return result;
+            }
+
+            var amountMinor = refundPaymentRequest.IsPartialRefund
+                ? PaytrailAmount.ToMinor(refundPaymentRequest.AmountToRefund * (transaction.CurrencyRate > 0 ? transaction.CurrencyRate : 1m))
+                : transaction.Amount;
+
+            //do not send the same refund twice on a double click
+            var refunds = await _paytrailTransactionService.GetRefundsByTransactionIdAsync(transaction.Id);
+            if (refunds.Any(r => r.Amount == amountMinor && r.Status != PaytrailRefundStatus.Rejected
+                    && r.CreatedOnUtc > DateTime.UtcNow.AddSeconds(-PaytrailDefaults.RefundDoubleClickSeconds)))
+            {
+                result.AddError($"A refund of {PaytrailAmount.Format(amountMinor)} was already sent for order #{order.Id}. Wait {PaytrailDefaults.RefundDoubleClickSeconds} seconds before sending the same refund again.");
+                return result;
+            }
+
+            var settings = await LoadSettingsAsync(transaction.StoreId);
+            var customerEmail = settings.RefundEmailFallback
+                ? await GetCustomerEmailAsync(order, order.CustomerId) : null;
+
+            var refund = new PaytrailRefund
+            {
+                TransactionId = transaction.Id,
+                OrderId = order.Id,
+                StoreId = transaction.StoreId,
+                RefundStamp = Guid.NewGuid().ToString("N"),
+                RefundReference = transaction.Reference,
+                PaytrailTransactionId = transaction.PaytrailTransactionId,
+                Amount = amountMinor,
+                CurrencyCode = PaytrailDefaults.Currency,
+                AmountPrimary = refundPaymentRequest.AmountToRefund,
+                EmailFallback = customerEmail != null,
+                Automatic = false,
+                Booked = false,
+                Status = PaytrailRefundStatus.Unknown,
+                Provider = transaction.PaidProvider
+            };
+
+            await _paytrailTransactionService.InsertRefundAsync(refund);
+
+            try
+            {
+                var response = await _client.RefundAsync(GetCredentials(settings), transaction.PaytrailTransactionId,
+                    new PaytrailRefundRequest
+                    {
+                        Amount = refund.Amount,
+                        Email = customerEmail,
+                        RefundStamp = refund.RefundStamp,
+                        RefundReference = refund.RefundReference,
+                        CallbackUrls = GetRefundCallbackUrls()
+                    });
+
+                refund.RefundTransactionId = response.TransactionId;
+                refund.Provider = string.IsNullOrWhiteSpace(response.Provider) ? refund.Provider : response.Provider;
+
+                var responseStatus = (response.Status ?? "").Trim().ToLowerInvariant();
+                refund.Status = responseStatus switch
+                {
+                    var status when status == PaytrailCodes.RefundOk => PaytrailRefundStatus.Completed,
+                    var status when status == PaytrailCodes.RefundPending => PaytrailRefundStatus.Requested,
+                    _ => PaytrailRefundStatus.Rejected
+                };
+                refund.Message = responseStatus;
+                refund.Booked = refund.Status != PaytrailRefundStatus.Rejected;
+                await _paytrailTransactionService.UpdateRefundAsync(refund);
+
+                if (!refund.Booked)
+                {
+                    result.AddError($"Paytrail rejected the refund of {PaytrailAmount.Format(amountMinor)} ({responseStatus}).");
+                    return result;
+                }
+
+                await SaveOrderNoteAsync(order, $"{BuildRefundNoteHeader(refund)} {PaytrailAmount.Format(amountMinor)} sent to Paytrail - {responseStatus}.");
+                result.NewPaymentStatus = refundPaymentRequest.IsPartialRefund ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
+                return result;
+            }
+            catch (Exception exception)
+            {
+                //a transport error leaves the refund state unknown: its callback books it when Paytrail took it
+                var transport = exception is PaytrailException paytrailException && paytrailException.IsTransport;
+
+                refund.Status = transport ? PaytrailRefundStatus.Unknown : PaytrailRefundStatus.Rejected;
+                refund.Message = exception.Message;
+                await _paytrailTransactionService.UpdateRefundAsync(refund);
+
+                await _logger.ErrorAsync($"Transaction {GetTransactionLabel(transaction)}: the refund for {PaytrailAmount.Format(amountMinor)} failed. {exception.Message}", exception);
+                result.AddError($"Paytrail refund failed: {exception.Message}");
+                return result;
             }
         }
         #endregion

@@ -30,31 +30,31 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
     {
         public async Task<PaytrailConfirmResult> ConfirmPaymentAsync(PaytrailPaymentData data, int transactionId, string source)
         {
-            var transaction = await paytrailPaymentService.GetTransactionByIdAsync(transactionId);
+            var transaction = await _paytrailTransactionService.GetTransactionByIdAsync(transactionId);
             if (transaction == null)
                 return PaytrailConfirmResult.Final("Plugins.MelveVo.PaytrailPayment.Order.Errors.NoFoundTransaction", null);
 
             var storeSettings = await LoadSettingsAsync(transaction.StoreId);
 
-            if (DebugMode)
-                await LogAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: {transaction.Status} ({transaction.Mode.ToString()}).\nPaytrail status {data.Status} from {data.Origin}, TransactionId {data.TransactionId}, amount {PaytrailAmount.Format(data.Amount, PaytrailDefaults.DateTimeFormat)}, provider {data.Provider}");
+            if (_debugMode)
+                await LogDebugAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: {transaction.Status} ({transaction.Mode.ToString()}).\nPaytrail status {data.Status} from {data.Origin}, TransactionId {data.TransactionId}, amount {PaytrailAmount.Format(data.Amount, PaytrailDefaults.Currency)}, provider {data.Provider}");
 
             switch (transaction.Status)
             {
                 case PaytrailTransactionStatus.Paid:
-                    return PaytrailConfirmResult.Paid(await GetNopCommerceOrderAsync(transaction));
+                    return PaytrailConfirmResult.Paid(await GetTransactionOrderAsync(transaction));
                 case PaytrailTransactionStatus.Duplicate:
                 case PaytrailTransactionStatus.Refunded:
                     var existingNote = transaction.Note;
 
-                    return PaytrailConfirmResult.Final(existingNote, await GetNopCommerceOrderAsync(transaction));
+                    return PaytrailConfirmResult.Final(existingNote, await GetTransactionOrderAsync(transaction));
                 case PaytrailTransactionStatus.OrderFailed:
                     if (transaction.OrderAttempts >= PaytrailDefaults.MaxOrderAttempts)
                         return PaytrailConfirmResult.Failed([transaction.Note], false);
                     break;
                 case PaytrailTransactionStatus.Failed:
                     if (data.IsFail)
-                        return PaytrailConfirmResult.NotPaid(await GetNopCommerceOrderAsync(transaction));
+                        return PaytrailConfirmResult.NotPaid(await GetTransactionOrderAsync(transaction));
                     break;
             }
 
@@ -64,24 +64,24 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             {
                 var hashMismatchNote = $"HMAC TransactionId '{data.TransactionId}' for stamp {transaction.Stamp} does not match paytrail TransactionId '{transaction.PaytrailTransactionId}'.";
 
-                await logger.WarningAsync($"{PluginLog.LogName} {hashMismatchNote}");
+                await _logger.WarningAsync($"{PluginLog.LogName} {hashMismatchNote}");
 
-                return PaytrailConfirmResult.Final(hashMismatchNote, await GetNopCommerceOrderAsync(transaction));
+                return PaytrailConfirmResult.Final(hashMismatchNote, await GetTransactionOrderAsync(transaction));
             }
 
             if (!string.IsNullOrWhiteSpace(data.TransactionId) && string.IsNullOrWhiteSpace(transaction.PaytrailTransactionId))
             {
                 transaction.PaytrailTransactionId = data.TransactionId.Trim();
 
-                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
             }
 
             if (data.IsNew)
-                return PaytrailConfirmResult.NotPaid(await GetNopCommerceOrderAsync(transaction));
+                return PaytrailConfirmResult.NotPaid(await GetTransactionOrderAsync(transaction));
 
             if (data.IsFail)
             {
-                var failedOrder = await GetNopCommerceOrderAsync(transaction);
+                var failedOrder = await GetTransactionOrderAsync(transaction);
                 if (transaction.Status is PaytrailTransactionStatus.Created or PaytrailTransactionStatus.Expired or PaytrailTransactionStatus.Pending or PaytrailTransactionStatus.Error)
                 {
                     var wasPending = transaction.Status == PaytrailTransactionStatus.Pending;
@@ -91,17 +91,17 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     if (!string.IsNullOrWhiteSpace(data.Provider))
                         transaction.PaidProvider = data.Provider.Trim();
 
-                    await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                    await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
                     if (failedOrder != null)
                     {
                         if (wasPending)
                         {
-                            await SaveOrderNoteAsync(failedOrder, $"Paytrail {PrimaryIdentity(transaction)}: Payment failed, reverted to Pending. Customer redirected for new payment attempt.", true);
+                            await SaveOrderNoteAsync(failedOrder, $"Paytrail {GetTransactionLabel(transaction)}: Payment failed, reverted to Pending. Customer redirected for new payment attempt.", true);
                         }
                         else
                         {
-                            await SaveOrderNoteAsync(failedOrder, $"Paytrail {PrimaryIdentity(transaction)}: Payment failed, provider '{(string.IsNullOrWhiteSpace(transaction.PaidProvider) ? PaytrailDefaults.Unknown : transaction.PaidProvider)}'.");
+                            await SaveOrderNoteAsync(failedOrder, $"Paytrail {GetTransactionLabel(transaction)}: Payment failed, provider '{(string.IsNullOrWhiteSpace(transaction.PaidProvider) ? PaytrailDefaults.Unknown : transaction.PaidProvider)}'.");
                         }
                     }
                 }
@@ -111,11 +111,11 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             if (!data.IsStarted)
             {
-                await logger.WarningAsync($"Unexpected Paytrail status '{data.Status}' for {PrimaryIdentity(transaction)} from {source}.");
+                await _logger.WarningAsync($"Unexpected Paytrail status '{data.Status}' for {GetTransactionLabel(transaction)} from {source}.");
 
                 var handlingNotes = $"Unexpected Paytrail statuse '{data.Status}' handling: treat as not paid.";
 
-                var order = await GetNopCommerceOrderAsync(transaction);
+                var order = await GetTransactionOrderAsync(transaction);
 
                 return PaytrailConfirmResult.Final(handlingNotes, order);
             }
@@ -124,17 +124,17 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             {
                 transaction.Status = PaytrailTransactionStatus.Error;
                 transaction.PaytrailStatus = data.Status;
-                transaction.Note = $"Amount mismatch: Paytrail {PaytrailAmount.Format(data.Amount, PaytrailDefaults.DateTimeFormat)} vs transaction {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}.";
+                transaction.Note = $"Amount mismatch: Paytrail {PaytrailAmount.Format(data.Amount, PaytrailDefaults.Currency)} vs transaction {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}.";
 
-                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
-                var note = $"Paytrail {PrimaryIdentity(transaction)}: {transaction.Note}";
+                var note = $"Paytrail {GetTransactionLabel(transaction)}: {transaction.Note}";
 
-                await logger.ErrorAsync(note);
+                await _logger.ErrorAsync(note);
 
-                await LogAsync(note);
+                await LogDebugAsync(note);
 
-                var errorOrder = await GetNopCommerceOrderAsync(transaction);
+                var errorOrder = await GetTransactionOrderAsync(transaction);
 
                 if (errorOrder != null)
                     await SaveOrderNoteAsync(errorOrder, note);
@@ -142,28 +142,28 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 return PaytrailConfirmResult.Final(transaction.Note, errorOrder);
             }
 
-            var nopOrder = await GetNopCommerceOrderAsync(transaction);
+            var nopOrder = await GetTransactionOrderAsync(transaction);
 
             if (nopOrder == null && transaction.Mode == CreateOrderMode.BeforePayment)
             {
                 nopOrder = await GetNopCommerceOrderAsync(transaction.OrderGuid);
 
                 if (nopOrder == null)
-                    throw new NoFoundOrderException($"Paytrail {PrimaryIdentity(transaction)}: no nopCommerce order found for order guid {transaction.OrderGuid}.");
+                    throw new NoFoundOrderException($"Paytrail {GetTransactionLabel(transaction)}: no nopCommerce order found for order guid {transaction.OrderGuid}.");
             }
 
             if (nopOrder == null)
             {
-                var refunds = await paytrailPaymentService.GetRefundsByTransactionIdAsync(transaction.Id);
+                var refunds = await _paytrailTransactionService.GetRefundsByTransactionIdAsync(transaction.Id);
 
                 if (refunds.Any(r => r.Status != PaytrailRefundStatus.Rejected))
                 {
-                    await LogAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: no nopCommerce order, already refunded: {string.Join("; ", refunds.Select(r => $"{r.RefundStamp}: {r.Status}"))}.");
+                    await LogDebugAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: no nopCommerce order, already refunded: {string.Join("; ", refunds.Select(r => $"{r.RefundStamp}: {r.Status}"))}.");
 
                     return PaytrailConfirmResult.Failed([transaction.Note], refunds.Any(r => r.Status is PaytrailRefundStatus.Completed or PaytrailRefundStatus.Requested));
                 }
 
-                var (resolvedOrder, systemNotes, _) = await TryResolveMissingOrderAsync(transaction);
+                var (resolvedOrder, systemNotes, _) = await PaytrailPlaceCartOrderAsync(transaction);
 
                 if (resolvedOrder == null)
                 {
@@ -176,10 +176,10 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                     transaction.Note = string.Join('\n', systemNotes.Where(w => !string.IsNullOrWhiteSpace(w)));
 
-                    await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                    await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
                     var resolvedOrderFailNote = new StringBuilder();
-                    resolvedOrderFailNote.AppendLine($"Paytrail {PrimaryIdentity(transaction)}: order creation failed. Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}. Paytrail status {data.Status}.\nCustomer {transaction.CustomerId}, order guid {transaction.OrderGuid}, store {transaction.StoreId}.\nOrder attempts: {transaction.OrderAttempts}/{PaytrailDefaults.MaxOrderAttempts}, source {source}.");
+                    resolvedOrderFailNote.AppendLine($"Paytrail {GetTransactionLabel(transaction)}: order creation failed. Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}. Paytrail status {data.Status}.\nCustomer {transaction.CustomerId}, order guid {transaction.OrderGuid}, store {transaction.StoreId}.\nOrder attempts: {transaction.OrderAttempts}/{PaytrailDefaults.MaxOrderAttempts}, source {source}.");
 
                     foreach (var w in systemNotes)
                         resolvedOrderFailNote.AppendLine($"Note: {w}");
@@ -187,18 +187,18 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     var refunded = false;
 
                     if (storeSettings.AutoRefundUnusedPayments && data.IsOk)
-                        refunded = await TryRefundAsync(transaction, "Order could not be created for the payment.");
+                        refunded = await ProcessRefundAsync(transaction, "Order could not be created for the payment.");
 
                     resolvedOrderFailNote.AppendLine(refunded
                         ? "Refund initiated."
                         : "No refund, retry on next cron poll shall be attempted.");
 
                     if (transaction.OrderAttempts <= 1 || refunded)
-                        await logger.ErrorAsync("Order missing for paid transaction. " + resolvedOrderFailNote);
+                        await _logger.ErrorAsync("Order missing for paid transaction. " + resolvedOrderFailNote);
                     else
-                        await logger.WarningAsync(resolvedOrderFailNote.ToString());
+                        await _logger.WarningAsync(resolvedOrderFailNote.ToString());
 
-                    await LogAsync(resolvedOrderFailNote.ToString());
+                    await LogDebugAsync(resolvedOrderFailNote.ToString());
 
                     return PaytrailConfirmResult.Failed(systemNotes, refunded);
                 }
@@ -207,31 +207,31 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 transaction.OrderId = nopOrder.Id;
 
-                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
             }
 
-            nopOrder = await orderService.GetOrderByIdAsync(nopOrder.Id);
+            nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
 
             if (!string.Equals(nopOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
             {
-                var orderPaymentMethodNopOrderNotes = $"Paytrail {PrimaryIdentity(transaction)}: Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}. Nop.Commerce order {nopOrder.Id} but the payment method is '{nopOrder.PaymentMethodSystemName}' with no order record. Manual refund of transaction to be considered.";
+                var orderPaymentMethodNopOrderNotes = $"Paytrail {GetTransactionLabel(transaction)}: Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}. Nop.Commerce order {nopOrder.Id} but the payment method is '{nopOrder.PaymentMethodSystemName}' with no order record. Manual refund of transaction to be considered.";
 
-                await logger.WarningAsync($"{PluginLog.LogName} {orderPaymentMethodNopOrderNotes}");
+                await _logger.WarningAsync($"{PluginLog.LogName} {orderPaymentMethodNopOrderNotes}");
 
                 transaction.Status = PaytrailTransactionStatus.Duplicate;
                 transaction.PaytrailStatus = data.Status;
                 transaction.Note = orderPaymentMethodNopOrderNotes;
                 transaction.OrderId = nopOrder.Id;
 
-                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
                 await SaveOrderNoteAsync(nopOrder, orderPaymentMethodNopOrderNotes);
 
                 return PaytrailConfirmResult.Final(orderPaymentMethodNopOrderNotes, nopOrder);
             }
 
-            var paidByOtherTransaction = (await paytrailPaymentService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid))
-                .Concat(await paytrailPaymentService.GetTransactionsByOrderIdAsync(nopOrder.Id))
+            var paidByOtherTransaction = (await _paytrailTransactionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid))
+                .Concat(await _paytrailTransactionService.GetTransactionsByOrderIdAsync(nopOrder.Id))
                 .Any(txn => txn.Id != transaction.Id && txn.Status == PaytrailTransactionStatus.Paid);
             var orderAlreadyPaid = nopOrder.PaymentStatus is PaymentStatus.Paid or PaymentStatus.PartiallyRefunded or PaymentStatus.Refunded;
             var orderCancelled = nopOrder.Deleted || nopOrder.OrderStatus == OrderStatus.Cancelled;
@@ -249,11 +249,11 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 transaction.OrderId = nopOrder.Id;
                 transaction.Note = duplicateNotes;
 
-                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
-                var refundedDuplicate = storeSettings.AutoRefundUnusedPayments && data.IsOk && await TryRefundAsync(transaction, duplicateNotes);
+                var refundedDuplicate = storeSettings.AutoRefundUnusedPayments && data.IsOk && await ProcessRefundAsync(transaction, duplicateNotes);
 
-                await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)} Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)}. {(refundedDuplicate ? "Refund initiated." : "Refund skipped.")}", true);
+                await SaveOrderNoteAsync(nopOrder, $"Paytrail {GetTransactionLabel(transaction)} Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}. {(refundedDuplicate ? "Refund initiated." : "Refund skipped.")}", true);
 
                 return (orderAlreadyPaid || paidByOtherTransaction) ? PaytrailConfirmResult.Paid(nopOrder) : PaytrailConfirmResult.Final(duplicateNotes, nopOrder);
             }
@@ -269,20 +269,20 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 transaction.OrderId = nopOrder.Id;
 
-                await paytrailPaymentService.UpdateTransactionAsync(transaction);
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
                 try
                 {
-                    await ApplyOrderDetailsAsync(nopOrder, transaction, data, false);
+                    await UpdateOrderPaymentStateAsync(nopOrder, transaction, data, false);
 
                     if (statusChanged)
                     {
-                        await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)} paymentId {data.Status} provider {(string.IsNullOrWhiteSpace(transaction.PaidProvider) ? PaytrailDefaults.Unknown : transaction.PaidProvider)}.");
+                        await SaveOrderNoteAsync(nopOrder, $"Paytrail {GetTransactionLabel(transaction)} paymentId {data.Status} provider {(string.IsNullOrWhiteSpace(transaction.PaidProvider) ? PaytrailDefaults.Unknown : transaction.PaidProvider)}.");
                     }
                 }
                 catch (Exception exception)
                 {
-                    await logger.ErrorAsync($"{PluginLog.LogName} Paytrail {PrimaryIdentity(transaction)} {nopOrder.Id}: {exception.Message}", exception);
+                    await _logger.ErrorAsync($"{PluginLog.LogName} Paytrail {GetTransactionLabel(transaction)} {nopOrder.Id}: {exception.Message}", exception);
                 }
 
                 return PaytrailConfirmResult.Pending(nopOrder);
@@ -299,45 +299,45 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             transaction.OrderId = nopOrder.Id;
             transaction.Note = null;
 
-            await paytrailPaymentService.UpdateTransactionAsync(transaction);
+            await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
             var providerName = await GetProviderNameAsync(transaction.StoreId, transaction.PaidProvider, nopOrder.CustomerLanguageId);
 
             try
             {
-                await ApplyOrderDetailsAsync(nopOrder, transaction, data, true);
-                await ApplyShippingDetailsAsync(nopOrder, transaction, providerName, source, storeSettings);
-                await ApplyBillingDetailsAsync(providerName ?? transaction.PaidProvider, nopOrder);
+                await UpdateOrderPaymentStateAsync(nopOrder, transaction, data, true);
+                await SaveOrderNoteAsync(nopOrder, transaction, providerName, source, storeSettings);
+                await SaveOrderReferenceAsync(nopOrder, providerName ?? transaction.PaidProvider);
             }
             catch (Exception exception)
             {
-                await logger.ErrorAsync($"{PluginLog.LogName} Paytrail {PrimaryIdentity(transaction)} order {nopOrder.Id}: {exception.Message}", exception);
+                await _logger.ErrorAsync($"{PluginLog.LogName} Paytrail {GetTransactionLabel(transaction)} order {nopOrder.Id}: {exception.Message}", exception);
             }
 
-            nopOrder = await orderService.GetOrderByIdAsync(nopOrder.Id);
+            nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
 
-            var orderTotal = await GetOrderTotalAsync(nopOrder, transaction);
+            var orderTotal = await GetOrderAmountInMinorUnitsAsync(transaction, nopOrder);
 
             if (Math.Abs(orderTotal - transaction.Amount) <= 1)
             {
                 if (Math.Abs(orderTotal - transaction.Amount) == 1)
-                    await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)} vs order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.DateTimeFormat)}, rounding difference.", false, false);
+                    await SaveOrderNoteAsync(nopOrder, $"Paytrail {GetTransactionLabel(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)} vs order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.Currency)}, rounding difference.", false, false);
 
-                if (orderProcessingService.CanMarkOrderAsPaid(nopOrder))
+                if (_orderProcessingService.CanMarkOrderAsPaid(nopOrder))
                 {
-                    await orderProcessingService.MarkOrderAsPaidAsync(nopOrder);
+                    await _orderProcessingService.MarkOrderAsPaidAsync(nopOrder);
                 }
             }
             else
             {
                 var markasPaid = transaction.Mode == CreateOrderMode.AfterPayment ? " Mark the order as paid manually after checking." : "";
-                await SaveOrderNoteAsync(nopOrder, $"Paytrail {PrimaryIdentity(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.DateTimeFormat)} but order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.DateTimeFormat)}{markasPaid}.", true, false);
+                await SaveOrderNoteAsync(nopOrder, $"Paytrail {GetTransactionLabel(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)} but order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.Currency)}{markasPaid}.", true, false);
             }
 
-            if (DebugMode)
+            if (_debugMode)
             {
-                var doneNote = new object[5] { transaction.Stamp, nopOrder.Id, orderTotal, transaction.Amount, (await orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus };
-                await LogAsync(string.Format("Paytrail recovery done. Stamp {0}, order {1}, orderTotal {2}, expected {3}, PaymentStatus {4}.", doneNote));
+                var doneNote = new object[5] { transaction.Stamp, nopOrder.Id, orderTotal, transaction.Amount, (await _orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus };
+                await LogDebugAsync(string.Format("Paytrail recovery done. Stamp {0}, order {1}, orderTotal {2}, expected {3}, PaymentStatus {4}.", doneNote));
             }
 
             return PaytrailConfirmResult.Paid(nopOrder);

@@ -77,7 +77,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager {
 
     public async Task SaveOrderNoteAsync(Order order, PaytrailTransaction transaction, string providerName, string source, PaytrailPaymentSettings settings){
         StringBuilder note = new StringBuilder();
-        note.AppendLine(PaytrailPaymentDefaults.PluginName);
+        note.AppendLine(PluginLog.SystemName);
         note.AppendLine($"Mode: {transaction.Mode}");
         note.AppendLine($"ReferenceNo: {transaction.Stamp}");
         note.AppendLine($"Paytrail transaction: {transaction.PaytrailTransactionId}");
@@ -91,9 +91,5 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager {
             note.AppendLine("Test mode");
 
         await SaveOrderNoteAsync(order, note.ToString(), false, false);
-    }
-
-    private async Task<string> GetResourceAsync(string resource){
-        return await _localizationService.GetResourceAsync(resource);
     }
 }

@@ -81,42 +81,42 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             PaytrailPaymentSettings paytrailPaymentSettings,
             ZENDATRALogger zendatraLogger)
         {
-            us = apiClient;
-            ut = transactionService;
-            uu = addressService;
-            uv = countryService;
-            uw = stateProvinceService;
-            ux = customerService;
-            uy = genericAttributeService;
-            uz = productService;
-            va = orderService;
-            vb = currencyService;
-            vc = shoppingCartService;
-            vd = orderTotalCalculationService;
-            ve = orderProcessingService;
-            vf = priceCalculationService;
-            vg = priceFormatter;
-            vh = taxService;
-            vi = giftCardService;
-            vj = rewardPointService;
-            vk = paymentService;
-            vl = settingService;
-            vm = localizationService;
-            vn = languageService;
-            vo = storeService;
-            vp = staticCacheManager;
-            vq = locker;
-            vr = httpContextAccessor;
-            vs = workContext;
-            vt = storeContext;
-            vu = webHelper;
-            vv = logger;
-            vw = currencySettings;
-            vx = orderSettings;
-            ag = shippingSettings;
-            ah = shoppingCartSettings;
-            ai = paytrailPaymentSettings.showDebugInfo;
-            aj = zendatraLogger;
+            _client = apiClient;
+            _paytrailTransactionService = transactionService;
+            _addressService = addressService;
+            _countryService = countryService;
+            _stateProvinceService = stateProvinceService;
+            _customerService = customerService;
+            _genericAttributeService = genericAttributeService;
+            _productService = productService;
+            _orderService = orderService;
+            _currencyService = currencyService;
+            _shoppingCartService = shoppingCartService;
+            _orderTotalCalculationService = orderTotalCalculationService;
+            _orderProcessingService = orderProcessingService;
+            _priceCalculationService = priceCalculationService;
+            _priceFormatter = priceFormatter;
+            _taxService = taxService;
+            _giftCardService = giftCardService;
+            _rewardPointService = rewardPointService;
+            _paymentService = paymentService;
+            _settingService = settingService;
+            _localizationService = localizationService;
+            _languageService = languageService;
+            _storeService = storeService;
+            _staticCacheManager = staticCacheManager;
+            _locker = locker;
+            _httpContextAccessor = httpContextAccessor;
+            _workContext = workContext;
+            _storeContext = storeContext;
+            _webHelper = webHelper;
+            _logger = logger;
+            _currencySettings = currencySettings;
+            _orderSettings = orderSettings;
+            _shippingSettings = shippingSettings;
+            _shoppingCartSettings = shoppingCartSettings;
+            _debugMode = paytrailPaymentSettings.showDebugInfo;
+            _pluginLogger = zendatraLogger;
         }
 
         #endregion
@@ -127,18 +127,18 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
         /// <summary>
         /// Handles a Paytrail payment notification: verifies the signature, then confirms the order.
-        /// Returning <see cref="PaytrailCallbackResult.Busy"/> asks Paytrail to retry.
+        /// Returning <see cref="PaytrailCallbackResult.Retry"/> asks Paytrail to retry.
         /// </summary>
         public virtual async Task<PaytrailCallbackResult> ProcessCallbackAsync(IQueryCollection query)
         {
-            var stamp = query?[PaytrailDefaults.StampQueryParameterName].ToString();
+            var stamp = query?[PaytrailCodes.QueryStamp].ToString();
             if (string.IsNullOrWhiteSpace(stamp))
             {
                 // Without the order reference there is nothing we can track.
                 return PaytrailCallbackResult.BadRequest;
             }
 
-            var transaction = await ut.GetTransactionByStampAsync(stamp);
+            var transaction = await _paytrailTransactionService.GetTransactionByStampAsync(stamp);
             if (transaction == null)
             {
                 // Not one of our transactions - nothing to do (missing local transaction).
@@ -161,7 +161,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 // Log the received params so a failure can be diagnosed without re-deploying with debug on.
                 var receivedParams = string.Join(", ", query.Select(q => $"{q.Key}={(string)q.Value}"));
                 var badSignatureMessage = $"Paytrail callback failed signature verification for stamp {stamp}. Received params: {receivedParams}";
-                await vv.WarningAsync(badSignatureMessage, null, null);
+                await _logger.WarningAsync(badSignatureMessage, null, null);
                 await LogDebugAsync(badSignatureMessage);
                 return PaytrailCallbackResult.BadRequest;
             }
@@ -183,13 +183,13 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 result = await ProcessPaymentResultAsync(transaction, data, "callback");
             }
 
-            if (ai)
+            if (_debugMode)
             {
                 await LogDebugAsync(
                     $"Paytrail callback for order {stamp}: status={data.Status}, outcome={result.State}, busy={result.IsBusy}, orderId={result.Order?.Id}");
             }
 
-            return result.IsBusy ? PaytrailCallbackResult.Busy : PaytrailCallbackResult.Ok;
+            return result.IsBusy ? PaytrailCallbackResult.Retry : PaytrailCallbackResult.Ok;
         }
 
         #endregion
@@ -206,7 +206,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             var toDate = now.AddMinutes(-PaytrailDefaults.ReconcileMinAgeMinutes);
             var settingsByStore = new Dictionary<int, PaytrailPaymentSettings>();
 
-            var transactions = await ut.GetTransactionsToReconcileAsync(
+            var transactions = await _paytrailTransactionService.GetTransactionsToReconcileAsync(
                 now.AddHours(-PaytrailDefaults.ReconcileMaxAgeHours),
                 now.AddDays(-PaytrailDefaults.ReconcilePendingMaxAgeDays),
                 toDate,
@@ -226,7 +226,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     if (data == null || data.IsNew)
                     {
                         // No confirmed payment yet (or the API could not be queried) - try again on a later sweep.
-                        await ut.UpdateTransactionAsync(transaction);
+                        await _paytrailTransactionService.UpdateTransactionAsync(transaction);
                         continue;
                     }
 
@@ -235,10 +235,10 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     await LogDebugAsync(
                         $"Paytrail reconcile for order {transaction.Stamp}: status={data.Status}, outcome={result.State}, orderId={result.Order?.Id}");
 
-                    var pendingTransaction = await ut.GetTransactionByIdAsync(transaction.Id);
+                    var pendingTransaction = await _paytrailTransactionService.GetTransactionByIdAsync(transaction.Id);
                     if (pendingTransaction != null && pendingTransaction.UpdatedOnUtc < now)
                     {
-                        await ut.UpdateTransactionAsync(pendingTransaction);
+                        await _paytrailTransactionService.UpdateTransactionAsync(pendingTransaction);
                     }
                 }
                 catch (NoFoundOrderException ex)
@@ -247,19 +247,19 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 }
                 catch (Exception ex)
                 {
-                    await vv.ErrorAsync($"Paytrail reconcile failed for order {FormatStamp(transaction)}. {ex.Message}", ex, null);
+                    await _logger.ErrorAsync($"Paytrail reconcile failed for order {GetTransactionLabel(transaction)}. {ex.Message}", ex, null);
                 }
             }
 
             // Housekeeping: open transactions older than the maximum age are expired.
-            var expired = await ut.ExpireTransactionsAsync(now.AddHours(-PaytrailDefaults.ReconcileMaxAgeHours));
+            var expired = await _paytrailTransactionService.ExpireTransactionsAsync(now.AddHours(-PaytrailDefaults.ReconcileMaxAgeHours));
             if (expired > 0)
             {
                 await LogDebugAsync($"Paytrail reconcile: expired {expired} open transaction(s) without a completed redirect.");
             }
 
             // Transactions still pending past the maximum pending age are expired and noted on the order as unpaid.
-            var stale = await ut.GetStalePendingTransactionsAsync(
+            var stale = await _paytrailTransactionService.GetStalePendingTransactionsAsync(
                 now.AddDays(-PaytrailDefaults.ReconcilePendingMaxAgeDays),
                 PaytrailDefaults.ReconcileBatchSize);
 
@@ -269,12 +269,12 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 {
                     transaction.Status = PaytrailTransactionStatus.Expired;
                     transaction.Note = $"Payment still pending {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays}d \u2192 Marked as unpaid";
-                    await ut.UpdateTransactionAsync(transaction);
+                    await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
-                    var message = $"Marked as unpaid: Paytrail transaction {FormatStamp(transaction)} for amount {PaytrailAmount.Format(transaction.Amount, "F2")} is still {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays} days.";
-                    await vv.WarningAsync($"{message}", null, null);
+                    var message = $"Marked as unpaid: Paytrail transaction {GetTransactionLabel(transaction)} for amount {PaytrailAmount.Format(transaction.Amount, "F2")} is still {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays} days.";
+                    await _logger.WarningAsync($"{message}", null, null);
 
-                    var order = await LoadOrderForTransactionAsync(transaction);
+                    var order = await GetTransactionOrderAsync(transaction);
                     if (order != null)
                     {
                         await SaveOrderNoteAsync(order, message, false, false);
@@ -282,7 +282,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 }
                 catch (Exception ex)
                 {
-                    await vv.ErrorAsync($"Paytrail stale recovery failed for order {FormatStamp(transaction)}. {ex.Message}", ex, null);
+                    await _logger.ErrorAsync($"Paytrail stale recovery failed for order {GetTransactionLabel(transaction)}. {ex.Message}", ex, null);
                 }
             }
 
@@ -308,24 +308,11 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         #region Common
 
         /// <summary>
-        /// Writes a debug message to the log when debug info is on.
-        /// </summary>
-        private async Task LogDebugAsync(string message)
-        {
-            if (!ai)
-            {
-                return;
-            }
-
-            await vv.InformationAsync($"Paytrail (debug): {message}");
-        }
-
-        /// <summary>
         /// Localized resource, falling back to the resource name itself.
         /// </summary>
         private async Task<string> GetResourceAsync(string resource)
         {
-            return await vm.GetResourceAsync(resource) ?? resource;
+            return await _localizationService.GetResourceAsync(resource) ?? resource;
         }
 
         #endregion
@@ -334,21 +321,20 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
         private CacheKey PrepareCacheKey(string key, params object[] parameters)
         {
-            var cacheKey = vp.PrepareKey(new CacheKey(key), parameters);
+            var cacheKey = _staticCacheManager.PrepareKey(new CacheKey(key), parameters);
             cacheKey.CacheTime = PaytrailDefaults.ProvidersCacheMinutes;
             return cacheKey;
         }
 
         private string GetStoreUrl()
         {
-            var url = vu.GetStoreLocation();
-            return !url.EndsWith("/") ? url + "/" : url;
+            return _webHelper.GetStoreLocation().TrimEnd('/');
         }
 
         private async Task<Currency> GetPrimaryCurrencyAsync()
         {
-            return await vb.GetCurrencyByIdAsync(vw.PrimaryStoreCurrencyId)
-                ?? throw new NopException($"primary store currency {vw.PrimaryStoreCurrencyId} not configured");
+            return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId)
+                ?? throw new NopException($"primary store currency {_currencySettings.PrimaryStoreCurrencyId} not configured");
         }
 
         /// <summary>
@@ -370,9 +356,9 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             }
 
             //Log the exact product ids of the order so the offending item can be identified straight away.
-            var cart = await vc.GetShoppingCartAsync(await vs.GetCurrentCustomerAsync(), ShoppingCartType.ShoppingCart, (await vt.GetCurrentStoreAsync()).Id);
+            var cart = await _shoppingCartService.GetShoppingCartAsync(await _workContext.GetCurrentCustomerAsync(), ShoppingCartType.ShoppingCart, (await _storeContext.GetCurrentStoreAsync()).Id);
             var productIds = cart == null ? "unknown" : string.Join(", ", cart.Select(item => $"{item.ProductId}(qty {item.Quantity})"));
-            await aj.LogInformation($"Order placement rejected: currency {currency.CurrencyCode} is not supported by Paytrail (only {PaytrailDefaults.Currency}). Order product id(s): {productIds}. Set the store's primary currency to EUR to allow placing the order.");
+            await _pluginLogger.LogInformation($"Order placement rejected: currency {currency.CurrencyCode} is not supported by Paytrail (only {PaytrailDefaults.Currency}). Order product id(s): {productIds}. Set the store's primary currency to EUR to allow placing the order.");
 
             throw new NopException(await GetResourceAsync("Plugins.Payments.PaytrailPayment.UnsupportedCurrency"));
         }
@@ -395,13 +381,13 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
         private async Task<Language> GetLanguageAsync(int languageId)
         {
-            var language = await vn.GetLanguageByIdAsync(languageId);
+            var language = await _languageService.GetLanguageByIdAsync(languageId);
             if (language != null && language.Published)
             {
                 return language;
             }
 
-            var languages = await vn.GetAllLanguagesAsync(showHidden: true, storeId: (await vt.GetCurrentStoreAsync()).Id);
+            var languages = await _languageService.GetAllLanguagesAsync(showHidden: true, storeId: (await _storeContext.GetCurrentStoreAsync()).Id);
             return languages.FirstOrDefault(current => current.Published)
                 ?? languages.FirstOrDefault()
                 ?? throw new NopException($"No published Paytrail language option found for payment provider.");
@@ -412,7 +398,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         /// </summary>
         private async Task<string> GetPaytrailAmountAsync(long amountMinor)
         {
-            var amount = PaytrailAmount.FormatMinor(amountMinor);
+            var amount = PaytrailAmount.Format(amountMinor);
             await LogDebugAsync($"Paytrail amount passed: {amountMinor} minor units (={amount})");
             return amount;
         }
@@ -420,7 +406,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         private async Task<string> GetFormattedOrderTotalAsync(IList<ShoppingCartItem> cart,
             Customer customer, int storeId, decimal orderTotal, string currencyCode)
         {
-            var sciOrderTotal = PaytrailAmount.ToMinorUnits(orderTotal);
+            var sciOrderTotal = PaytrailAmount.ToMinor(orderTotal);
             await LogDebugAsync(
                 $"Paytrail order total calculated: {orderTotal:0.00} {currencyCode} ({sciOrderTotal} minor units) for customer {customer?.Id}, store {storeId}, {cart?.Count ?? 0} cart item(s).");
             return await GetPaytrailAmountAsync(sciOrderTotal);
@@ -433,8 +419,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 return null;
             }
 
-            var country = await uv.GetCountryByAddressAsync(address);
-            var stateProvince = await uw.GetStateProvinceByAddressAsync(address);
+            var country = await _countryService.GetCountryByAddressAsync(address);
+            var stateProvince = await _stateProvinceService.GetStateProvinceByAddressAsync(address);
 
             return new PaytrailAddress
             {

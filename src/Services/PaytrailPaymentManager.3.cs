@@ -20,7 +20,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
     /// <inheritdoc />
     public virtual async Task<PaytrailPaymentSettings> LoadSettingsAsync(int storeId)
-        => await vl.LoadSettingAsync<PaytrailPaymentSettings>(storeId);
+        => await _settingService.LoadSettingAsync<PaytrailPaymentSettings>(storeId);
 
     /// <inheritdoc />
     public virtual bool HasCredentials(PaytrailPaymentSettings settings)
@@ -52,7 +52,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     /// <inheritdoc />
     public virtual PaytrailCallbackUrls GetCallbackUrls()
     {
-        var baseUrl = GetStoreLocation();
+        var baseUrl = GetStoreUrl();
         return new PaytrailCallbackUrls
         {
             Success = baseUrl + PaytrailDefaults.CallbackSuccessUrl,
@@ -63,7 +63,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     /// <inheritdoc />
     public virtual PaytrailCallbackUrls GetRefundCallbackUrls()
     {
-        var baseUrl = GetStoreLocation();
+        var baseUrl = GetStoreUrl();
         return new PaytrailCallbackUrls
         {
             Success = baseUrl + PaytrailDefaults.RefundCallbackSuccessUrl,
@@ -88,11 +88,11 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     public virtual async Task<Currency> GetChargeCurrencyAsync(PaytrailPaymentSettings settings, Currency workingCurrency)
     {
         var primaryStoreCurrency = await GetPrimaryStoreCurrencyAsync();
-        if (primaryStoreCurrency is not null && IsSupported(primaryStoreCurrency.CurrencyCode))
+        if (primaryStoreCurrency is not null && IsSupportedCurrency(primaryStoreCurrency.CurrencyCode))
             return primaryStoreCurrency;
 
         //Multi-currency mode - the order is paid in customer currency
-        if (settings.SupportMultiCurrency && workingCurrency is not null && IsSupported(workingCurrency.CurrencyCode))
+        if (settings.SupportMultiCurrency && workingCurrency is not null && IsSupportedCurrency(workingCurrency.CurrencyCode))
             return workingCurrency;
 
         return null;
@@ -108,15 +108,15 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         decimal amount;
         Currency chargeCurrency;
 
-        if (primaryStoreCurrency is not null && IsSupported(primaryStoreCurrency.CurrencyCode))
+        if (primaryStoreCurrency is not null && IsSupportedCurrency(primaryStoreCurrency.CurrencyCode))
         {
             chargeCurrency = primaryStoreCurrency;
             currencyRate = decimal.One;
             amount = order.OrderTotal;
         }
-        else if (settings.SupportMultiCurrency && IsSupported(order.CustomerCurrencyCode))
+        else if (settings.SupportMultiCurrency && IsSupportedCurrency(order.CustomerCurrencyCode))
         {
-            chargeCurrency = await vb.GetCurrencyByCodeAsync(PaytrailDefaults.Currency);
+            chargeCurrency = await _currencyService.GetCurrencyByCodeAsync(PaytrailDefaults.Currency);
             currencyRate = order.CurrencyRate > 0 ? order.CurrencyRate : decimal.One;
             amount = order.OrderTotal * currencyRate;
         }
@@ -126,15 +126,15 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             throw new NopException(string.Format(message, order.CustomerCurrencyCode ?? primaryStoreCurrency?.CurrencyCode));
         }
 
-        amount = await AdjustChargeAmountAsync(amount, chargeCurrency);
+        amount = await RoundAmountAsync(amount, chargeCurrency);
 
         var amountMinor = PaytrailAmount.ToMinor(amount);
 
-        if (ai)
+        if (_debugMode)
             await LogDebugAsync($"Paytrail VerboseDebug: order #{order.Id}, total={order.OrderTotal}, currency='{order.CustomerCurrencyCode}', rate={order.CurrencyRate}, multiCurrency={settings.SupportMultiCurrency}, chargeMinor={PaytrailAmount.Format(amountMinor, "EUR")}, rate={currencyRate}");
 
         //verify that the amount can be charged
-        var error = await ValidatePaymentAmountAsync(amountMinor);
+        var error = await ValidateAmountAsync(amountMinor);
         if (error is not null)
             throw new NopException(error);
 
@@ -166,27 +166,27 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         {
             var credentials = GetCredentials(settings);
             var cacheKey = PrepareCacheKey(PaytrailDefaults.ProvidersCacheKey, new object[] { credentials.Account, language ?? "any", amountMinor });
-            var response = await vp.GetAsync(cacheKey, async () =>
+            var response = await _staticCacheManager.GetAsync(cacheKey, async () =>
             {
                 try
                 {
-                    return await us.GetGroupedProvidersAsync(credentials, amountMinor > 0 ? amountMinor : null, language);
+                    return await _client.GetGroupedProvidersAsync(credentials, amountMinor > 0 ? amountMinor : null, language);
                 }
                 catch (Exception ex)
                 {
-                    await vv.WarningAsync($"Paytrail payment methods could not be loaded: {ex.Message}", ex);
+                    await _logger.WarningAsync($"Paytrail payment methods could not be loaded: {ex.Message}", ex);
                     return new PaytrailGroupedProvidersResponse();
                 }
             });
 
-            if (ai)
+            if (_debugMode)
                 await LogDebugAsync($"Paytrail VerboseDebug: payment methods loaded {PaytrailAmount.Format(amountMinor, "EUR")} ({language}): {string.Join(", ", (response?.Providers ?? new List<PaytrailProvider>()).Select(p => p.Id).Distinct())}");
 
             return response ?? new PaytrailGroupedProvidersResponse();
         }
         catch (Exception ex)
         {
-            await vv.WarningAsync($"Paytrail payment methods could not be loaded: {ex.Message}", ex);
+            await _logger.WarningAsync($"Paytrail payment methods could not be loaded: {ex.Message}", ex);
             return new PaytrailGroupedProvidersResponse();
         }
     }
@@ -198,7 +198,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             return new List<PaytrailProvider>();
 
         var credentials = GetCredentials(settings);
-        return await us.GetProvidersAsync(credentials);
+        return await _client.GetProvidersAsync(credentials, null);
     }
 
     /// <inheritdoc />
@@ -215,15 +215,15 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
             var credentials = GetCredentials(settings);
             var cacheKey = PrepareCacheKey(PaytrailDefaults.AllProvidersCacheKey, new object[] { credentials.Account });
-            var providers = await vp.GetAsync(cacheKey, async () =>
+            var providers = await _staticCacheManager.GetAsync(cacheKey, async () =>
             {
                 try
                 {
-                    return (await us.GetProvidersAsync(credentials)).ToList();
+                    return (await _client.GetProvidersAsync(credentials, null)).ToList();
                 }
                 catch (Exception ex)
                 {
-                    await vv.WarningAsync($"Paytrail payment method names could not be loaded: {ex.Message}", ex);
+                    await _logger.WarningAsync($"Paytrail payment method names could not be loaded: {ex.Message}", ex);
                     return new List<PaytrailProvider>();
                 }
             });

@@ -33,14 +33,14 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
         if (cart == null || !cart.Any())
         {
-            warnings.Add(await T("Shopping cart is empty."));
+            warnings.Add(await GetResourceAsync("Shopping cart is empty."));
             return warnings;
         }
 
         var orderTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true)).shoppingCartTotal;
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
         {
-            warnings.Add(await T("Invalid order total."));
+            warnings.Add(await GetResourceAsync("Invalid order total."));
             return warnings;
         }
 
@@ -63,25 +63,25 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
             var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, workingCurrency);
-            warnings.Add(string.Format(await T("The minimum order subtotal amount is {0}"),
+            warnings.Add(string.Format(await GetResourceAsync("The minimum order subtotal amount is {0}"),
                 await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
         if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
             var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
-            warnings.Add(string.Format(await T("The minimum order total amount is {0}"),
+            warnings.Add(string.Format(await GetResourceAsync("The minimum order total amount is {0}"),
                 await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
         var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         if (billingAddress == null)
         {
-            warnings.Add(await T("Billing address is not provided."));
+            warnings.Add(await GetResourceAsync("Billing address is not provided."));
         }
         else if (PaytrailTextHelper.PickEmail(billingAddress.Email, customer.Email) == null)
         {
-            warnings.Add(await T("Please enter valid billing email."));
+            warnings.Add(await GetResourceAsync("Please enter valid billing email."));
         }
 
         if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
@@ -93,7 +93,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
                 if (shippingAddress == null || shippingOption == null)
                 {
-                    warnings.Add(await T("Shipping address or option is not selected."));
+                    warnings.Add(await GetResourceAsync("Shipping address or option is not selected."));
                 }
             }
         }
@@ -110,7 +110,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         var (total, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
         if (!total.HasValue || total.Value <= decimal.Zero)
         {
-            throw new NopException(await T("Invalid order total."));
+            throw new NopException(await GetResourceAsync("Invalid order total."));
         }
 
         var language = await _workContext.GetWorkingLanguageAsync();
@@ -132,7 +132,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         var currency = await GetChargeCurrencyAsync(settings, workingCurrency);
         if (currency == null)
         {
-            throw new NopException(string.Format(await T("Currency '{0}' is not a supported Paytrail charge currency."),
+            throw new NopException(string.Format(await GetResourceAsync("Currency '{0}' is not a supported Paytrail charge currency."),
                 workingCurrency?.CurrencyCode));
         }
 
@@ -147,7 +147,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             ? decimal.One
             : currency.Rate / primaryCurrency.Rate;
 
-        chargeTotal = await AdjustTotalForPaymentOrSurchargeAsync(chargeTotal, currency);
+        chargeTotal = await RoundAmountAsync(chargeTotal, currency);
 
         var amountMinor = PaytrailAmount.ToMinor(chargeTotal);
         var amountError = await ValidateAmountAsync(amountMinor);
@@ -163,7 +163,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             Currency = currency,
             CurrencyCode = PaytrailDefaults.Currency,
             Rate = rate,
-            Fingerprint = await ComputeFingerprintAsync(cart, customer, store.Id, total.Value, PaytrailDefaults.Currency),
+            Fingerprint = await PrepareCartFingerprintAsync(customer, store.Id, cart, total.Value, PaytrailDefaults.Currency),
             LanguageId = language?.Id ?? 0,
             CurrencyId = workingCurrency?.Id ?? 0,
             Language = PaytrailLanguageHelper.Map(language?.LanguageCulture)
@@ -173,7 +173,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         {
             try
             {
-                quote.Snapshot = await BuildSnapshotFromCartAsync(cart, customer, store, quote.LanguageId);
+                quote.Snapshot = await BuildSnapshotItemsAsync(cart, customer, store, quote.LanguageId, quote.CurrencyCode);
             }
             catch (Exception ex)
             {
@@ -182,7 +182,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             }
         }
 
-        var reuse = await _transactions.GetReusableAfterPaymentTransactionAsync(
+        var reuse = await _paytrailTransactionService.GetReusableAfterPaymentTransactionAsync(
             customer.Id,
             store.Id,
             quote.Fingerprint,
@@ -197,9 +197,9 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         quote.OrderGuid = reuse?.OrderGuid ?? Guid.NewGuid();
         quote.Reused = reuse != null;
 
-        if (_trace)
+        if (_debugMode)
         {
-            await Trace($"PaytrailCheckout: quote customer={customer.Id} store={store.Id} total={total.Value} {primaryCurrency.CurrencyCode} chargeAmount={PaytrailAmount.Format(quote.AmountMinor, PaytrailDefaults.Currency)} rate={rate} sendItems={settings.SupportMultiCurrency} lang={quote.Language} fp={quote.Fingerprint} guid={quote.OrderGuid} reused={quote.Reused} snapshot={quote.Snapshot != null}");
+            await LogDebugAsync($"PaytrailCheckout: quote customer={customer.Id} store={store.Id} total={total.Value} {primaryCurrency.CurrencyCode} chargeAmount={PaytrailAmount.Format(quote.AmountMinor, PaytrailDefaults.Currency)} rate={rate} sendItems={settings.SupportMultiCurrency} lang={quote.Language} fp={quote.Fingerprint} guid={quote.OrderGuid} reused={quote.Reused} snapshot={quote.Snapshot != null}");
         }
 
         return quote;

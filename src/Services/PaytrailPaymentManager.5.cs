@@ -45,18 +45,18 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             var settings = await LoadSettingsAsync(order.StoreId);
             if (!HasCredentials(settings))
-                throw new NopException(await GetLocalizedTextAsync(PaytrailDefaults.ResourceNames.NoCredentials));
+                throw new NopException(await GetResourceAsync(PaytrailDefaults.ResourceNames.NoCredentials));
 
             var (amountMinor, rate) = await GetOrderAmountAsync(order, settings);
 
-            var billingAddress = await uu.GetAddressByIdAsync(order.BillingAddressId);
+            var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
             var shippingAddress = order.PickupInStore || !order.ShippingAddressId.HasValue
                 ? null
-                : await uu.GetAddressByIdAsync(order.ShippingAddressId.Value);
+                : await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value);
 
             var language = await GetLanguageAsync(order.CustomerLanguageId);
-            customer ??= await ux.GetCustomerByIdAsync(order.CustomerId);
-            var currency = await vb.GetCurrencyByCodeAsync(PaytrailDefaults.Currency);
+            customer ??= await _customerService.GetCustomerByIdAsync(order.CustomerId);
+            var currency = await _currencyService.GetCurrencyByCodeAsync(PaytrailDefaults.Currency);
 
             var providerId = GetSelectionFromOrder(order);
             if (!IsProviderEnabled(settings, providerId))
@@ -69,7 +69,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 OrderGuid = order.OrderGuid,
                 OrderId = order.Id,
                 Mode = CreateOrderMode.BeforePayment,
-                Stamp = BuildStamp(order.OrderGuid),
+                Stamp = GetReferenceNumber(order.OrderGuid),
                 Reference = PaytrailTextHelper.Truncate(order.CustomOrderNumber, PaytrailDefaults.ReferenceMaxLength) ?? order.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Amount = amountMinor,
                 CurrencyCode = PaytrailDefaults.Currency,
@@ -81,32 +81,32 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 CurrencyId = currency?.Id ?? 0
             };
 
-            var request = await BuildRequestAsync(settings, transaction, billingAddress, shippingAddress,
-                customer, PaytrailLanguageHelper.Map(language?.LanguageCulture), redirectUrls);
+            var request = await BuildCreatePaymentRequest(billingAddress, customer, redirectUrls, transaction,
+                PaytrailLanguageHelper.Map(language?.LanguageCulture), shippingAddress, settings);
 
             PaytrailCartSnapshot snapshot = null;
             if (settings.SendItems)
                 try
                 {
-                    snapshot = await BuildSnapshotFromOrderAsync(order);
+                    snapshot = await PrepareSnapshotForOrderAsync(order);
                 }
                 catch (Exception exception)
                 {
-                    await vv.WarningAsync($"Paytrail: items could not be read for order #{order.Id} ({exception.Message}), sending a summary instead.", exception);
+                    await _logger.WarningAsync($"Paytrail: items could not be read for order #{order.Id} ({exception.Message}), sending a summary instead.", exception);
                 }
 
             var summaryText = $"Order {order.CustomOrderNumber}";
-            await AttachItemsAsync(request, settings, snapshot, rate, providerId, transaction, summaryText);
+            await BuildItemsAsync(transaction, snapshot, summaryText, settings, request, rate, providerId);
 
-            if (ai)
-                await DebugLogRequestAsync($"Paytrail: creating before-payment for order #{order.Id}, stamp={transaction.Stamp}, amount={PaytrailAmount.Format(amountMinor)}, provider='{(string.IsNullOrEmpty(providerId) ? "(all)" : providerId)}', items={transaction.ItemsMode}, callbacks={request.CallbackUrls != null}");
+            if (_debugMode)
+                await LogDebugAsync($"Paytrail: creating before-payment for order #{order.Id}, stamp={transaction.Stamp}, amount={PaytrailAmount.Format(amountMinor)}, provider='{(string.IsNullOrEmpty(providerId) ? "(all)" : providerId)}', items={transaction.ItemsMode}, callbacks={request.CallbackUrls != null}");
 
             var response = await PostOrFinishAsync(settings, transaction, request, snapshot, summaryText);
 
-            order = await va.GetOrderByIdAsync(order.Id);
+            order = await _orderService.GetOrderByIdAsync(order.Id);
             order.AuthorizationTransactionId = response.TransactionId;
             order.AuthorizationTransactionResult = "Pending";
-            await va.UpdateOrderAsync(order);
+            await _orderService.UpdateOrderAsync(order);
 
             await SaveOrderNoteAsync(order, $"Paytrail: payment created (transaction {response.TransactionId}, {PaytrailAmount.Format(transaction.Amount)}, stamp {transaction.Stamp}, reference {transaction.Reference}, provider '{(string.IsNullOrEmpty(providerId) ? "(all)" : providerId)}', items {transaction.ItemsMode}){(settings.TestMode ? " (test mode)" : "")}");
 
@@ -123,27 +123,27 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         {
             ArgumentNullException.ThrowIfNull(quote);
             if (cart == null || !cart.Any())
-                throw new NopException(await GetLocalizedTextAsync(PaytrailDefaults.ResourceNames.CartEmpty));
+                throw new NopException(await GetResourceAsync(PaytrailDefaults.ResourceNames.CartEmpty));
 
             var settings = await LoadSettingsAsync(store.Id);
             if (!HasCredentials(settings))
-                throw new NopException(await GetLocalizedTextAsync(PaytrailDefaults.ResourceNames.NoCredentials));
+                throw new NopException(await GetResourceAsync(PaytrailDefaults.ResourceNames.NoCredentials));
 
             // The selection is checked here before anything is sent.
             providerId = (providerId ?? "").Trim();
             if (!PaytrailTextHelper.IsProviderId(providerId) || !IsProviderEnabled(settings, providerId))
                 providerId = "";
 
-            var billingAddress = await ux.GetCustomerBillingAddressAsync(customer);
+            var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
             Address shippingAddress = null;
-            if (await vc.ShoppingCartRequiresShippingAsync(cart))
+            if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
             {
-                var pickup = ag.AllowPickupInStore
-                    ? await uy.GetAttributeAsync<PickupPoint>(customer,
+                var pickup = _shippingSettings.AllowPickupInStore
+                    ? await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                         NopCustomerDefaults.SelectedPickupPointAttribute, store.Id)
                     : null;
                 if (pickup == null)
-                    shippingAddress = await ux.GetCustomerShippingAddressAsync(customer);
+                    shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
             }
 
             var transaction = new PaytrailTransaction
@@ -153,8 +153,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 OrderGuid = quote.OrderGuid,
                 OrderId = 0,
                 Mode = CreateOrderMode.AfterPayment,
-                Stamp = BuildStamp(quote.OrderGuid),
-                Reference = BuildReference(quote.OrderGuid),
+                Stamp = GetReferenceNumber(quote.OrderGuid),
+                Reference = GetMerchantReference(quote.OrderGuid),
                 Amount = quote.AmountMinor,
                 CurrencyCode = PaytrailDefaults.Currency,
                 CurrencyRate = quote.Rate,
@@ -166,18 +166,59 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 CurrencyId = quote.CurrencyId
             };
 
-            var request = await BuildRequestAsync(settings, transaction, billingAddress, shippingAddress,
-                customer, quote.Language, redirectUrls);
+            var request = await BuildCreatePaymentRequest(billingAddress, customer, redirectUrls, transaction,
+                quote.Language, shippingAddress, settings);
 
             var summaryText = $"Order {transaction.Reference}";
-            await AttachItemsAsync(request, settings, quote.Snapshot, quote.Rate, providerId, transaction, summaryText);
+            await BuildItemsAsync(transaction, quote.Snapshot, summaryText, settings, request, quote.Rate, providerId);
 
-            if (ai)
-                await DebugLogRequestAsync($"Paytrail: creating after-payment transaction for customer {customer.Id}, quote {quote.OrderGuid}, reused={quote.Reused}, stamp={transaction.Stamp}, amount={PaytrailAmount.Format(quote.AmountMinor)}, provider='{(string.IsNullOrEmpty(providerId) ? "(all)" : providerId)}', items={transaction.ItemsMode}, callbacks={request.CallbackUrls != null}");
+            if (_debugMode)
+                await LogDebugAsync($"Paytrail: creating after-payment transaction for customer {customer.Id}, quote {quote.OrderGuid}, reused={quote.Reused}, stamp={transaction.Stamp}, amount={PaytrailAmount.Format(quote.AmountMinor)}, provider='{(string.IsNullOrEmpty(providerId) ? "(all)" : providerId)}', items={transaction.ItemsMode}, callbacks={request.CallbackUrls != null}");
 
             var response = await PostOrFinishAsync(settings, transaction, request, quote.Snapshot, summaryText);
 
             return (transaction, response);
+        }
+
+        /// <summary>
+        /// Stores the transaction and posts the payment to Paytrail. When Paytrail rejects the item lines, the payment
+        /// is posted once more with the summary line. On failure the transaction is marked as an error.
+        /// </summary>
+        private async Task<PaytrailCreatePaymentResponse> PostOrFinishAsync(PaytrailPaymentSettings settings, PaytrailTransaction transaction,
+            PaytrailCreatePaymentRequest request, PaytrailCartSnapshot snapshot, string summaryText)
+        {
+            transaction.Status = PaytrailTransactionStatus.Created;
+            await _paytrailTransactionService.InsertTransactionAsync(transaction);
+
+            var credentials = GetCredentials(settings);
+            try
+            {
+                PaytrailCreatePaymentResponse response;
+                try
+                {
+                    response = await _client.CreatePaymentAsync(credentials, request);
+                }
+                catch (PaytrailException exception) when (exception.IsValidation && transaction.ItemsMode == PaytrailItemsMode.Detailed)
+                {
+                    await _logger.WarningAsync($"Paytrail rejected the item lines of {GetTransactionLabel(transaction)}, sending a summary line instead. {exception.Message}");
+                    request.Items = ItemsBuilder(transaction, snapshot, summaryText);
+                    transaction.ItemsMode = PaytrailItemsMode.Summary;
+                    response = await _client.CreatePaymentAsync(credentials, request);
+                }
+
+                transaction.PaytrailTransactionId = response.TransactionId;
+                transaction.Href = response.Href;
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
+
+                return response;
+            }
+            catch (Exception exception)
+            {
+                transaction.Status = PaytrailTransactionStatus.Error;
+                transaction.Note = exception.Message;
+                await _paytrailTransactionService.UpdateTransactionAsync(transaction);
+                throw;
+            }
         }
 
         #endregion
@@ -193,9 +234,9 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 return;
 
             if (error)
-                await vv.ErrorAsync(note);
+                await _logger.ErrorAsync(note);
 
-            await va.InsertOrderNoteAsync(new OrderNote
+            await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
                 Note = note,

@@ -17,13 +17,12 @@ using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Web.Framework.Menu;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 {
     public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     {
-        private async Task<Order?> ProcessAndPlaceOrderAsync(Customer customer, Data.TransactionItem transaction, Store store, IList<string> warnings)
+        private async Task<Order?> ProcessAndPlaceOrderAsync(Customer customer, PaytrailTransaction transaction, Store store, IList<string> warnings)
         {
             var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
             if (!cart.Any())
@@ -43,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 return null;
             }
 
-            var currentFingerprint = await TransactionFingerprint(cart, customer, store.Id, calcTotal!.Value, PaytrailDefaults.Currency);
+            var currentFingerprint = await PrepareCartFingerprintAsync(customer, store.Id, cart, calcTotal!.Value, PaytrailDefaults.Currency);
             var cartChanged = !string.Equals(currentFingerprint, transaction.CartFingerprint, StringComparison.Ordinal);
 
             var processPaymentRequest = new ProcessPaymentRequest
@@ -61,7 +60,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             if (session == null)
             {
                 warnings.Add(await GetResourceAsync("Plugins.DormeFenPayments.Paytrail.Errors.PlaceOrder"));
-                await _logger.WarningAsync($"{PluginLog.Prefix} PaytrailPaymentManager - Session unavailable; falling back to in-memory ProcessPaymentRequest for reference {Reference(transaction)}.");
+                await _logger.WarningAsync($"{PluginLog.LogName} PaytrailPaymentManager - Session unavailable; falling back to in-memory ProcessPaymentRequest for reference {GetTransactionLabel(transaction)}.");
                 return null;
             }
 
@@ -110,18 +109,18 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 if (cartChanged || Math.Abs(order.OrderTotal - transaction.OrderTotal) >= 0.005m)
                 {
                     await SaveOrderNoteAsync(order,
-                        $"{Reference(transaction)} amount {PaytrailAmount.Format(transaction.Amount)} stayed from OrderTotal {transaction.OrderTotal} to order {order.OrderTotal}.",
+                        $"{GetTransactionLabel(transaction)} amount {PaytrailAmount.Format(transaction.Amount)} stayed from OrderTotal {transaction.OrderTotal} to order {order.OrderTotal}.",
                         true, false);
                 }
 
-                if (_logTransactions)
+                if (_debugMode)
                 {
-                    await LogAsync($"{PluginLog.Prefix} PaytrailPaymentManager - Order {order.Id} ({order.CustomOrderNumber}) placed for OrderGuid {transaction.OrderGuid}, stamp {transaction.Stamp}, order total {order.OrderTotal}, transaction total {transaction.OrderTotal}, cartChanged={cartChanged}, customer {customer.Id}, store {store.Id}");
+                    await LogDebugAsync($"{PluginLog.LogName} PaytrailPaymentManager - Order {order.Id} ({order.CustomOrderNumber}) placed for OrderGuid {transaction.OrderGuid}, stamp {transaction.Stamp}, order total {order.OrderTotal}, transaction total {transaction.OrderTotal}, cartChanged={cartChanged}, customer {customer.Id}, store {store.Id}");
                 }
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"{PluginLog.Prefix} PaytrailPaymentManager - Order {order.Id} created despite post-placement error for {Reference(transaction)}: {ex.Message}", ex);
+                await _logger.ErrorAsync($"{PluginLog.LogName} PaytrailPaymentManager - Order {order.Id} created despite post-placement error for {GetTransactionLabel(transaction)}: {ex.Message}", ex);
             }
 
             return order;

@@ -37,11 +37,11 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         try
         {
             items = PaytrailItemBuilder.Build(snapshot, rate, transaction.Amount, out var discountDiff);
-            if (_debugEnabled && Math.Abs(discountDiff) > 1)
-                await LogInformationAsync(
+            if (_debugMode && Math.Abs(discountDiff) > 1)
+                await LogDebugAsync(
                     $"Paytrail item '{snapshot.Label}' misses last net diff {discountDiff}c, target {transaction.Amount}c.");
 
-            if (string.Equals(providerId, PaytrailPaymentDefaults.ResfaProviderId,
+            if (string.Equals(providerId, PaytrailCodes.ProviderPayPal,
                     StringComparison.OrdinalIgnoreCase) && PaytrailItemBuilder.HasNegative(items))
             {
                 request.Items = ItemsBuilder(transaction, snapshot, summaryText);
@@ -61,6 +61,17 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             request.Items = ItemsBuilder(transaction, snapshot, summaryText);
             transaction.ItemsMode = PaytrailItemsMode.Summary;
         }
+    }
+
+    /// <summary>
+    /// The one-line item list: the whole amount as a summary line with the cart's dominant VAT rate.
+    /// </summary>
+    private static List<PaytrailItem> ItemsBuilder(PaytrailTransaction transaction, PaytrailCartSnapshot snapshot, string summaryText)
+    {
+        return new List<PaytrailItem>
+        {
+            PaytrailItemBuilder.Summary(transaction.Amount, PaytrailItemBuilder.DominantVatMinor(snapshot), summaryText)
+        };
     }
 
     public async Task RefundOfflineAsync(PaytrailRefund refund)
@@ -85,7 +96,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         {
             await SaveOrderNoteAsync(order,
                 $"{refund.RefundStamp} refund of {euros} accepted at Paytrail. No matching gateway refund in Nop, it is {order.PaymentStatus}.",
-                notifyCustomer: true);
+                displayToCustomer: true);
             return;
         }
 

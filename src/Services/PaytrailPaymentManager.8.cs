@@ -51,8 +51,8 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 CompanyName = PaytrailTextHelper.Truncate(billingAddress?.Company, PaytrailDefaults.CompanyNameMaxLength),
                 VatId = PaytrailTextHelper.Truncate(customer?.VatNumber, 50)
             },
-            InvoicingAddress = await GetPaytrailAddress(billingAddress),
-            DeliveryAddress = await GetPaytrailAddress(shippingAddress),
+            InvoicingAddress = await CreateBillingAddressAsync(billingAddress),
+            DeliveryAddress = await CreateBillingAddressAsync(shippingAddress),
             RedirectUrls = redirectUrls
         };
 

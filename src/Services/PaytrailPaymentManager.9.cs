@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.PaytrailPayment.Codes;
 using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;

@@ -86,7 +86,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     {
                         try
                         {
-                            result = await ConfirmTransactionAsync(transaction.Id, data, source);
+                            result = await ConfirmPaymentAsync(data, transaction.Id, source);
                         }
                         catch (Exception e)
                         {
@@ -130,7 +130,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
         public virtual async Task<PaytrailPaymentData> GetPaymentDataAsync(PaytrailTransaction transaction)
         {
-            return await GetPaymentDataFromApiAsync(transaction, null);
+            return await PaytrailGetPaymentDataAsync(transaction, null);
         }
 
         public virtual async Task<PaytrailPaymentData> ConfirmTestModeDataAsync
@@ -193,16 +193,16 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 };
             }
 
-            long.TryParse(query[PaytrailPaymentFields.PAY_AMOUNT].ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var amount);
+            long.TryParse(query[PaytrailCodes.QueryAmount].ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var amount);
 
             return new PaytrailPaymentData
             {
-                Status = Value(PaytrailPaymentFields.PAY_STATUS),
-                TransactionId = Value(PaytrailPaymentFields.PAY_TRANSACTION_ID),
+                Status = Value(PaytrailCodes.QueryStatus),
+                TransactionId = Value(PaytrailCodes.QueryTransactionId),
                 Amount = amount,
-                Provider = Value(PaytrailPaymentFields.PAY_PROVIDER),
-                Reference = Value(PaytrailPaymentFields.PAY_REFERENCE),
-                Stamp = Value(PaytrailPaymentFields.PAY_STAMP),
+                Provider = Value(PaytrailCodes.QueryProvider),
+                Reference = Value(PaytrailCodes.QueryReference),
+                Stamp = Value(PaytrailCodes.QueryStamp),
                 Origin = PaytrailDefaults.GetPaymentDataOrigin
             };
         }
@@ -218,7 +218,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 return false;
             }
 
-            var alg = query[PaytrailPaymentFields.PAY_ALGORITHM].ToString().Trim();
+            var alg = query[PaytrailCodes.QueryAlgorithm].ToString().Trim();
             if (!PaytrailSignature.IsSupportedAlgorithm(alg))
             {
                 await LogDebugAsync($"VerifyQuery: unsupported algorithm '{alg}'.");
@@ -227,7 +227,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             var credentials = GetCredentials(settings);
 
-            var account = query[PaytrailPaymentFields.PAY_ACCOUNT].ToString().Trim();
+            var account = query[PaytrailCodes.QueryAccount].ToString().Trim();
             if (!string.Equals(account, credentials.Account, StringComparison.Ordinal))
             {
                 await LogDebugAsync($"VerifyQuery: account mismatch '{account}' vs '{credentials.Account}'.");
@@ -238,7 +238,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             var computed = PaytrailSignature.Compute(headers, "", credentials.Secret, alg);
 
-            return PaytrailSignature.Matches(computed, query[PaytrailPaymentFields.PAY_SIGNATURE].ToString());
+            return PaytrailSignature.Matches(computed, query[PaytrailCodes.QuerySignature].ToString());
         }
         #endregion
 

@@ -15,5 +15,5 @@ public class ModelCacheEventConsumer
     /// </summary>
     public const string THEMES_PATH = "MelveVo.Themes_Path-{0}-{1}";
 
-    public static CacheKey THEMES_PATH_CacheKey => new CacheKey("MelveVo.Themes_Path");
+    public static CacheKey THEMES_PATH_CacheKey => new CacheKey(THEMES_PATH);
 }

@@ -1,0 +1,60 @@
+// Stand-in for the vendor's licence component (not its code). The real component checks the serial number with
+// the vendor's licence server, which cannot be had here, so this stand-in always refuses: without a serial number
+// the plugin is unregistered, and a serial number is refused. It never grants a registration or a trial.
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Nop.Core;
+
+namespace MelveVo.Plugin.Payments.PaytrailPayment;
+
+public class TestDataPlugin
+{
+    private readonly PaytrailPaymentSettings _settings;
+    private readonly IStoreContext _storeContext;
+    private readonly List<string> _errors = new();
+    private string _debug = "";
+
+    public TestDataPlugin(PaytrailPaymentSettings settings, IStoreContext storeContext)
+    {
+        _settings = settings;
+        _storeContext = storeContext;
+    }
+
+    public Task<LicenseStatus> GetLicenseStatusAsync()
+    {
+        return Task.FromResult(string.IsNullOrWhiteSpace(_settings.SerialNumber)
+            ? LicenseStatus.Unregistered
+            : LicenseStatus.BadSerialNumber);
+    }
+
+    public async Task<string> GetMessageAboutLicenceAsync()
+    {
+        return await GetLicenseStatusAsync() == LicenseStatus.Unregistered
+            ? "The plugin is not registered: enter a serial number on the configuration page."
+            : "The licence server refused the serial number: the plugin is not registered.";
+    }
+
+    public async Task<string> GetStoreUrlAsync() => (await _storeContext.GetCurrentStoreAsync()).Url;
+
+    /// <summary>No trial period is granted.</summary>
+    public string GetTrialPeriodEnd() => "";
+
+    public Task<bool> RenewTrialPeriodAsync()
+    {
+        _debug = "Trial renewal requested; the licence server refused it.";
+        _errors.Add("The licence server refused to extend the trial period.");
+        return Task.FromResult(false);
+    }
+
+    public Task RefreshRegisterAsync()
+    {
+        _debug = $"Registration refreshed: {(string.IsNullOrWhiteSpace(_settings.SerialNumber) ? "no serial number" : "serial number refused")}.";
+        return Task.CompletedTask;
+    }
+
+    public bool HasErrors() => _errors.Count > 0;
+
+    public IList<string> GetErrors() => _errors;
+
+    public string GetDebug() => _debug;
+}
