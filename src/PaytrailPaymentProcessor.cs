@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Configuration;
 using Nop.Services.Helpers;

@@ -11,7 +11,6 @@ using MelveVo.Plugin.Payments.PaytrailPayment.Services;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Caching;
-using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Services;
 using Nop.Services.Configuration;

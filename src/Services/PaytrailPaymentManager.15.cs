@@ -7,7 +7,6 @@ using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Domain.Security;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Common;
 using Nop.Services.Configuration;

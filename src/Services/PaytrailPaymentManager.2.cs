@@ -18,7 +18,6 @@ using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -32,7 +31,6 @@ using Nop.Services.Payments;
 using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Web.Framework.Models.Extensions;
 using ILogger = Nop.Services.Logging.ILogger;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Services

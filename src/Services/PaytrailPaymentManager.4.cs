@@ -9,7 +9,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
@@ -20,8 +19,6 @@ using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Services.Shipping;
-using Nop.Services.Shipping.Pickup;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Services;
 

@@ -21,10 +21,6 @@ using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Services.Shipping;
-using Nop.Web.Areas.Admin.Models.Orders;
-using Nop.Web.Framework.Extensions;
-using Nop.Web.Framework.Models.Extensions;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 {

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Primitives;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Localization;

@@ -13,7 +13,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -147,7 +146,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             try
             {
-                var details = await GetPaymentDataFromApiAsync
+                var details = await PaytrailGetPaymentDataAsync
                 (
                     transaction,
                     string.IsNullOrWhiteSpace(transaction.PaytrailTransactionId)

@@ -1,6 +1,5 @@
 using Nop.Core;
 using Nop.Core.Caching;
-using Nop.Core.Events;
 using Nop.Services.Events;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Infrastructure.Cache;
