@@ -55,6 +55,12 @@ public static class InstallLocaleResources
         ["MelveVo.Paytrail.Provider.Group.jokeri"] = "Jokeri",
         ["MelveVo.Paytrail.Provider.Group.other"] = "Other payment methods",
         ["MelveVo.Paytrail.Provider.Group.UNKNOWN"] = "Other",
+        ["Plugins.MelveVo.Payments.PaytrailPayment.Group.mobile"] = "Mobile payment methods",
+        ["Plugins.MelveVo.Payments.PaytrailPayment.Group.bank"] = "Bank payment methods",
+        ["Plugins.MelveVo.Payments.PaytrailPayment.Group.creditcard"] = "Payment cards",
+        ["Plugins.MelveVo.Payments.PaytrailPayment.Group.jokeri"] = "Jokeri",
+        ["Plugins.MelveVo.Payments.PaytrailPayment.Group.other"] = "Other payment methods",
+        ["Plugins.MelveVo.Payments.PaytrailPayment.Group.Other"] = "Other payment methods",
 
         // checkout and return pages
         ["MelveVo.Paytrail.PaymentMethodDescription"] = "Pay with Paytrail: online bank, mobile payment or card.",

@@ -80,7 +80,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager {
         note.AppendLine($"ReferenceNo: {transaction.Stamp}");
         note.AppendLine($"Paytrail transaction: {transaction.PaytrailTransactionId}");
         note.AppendLine($"Reference: {transaction.Reference}");
-        note.AppendLine($"Amount: {PaytrailAmount.Format(transaction.Amount, "en-US")}");
+        note.AppendLine($"Amount: {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}");
         note.AppendLine($"State: {transaction.PaidProvider}{(string.IsNullOrWhiteSpace(providerName) ? "" : $" via {providerName}")}");
         note.AppendLine($"Items: {transaction.ItemsMode}");
         note.AppendLine($"Source: {source}");

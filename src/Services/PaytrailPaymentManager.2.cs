@@ -269,7 +269,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     transaction.Note = $"Payment still pending {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays}d \u2192 Marked as unpaid";
                     await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
-                    var message = $"Marked as unpaid: Paytrail transaction {GetTransactionLabel(transaction)} for amount {PaytrailAmount.Format(transaction.Amount, "F2")} is still {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays} days.";
+                    var message = $"Marked as unpaid: Paytrail transaction {GetTransactionLabel(transaction)} for amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)} is still {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays} days.";
                     await _logger.WarningAsync($"{message}", null, null);
 
                     var order = await GetTransactionOrderAsync(transaction);

@@ -80,7 +80,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         if (order == null)
             return;
 
-        var euros = PaytrailAmount.Format(refund.Amount, CultureInfo.CurrentCulture.Name);
+        var euros = PaytrailAmount.Format(refund.Amount, PaytrailDefaults.Currency);
         var value = refund.AmountPrimary;
         if (Math.Abs(order.OrderTotal - order.RefundedAmount - value) < 0.01M && _paymentService.CanRefundOffline(order))
         {

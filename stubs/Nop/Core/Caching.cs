@@ -20,7 +20,7 @@ public class CacheKey
     public int CacheTime { get; set; } = NopCachingDefaults.CacheTime;
 
     /// <summary>A copy with the key formatted with the given values.</summary>
-    public virtual CacheKey Create(Func<object, object> createCacheKeyParameters, params object[] keyObjects)
+    internal CacheKey Create(Func<object, object> createCacheKeyParameters, params object[] keyObjects)
     {
         var cacheKey = new CacheKey(Key) { CacheTime = CacheTime };
 

@@ -68,8 +68,8 @@ namespace Nop.Data.Extensions
                 ((NopEntityBuilder<TEntity>)Activator.CreateInstance(builderType)).MapEntity(table);
         }
 
-        /// <summary>The table name of the entity type.</summary>
-        public static string GetTableName(Type entityType)
+        // the table name of the entity type
+        private static string GetTableName(Type entityType)
         {
             foreach (var compatibility in GetNameCompatibilities(entityType.Assembly))
             {

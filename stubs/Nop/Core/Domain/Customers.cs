@@ -30,11 +30,7 @@ public class RewardPointsHistory : BaseEntity
 
     public int StoreId { get; set; }
 
-    public int Points { get; set; }
-
     public decimal UsedAmount { get; set; }
-
-    public Guid? UsedWithOrder { get; set; }
 
     public DateTime CreatedOnUtc { get; set; }
 }

@@ -35,8 +35,6 @@ public class StateProvince : BaseEntity
     public int CountryId { get; set; }
 
     public string Name { get; set; }
-
-    public string Abbreviation { get; set; }
 }
 
 /// <summary>Currency settings.</summary>

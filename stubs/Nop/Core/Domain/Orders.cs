@@ -18,8 +18,7 @@ public enum OrderStatus
 /// <summary>Kind of cart a line belongs to.</summary>
 public enum ShoppingCartType
 {
-    ShoppingCart = 1,
-    Wishlist = 2
+    ShoppingCart = 1
 }
 
 /// <summary>A placed order.</summary>
@@ -180,8 +179,6 @@ public class ShoppingCartItem : BaseEntity
 /// <summary>A gift card amount applied to a cart.</summary>
 public class AppliedGiftCard
 {
-    public int GiftCardId { get; set; }
-
     public decimal AmountCanBeUsed { get; set; }
 }
 
