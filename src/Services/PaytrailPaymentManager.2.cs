@@ -362,11 +362,11 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         }
 
         /// <summary>
-        /// Builds a reference from the order guid and a new random guid, cut to 41 characters.
+        /// Builds a reference from the order guid and a new random guid, cut to 41 characters, so each call gives a new stamp.
         /// </summary>
         private static string GetReferenceNumber(Guid paytrailOrderId)
         {
-            return $"{paytrailOrderId:B}{Guid.NewGuid():B}".Substring(0, 41);
+            return $"{paytrailOrderId:N}{Guid.NewGuid():N}".Substring(0, 41);
         }
 
         /// <summary>
