@@ -85,29 +85,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             try
             {
-                var credentials = GetCredentials(settings);
-
-                var response = await _client.RefundAsync(credentials, transaction.PaytrailTransactionId,
-                    new PaytrailRefundRequest
-                    {
-                        Amount = refund.Amount,
-                        Email = customerEmail,
-                        RefundStamp = refund.RefundStamp,
-                        RefundReference = refund.RefundReference,
-                        CallbackUrls = GetRefundCallbackUrls()
-                    });
-
-                refund.RefundTransactionId = response.TransactionId;
-                refund.Provider = string.IsNullOrWhiteSpace(response.Provider) ? refund.Provider : response.Provider;
-
-                var responseStatus = (response.Status ?? "").Trim().ToLowerInvariant();
-
-                refund.Status = responseStatus switch
-                {
-                    var status when status == PaytrailCodes.RefundOk => PaytrailRefundStatus.Completed,
-                    var status when status == PaytrailCodes.RefundPending => PaytrailRefundStatus.Requested,
-                    _ => PaytrailRefundStatus.Rejected
-                };
+                var responseStatus = await SendRefundAsync(refund, settings, customerEmail);
 
                 refund.Message = $"{reason} - {responseStatus}";
 
@@ -146,6 +124,39 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Sends the refund to the Paytrail refunds API and keeps the answer on the refund record.
+        /// </summary>
+        /// <returns>The refund status that Paytrail answered</returns>
+        private async Task<string> SendRefundAsync(PaytrailRefund refund, PaytrailPaymentSettings settings, string customerEmail)
+        {
+            var credentials = GetCredentials(settings);
+
+            var response = await _client.RefundAsync(credentials, refund.PaytrailTransactionId,
+                new PaytrailRefundRequest
+                {
+                    Amount = refund.Amount,
+                    Email = customerEmail,
+                    RefundStamp = refund.RefundStamp,
+                    RefundReference = refund.RefundReference,
+                    CallbackUrls = GetRefundCallbackUrls()
+                });
+
+            refund.RefundTransactionId = response.TransactionId;
+            refund.Provider = string.IsNullOrWhiteSpace(response.Provider) ? refund.Provider : response.Provider;
+
+            var responseStatus = (response.Status ?? "").Trim().ToLowerInvariant();
+
+            refund.Status = responseStatus switch
+            {
+                var status when status == PaytrailCodes.RefundOk => PaytrailRefundStatus.Completed,
+                var status when status == PaytrailCodes.RefundPending => PaytrailRefundStatus.Requested,
+                _ => PaytrailRefundStatus.Rejected
+            };
+
+            return responseStatus;
         }
 
         /// <summary>
@@ -207,26 +218,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             try
             {
-                var response = await _client.RefundAsync(GetCredentials(settings), transaction.PaytrailTransactionId,
-                    new PaytrailRefundRequest
-                    {
-                        Amount = refund.Amount,
-                        Email = customerEmail,
-                        RefundStamp = refund.RefundStamp,
-                        RefundReference = refund.RefundReference,
-                        CallbackUrls = GetRefundCallbackUrls()
-                    });
-
-                refund.RefundTransactionId = response.TransactionId;
-                refund.Provider = string.IsNullOrWhiteSpace(response.Provider) ? refund.Provider : response.Provider;
-
-                var responseStatus = (response.Status ?? "").Trim().ToLowerInvariant();
-                refund.Status = responseStatus switch
-                {
-                    var status when status == PaytrailCodes.RefundOk => PaytrailRefundStatus.Completed,
-                    var status when status == PaytrailCodes.RefundPending => PaytrailRefundStatus.Requested,
-                    _ => PaytrailRefundStatus.Rejected
-                };
+                var responseStatus = await SendRefundAsync(refund, settings, customerEmail);
                 refund.Message = responseStatus;
                 refund.Booked = refund.Status != PaytrailRefundStatus.Rejected;
                 await _paytrailTransactionService.UpdateRefundAsync(refund);
