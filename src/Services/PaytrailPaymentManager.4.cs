@@ -196,7 +196,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
         if (_debugMode)
         {
-            await LogDebugAsync($"PaytrailCheckout: quote customer={customer.Id} store={store.Id} total={total.Value} {primaryCurrency.CurrencyCode} chargeAmount={PaytrailAmount.Format(quote.AmountMinor, PaytrailDefaults.Currency)} rate={rate} sendItems={settings.SupportMultiCurrency} lang={quote.Language} fp={quote.Fingerprint} guid={quote.OrderGuid} reused={quote.Reused} snapshot={quote.Snapshot != null}");
+            await LogDebugAsync($"PaytrailCheckout: quote customer={customer.Id} store={store.Id} total={total.Value} {primaryCurrency.CurrencyCode} chargeAmount={PaytrailAmount.Format(quote.AmountMinor, PaytrailDefaults.Currency)} rate={rate} sendItems={settings.SendItems} lang={quote.Language} fp={quote.Fingerprint} guid={quote.OrderGuid} reused={quote.Reused} snapshot={quote.Snapshot != null}");
         }
 
         return quote;
