@@ -48,7 +48,7 @@ public static class PaytrailDefaults
     public static string ProviderCustomValue => "__PAYTRAIL__";
 
     // Provider cache
-    public static string ProvidersCacheKey => "Payment.Paytrail.PaymentProviders.{0}.{1}";
+    public static string ProvidersCacheKey => "Payment.Paytrail.PaymentProviders.{0}.{1}.{2}";
     public static string AllProvidersCacheKey => "Payment.Paytrail.PaymentProviders.All.{0}";
     public static int ProvidersCacheMinutes => 10;
 

@@ -46,6 +46,8 @@ public class CheckoutJobTests
         Assert.Contains($"name=\"{Store.ProviderField}\" value=\"{Store.OpProvider}\"", beforePayment);
         Assert.DoesNotContain(Invoice, beforePayment);
         Assert.DoesNotContain("id=\"paytrail-pay\"", beforePayment);
+        await store.Get("/cart/add?productId=2&quantity=2"); // 14.88 EUR: the invoice's minimum is reached
+        Assert.Contains(Invoice, AdminJobTests.PaymentInfo(await store.Page(await store.Get("/checkout"))));
 
         await store.Settings(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
         await TermsOfService(store, true);
