@@ -49,6 +49,7 @@ public static class InstallLocaleResources
         ["MelveVo.Paytrail.Provider.LoadFailedGeneric"] = "Payment methods could not be loaded: {0}",
         ["MelveVo.Paytrail.Provider.LoadEmpty"] = "Paytrail returned no payment methods.",
         ["MelveVo.Paytrail.Provider.TestSuccess"] = "Connection works: {0} payment methods available. The credentials were saved.",
+        ["MelveVo.Paytrail.Provider.TestSuccessTestMode"] = "Connection works with the Paytrail test account: {0} payment methods available. The saved credentials were not changed.",
         ["MelveVo.Paytrail.Provider.Group.mobile"] = "Mobile payment methods",
         ["MelveVo.Paytrail.Provider.Group.bank"] = "Bank payment methods",
         ["MelveVo.Paytrail.Provider.Group.creditcard"] = "Payment cards",

@@ -457,16 +457,20 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
 
             try
             {
-                // Fetch the methods now; persist the working credentials only after the fetch succeeds.
+                // Fetch the methods now; persist the working credentials only after the fetch succeeds
+                // and only when they are the ones tested (test mode tests the test account).
                 var providers = await _apiClient.GetProvidersAsync(paytrailApiCredentials, null);
-                paytrailPaymentSettings.MerchantId = model.MerchantId;
-                paytrailPaymentSettings.SecretKey = secretKey;
-                await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.MerchantId);
-                await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.SecretKey);
-                await _settingService.ClearCacheAsync();
+                if (!model.TestMode)
+                {
+                    paytrailPaymentSettings.MerchantId = model.MerchantId;
+                    paytrailPaymentSettings.SecretKey = secretKey;
+                    await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.MerchantId);
+                    await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.SecretKey);
+                    await _settingService.ClearCacheAsync();
+                }
 
                 SuccessNotification(string.Format(
-                    await _localizationService.GetResourceAsync("MelveVo.Paytrail.Provider.TestSuccess"),
+                    await _localizationService.GetResourceAsync(model.TestMode ? "MelveVo.Paytrail.Provider.TestSuccessTestMode" : "MelveVo.Paytrail.Provider.TestSuccess"),
                     providers.Count), true);
             }
             catch (PaytrailException ex)

@@ -161,8 +161,9 @@ public class AdminJobTests
         Assert.Contains("notification-error\">Credential not valid.", refused);
         Assert.Equal((111, "OldSecret"), ((await Saved()).MerchantId, (await Saved()).SecretKey));
 
-        var testAccount = await store.Page(await store.Post(Configure, ("testconnection", "testconnection"), ("TestMode", "true")));
-        Assert.Contains("Connection works: 13 payment methods available.", testAccount);
+        var testAccount = await store.Page(await store.Post(Configure, [.. Form("UnknownSecret"), ("TestMode", "true")]));
+        Assert.Contains("Connection works with the Paytrail test account: 13 payment methods available. The saved credentials were not changed.", testAccount);
+        Assert.Equal((111, "OldSecret"), ((await Saved()).MerchantId, (await Saved()).SecretKey));
 
         var accepted = await store.Page(await store.Post(Configure, Form(Store.Secret)));
         Assert.Contains("Connection works: 13 payment methods available.", accepted);
