@@ -147,6 +147,10 @@ public class AdminJobTests
         Assert.Equal(0, shared.MerchantId);
         Assert.Equal(30, shared.CallbackDelay);
         Assert.Equal("Maksa turvallisesti", tip);
+
+        var refused = await store.Page(await store.Post(Configure, ("save", "save"), ("MerchantId", "1"), ("MerchantId_OverrideForStore", "true"), ("AdditionalFee", "abc")));
+        Assert.Contains("<li>The value 'abc' is not valid for Additional fee.</li>", refused);
+        Assert.Equal(375917, (await store.Use<PaytrailPaymentSettings, ISettingService>(s => s.LoadSettingAsync<PaytrailPaymentSettings>(1))).MerchantId);
     }
 
     [Fact]
