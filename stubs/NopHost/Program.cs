@@ -1,4 +1,5 @@
 // Stand-in for nopCommerce's store (not its source): the start of the store that loads, installs and runs the Paytrail plugin.
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.FileProviders;
@@ -16,6 +17,8 @@ var plugins = PluginLoader.Load(rootPath);
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning).AddFilter("System.Net.Http", LogLevel.Warning);
 builder.Services.AddStoreServices(rootPath);
+// the store's cookie sign-in scheme: a refused customer gets a challenge (a redirect to the sign-in address; sign-in itself is not rebuilt)
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
 
 var pluginService = new PluginService();
 builder.Services.AddSingleton<IPluginService>(pluginService);

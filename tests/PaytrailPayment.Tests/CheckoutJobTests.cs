@@ -79,6 +79,11 @@ public class CheckoutJobTests
         var payment = store.StandInPayment(transactionId);
         Assert.Equal((7315, transaction.Stamp, "new"), (payment.Amount, payment.Stamp, payment.Status));
         Assert.Contains($"Paytrail: payment created (transaction {transactionId}, 73.15 EUR", await store.Notes(order.Id));
+
+        store.Cookies.Add(new Uri("http://localhost/"), new Cookie(StoreServices.CustomerCookie, "2"));
+        foreach (var refused in new[] { order.Id, 999 }) // another customer's order, an unknown order: a challenge
+            Assert.Equal("/Account/Login", (await store.Get($"/plugins/paytrail/redirecthandler?orderId={refused}")).Headers.Location?.AbsolutePath);
+        Assert.Single(store.Calls, c => c.Path == "/payments");
     }
 
     [Fact]
