@@ -4,25 +4,28 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Nop.Core;
+using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment;
 
 public class TestDataPlugin
 {
-    private readonly PaytrailPaymentSettings _settings;
+    private readonly ISettingService _settingService;
     private readonly IStoreContext _storeContext;
+    private string _serialNumber;
     private readonly List<string> _errors = new();
     private string _debug = "";
 
-    public TestDataPlugin(PaytrailPaymentSettings settings, IStoreContext storeContext)
+    public TestDataPlugin(PaytrailPaymentSettings settings, ISettingService settingService, IStoreContext storeContext)
     {
-        _settings = settings;
+        _serialNumber = settings.SerialNumber;
+        _settingService = settingService;
         _storeContext = storeContext;
     }
 
     public Task<LicenseStatus> GetLicenseStatusAsync()
     {
-        return Task.FromResult(string.IsNullOrWhiteSpace(_settings.SerialNumber)
+        return Task.FromResult(string.IsNullOrWhiteSpace(_serialNumber)
             ? LicenseStatus.Unregistered
             : LicenseStatus.BadSerialNumber);
     }
@@ -46,10 +49,12 @@ public class TestDataPlugin
         return Task.FromResult(false);
     }
 
-    public Task RefreshRegisterAsync()
+    /// <summary>Takes the serial number as saved now (the request's settings object was loaded before a save).</summary>
+    public async Task RefreshRegisterAsync()
     {
-        _debug = $"Registration refreshed: {(string.IsNullOrWhiteSpace(_settings.SerialNumber) ? "no serial number" : "serial number refused")}.";
-        return Task.CompletedTask;
+        var storeId = (await _storeContext.GetCurrentStoreAsync()).Id;
+        _serialNumber = (await _settingService.LoadSettingAsync<PaytrailPaymentSettings>(storeId)).SerialNumber;
+        _debug = $"Registration refreshed: {(string.IsNullOrWhiteSpace(_serialNumber) ? "no serial number" : "serial number refused")}.";
     }
 
     public bool HasErrors() => _errors.Count > 0;

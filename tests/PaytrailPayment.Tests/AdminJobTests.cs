@@ -206,6 +206,10 @@ public class AdminJobTests
         var paymentInfo = PaymentInfo(await store.Page(await store.Get("/checkout")));
         Assert.Contains($"value=\"{Store.OpProvider}\"", paymentInfo);
         Assert.DoesNotContain("paytrail-warning", paymentInfo);
+
+        var saved = await store.Page(await store.Post(Configure, ("save", "save"), ("TestMode", "true"), ("SerialNumber", "SERIAL-1234")));
+        Assert.Contains("id=\"licence-status\">BadSerialNumber<", saved);
+        Assert.Contains("The licence server refused the serial number", saved);
     }
 
     /// <summary>The plugin's payment info block of the checkout page.</summary>
