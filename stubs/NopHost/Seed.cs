@@ -54,7 +54,7 @@ public static class Seed
 
         var settingService = services.GetRequiredService<ISettingService>();
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = euro.Id, PrimaryExchangeRateCurrencyId = euro.Id });
-        await settingService.SaveSettingAsync(new OrderSettings { TermsOfServiceOnOrderConfirmPage = false });
+        await settingService.SaveSettingAsync(new OrderSettings { TermsOfServiceOnOrderConfirmPage = true });
     }
 
     private static async Task<Customer> AddCustomerAsync(IServiceProvider services, Country country, string firstName, string lastName,

@@ -12,7 +12,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
-using Nop.Services.Configuration;
 using Nop.Services.Orders;
 using NopHost;
 using Xunit;
@@ -24,14 +23,6 @@ public class CheckoutJobTests
     private const string Invoice = "b7826714-272d-45fe-b6cf-9518c87635d9";
 
     private static string TransactionIdOf(Uri hostedPage) => hostedPage.Segments[2].TrimEnd('/');
-
-    private static Task TermsOfService(Store store, bool required) => store.Run(async services =>
-    {
-        var settings = services.GetRequiredService<ISettingService>();
-        var orderSettings = await settings.LoadSettingAsync<OrderSettings>();
-        orderSettings.TermsOfServiceOnOrderConfirmPage = required;
-        await settings.SaveSettingAsync(orderSettings);
-    });
 
     [Fact]
     public async Task J7_payment_info_shows_tip_and_methods_for_the_cart_amount_pay_button_and_terms_after_payment_and_missing_credentials()
@@ -50,7 +41,6 @@ public class CheckoutJobTests
         Assert.Contains(Invoice, AdminJobTests.PaymentInfo(await store.Page(await store.Get("/checkout"))));
 
         await store.Settings(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
-        await TermsOfService(store, true);
         var afterPayment = AdminJobTests.PaymentInfo(await store.Page(await store.Get("/checkout")));
         Assert.Contains("id=\"paytrail-pay\" data-url=\"http://localhost/plugins/paytrail/startpayment\"", afterPayment);
         Assert.Contains("id=\"paytrail-terms-accepted\"", afterPayment);
@@ -91,7 +81,6 @@ public class CheckoutJobTests
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
-        await TermsOfService(store, true);
 
         Assert.Equal("Please accept the terms of service.", (await store.StartPayment(("termsAccepted", "false"))).GetProperty("error").GetString());
         Assert.DoesNotContain(store.Calls, c => c.Path == "/payments");

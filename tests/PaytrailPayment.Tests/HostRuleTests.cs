@@ -171,7 +171,7 @@ public class OrderPlacementRuleTests
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
-        var redirect = (await store.StartPayment()).GetProperty("redirectUrl").GetString()!;
+        var redirect = (await store.StartPayment(("termsAccepted", "true"))).GetProperty("redirectUrl").GetString()!;
         var transaction = await store.Use<PaytrailTransaction, IPaytrailTransactionService>(s => s.GetTransactionByPaytrailIdAsync(redirect.Split('/')[^1]));
         await store.Run(async services => // the customer empties the cart before Paytrail's result arrives
         {
