@@ -279,7 +279,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
                         continue;
 
                     var recentResult = await _paytrailPaymentManager.ProcessPaymentResultAsync(transaction, recentData, "Redirect");
-                    if (recentResult.Order is not null)
+                    if (recentResult.Order is not null && recentResult.State is PaytrailConfirmState.Paid or PaytrailConfirmState.Pending)
                         return RedirectToRoute("CheckoutCompleted", new { orderId = recentResult.Order.Id });
                 }
 

@@ -464,8 +464,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
                 {
                     paytrailPaymentSettings.MerchantId = model.MerchantId;
                     paytrailPaymentSettings.SecretKey = secretKey;
-                    await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.MerchantId);
-                    await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.SecretKey);
+                    await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.MerchantId, storeScope);
+                    await _settingService.SaveSettingAsync(paytrailPaymentSettings, x => x.SecretKey, storeScope);
                     await _settingService.ClearCacheAsync();
                 }
 

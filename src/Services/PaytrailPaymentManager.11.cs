@@ -31,7 +31,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         IList<DomainShoppingCartItem> cart, decimal orderTotal, string currencyCode)
     {
         var paymentMethodSystemName = await _genericAttributeService
-            .GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes,
+            .GetAttributeAsync<string>(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 storeId);
 
         var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer,

@@ -81,7 +81,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager {
         note.AppendLine($"Paytrail transaction: {transaction.PaytrailTransactionId}");
         note.AppendLine($"Reference: {transaction.Reference}");
         note.AppendLine($"Amount: {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}");
-        note.AppendLine($"State: {transaction.PaidProvider}{(string.IsNullOrWhiteSpace(providerName) ? "" : $" via {providerName}")}");
+        note.AppendLine($"State: {transaction.Status}{(string.IsNullOrWhiteSpace(providerName) ? "" : $" via {providerName}")}");
         note.AppendLine($"Items: {transaction.ItemsMode}");
         note.AppendLine($"Source: {source}");
 

@@ -167,17 +167,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             var credentials = GetCredentials(settings);
             var cacheKey = PrepareCacheKey(PaytrailDefaults.ProvidersCacheKey, new object[] { credentials.Account, language ?? "any", amountMinor });
             var response = await _staticCacheManager.GetAsync(cacheKey, async () =>
-            {
-                try
-                {
-                    return await _client.GetGroupedProvidersAsync(credentials, amountMinor > 0 ? amountMinor : null, language);
-                }
-                catch (Exception ex)
-                {
-                    await _logger.WarningAsync($"Paytrail payment methods could not be loaded: {ex.Message}", ex);
-                    return new PaytrailGroupedProvidersResponse();
-                }
-            });
+                await _client.GetGroupedProvidersAsync(credentials, amountMinor > 0 ? amountMinor : null, language));
 
             if (_debugMode)
                 await LogDebugAsync($"Paytrail VerboseDebug: payment methods loaded {PaytrailAmount.Format(amountMinor, "EUR")} ({language}): {string.Join(", ", (response?.Providers ?? new List<PaytrailProvider>()).Select(p => p.Id).Distinct())}");
@@ -224,7 +214,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 catch (Exception ex)
                 {
                     await _logger.WarningAsync($"Paytrail payment method names could not be loaded: {ex.Message}", ex);
-                    return new List<PaytrailProvider>();
+                    throw;
                 }
             });
 

@@ -107,9 +107,9 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 if (cartChanged || Math.Abs(order.OrderTotal - transaction.OrderTotal) >= 0.005m)
                 {
-                    await SaveOrderNoteAsync(order,
-                        $"{GetTransactionLabel(transaction)} amount {PaytrailAmount.Format(transaction.Amount)} stayed from OrderTotal {transaction.OrderTotal} to order {order.OrderTotal}.",
-                        true, false);
+                    var changeNote = $"{GetTransactionLabel(transaction)} amount {PaytrailAmount.Format(transaction.Amount)} stayed from OrderTotal {transaction.OrderTotal} to order {order.OrderTotal}.";
+                    warnings.Add(changeNote);
+                    await SaveOrderNoteAsync(order, changeNote, true, false);
                 }
 
                 if (_debugMode)

@@ -161,14 +161,14 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                         "but re-read from API returned null - confirming from callback data.");
                 }
 
-                return details;
+                return details ?? data;
             }
             catch (Exception e)
             {
                 await LogDebugAsync(
                     $"Paytrail API lookup failed for transaction {transaction.Stamp}: {e.Message}. " +
                     $"Payment said {data.Status} but callback did not say so - confirming from callback data.");
-                return null;
+                return data;
             }
         }
 

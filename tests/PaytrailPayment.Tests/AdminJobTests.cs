@@ -159,7 +159,7 @@ public class AdminJobTests
         await using var store = await Store.StartAsync();
         await store.Settings(s => (s.MerchantId, s.SecretKey) = (111, "OldSecret"));
         (string, string)[] Form(string secret) => [("testconnection", "testconnection"), ("MerchantId", Store.Account), ("SecretKey", secret)];
-        Task<PaytrailPaymentSettings> Saved() => store.Use<PaytrailPaymentSettings, ISettingService>(s => s.LoadSettingAsync<PaytrailPaymentSettings>());
+        Task<PaytrailPaymentSettings> Saved(int storeId = 0) => store.Use<PaytrailPaymentSettings, ISettingService>(s => s.LoadSettingAsync<PaytrailPaymentSettings>(storeId));
 
         var refused = await store.Page(await store.Post(Configure, Form("WrongSecret")));
         Assert.Contains("notification-error\">Credential not valid.", refused);
@@ -169,10 +169,12 @@ public class AdminJobTests
         Assert.Contains("Connection works with the Paytrail test account: 13 payment methods available. The saved credentials were not changed.", testAccount);
         Assert.Equal((111, "OldSecret"), ((await Saved()).MerchantId, (await Saved()).SecretKey));
 
+        store.Cookies.Add(new Uri("http://localhost/"), new Cookie(StoreServices.StoreScopeCookie, "1")); // saved for the store in scope
         var accepted = await store.Page(await store.Post(Configure, Form(Store.Secret)));
         Assert.Contains("Connection works: 13 payment methods available.", accepted);
-        var saved = await Saved();
+        var saved = await Saved(1);
         Assert.Equal((375917, Store.Secret), (saved.MerchantId, saved.SecretKey));
+        Assert.Equal((111, "OldSecret"), ((await Saved()).MerchantId, (await Saved()).SecretKey));
     }
 
     [Fact]

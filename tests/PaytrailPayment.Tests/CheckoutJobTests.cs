@@ -31,6 +31,9 @@ public class CheckoutJobTests
         await store.Settings(s => s.RedirectionTip = "Pay with your bank");
         store.Cookies.Add(new Uri("http://localhost/"), new Cookie(StoreServices.CustomerCookie, "2"));
         await store.FillCart((2, 1)); // 4.96 EUR: too little for an invoice
+        store.Offline = true; // a short outage: no methods while it lasts, and they are back after it
+        Assert.DoesNotContain(Store.OpProvider, AdminJobTests.PaymentInfo(await store.Page(await store.Get("/checkout"))));
+        store.Offline = false;
 
         var beforePayment = AdminJobTests.PaymentInfo(await store.Page(await store.Get("/checkout")));
         Assert.Contains("Pay with your bank", beforePayment);
@@ -159,9 +162,11 @@ public class CheckoutJobTests
         Assert.Equal(HttpStatusCode.BadRequest, (await store.Get(Store.SignedQuery(callback, transaction, "ok", secret: "NotTheSecret"))).StatusCode);
         Assert.Equal(PaymentStatus.Pending, (await store.Order(order.Id)).PaymentStatus);
 
+        store.Offline = true; // test mode re-reads the payment from Paytrail; when that fails, the signed callback's data stands
         Assert.Equal(HttpStatusCode.OK, (await store.Get(Store.SignedQuery(callback, transaction, "ok"))).StatusCode);
         Assert.Equal(PaymentStatus.Paid, (await store.Order(order.Id)).PaymentStatus);
         Assert.Contains("Source: callback", await store.Notes(order.Id));
+        store.Offline = false;
 
         var unknown = Store.SignedQuery(callback, transaction, "ok", change: v => v["checkout-stamp"] = Guid.NewGuid().ToString());
         Assert.Equal(HttpStatusCode.OK, (await store.Get(unknown)).StatusCode);

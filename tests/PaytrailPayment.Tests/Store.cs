@@ -45,6 +45,9 @@ public sealed class Store : IAsyncLifetime, IAsyncDisposable
 
     public CookieContainer Cookies { get; } = new();
 
+    /// <summary>While set, the plugin's calls to the stand-in fail as in a network outage.</summary>
+    public bool Offline { get; set; }
+
     /// <summary>The customer's (and admin's) browser on the store.</summary>
     public HttpClient Browser { get; private set; }
 
@@ -78,7 +81,7 @@ public sealed class Store : IAsyncLifetime, IAsyncDisposable
         {
             host.ConfigureLogging(logging => logging.ClearProviders());
             host.ConfigureTestServices(services => services.AddHttpClient(NopHttpDefaults.DefaultHttpClient)
-                .ConfigurePrimaryHttpMessageHandler(() => new Recorder(paytrailServer.CreateHandler(), Calls)));
+                .ConfigurePrimaryHttpMessageHandler(() => new Recorder(paytrailServer.CreateHandler(), Calls, () => Offline)));
         });
         Browser = _factory.CreateDefaultClient(new Uri("http://localhost/"), new CookieHandler(Cookies));
         PaytrailBrowser = new HttpClient(paytrailServer.CreateHandler()) { BaseAddress = paytrailServer.BaseAddress };
@@ -238,11 +241,13 @@ public sealed class Store : IAsyncLifetime, IAsyncDisposable
 
     #endregion
 
-    /// <summary>Keeps what the plugin sends to the stand-in.</summary>
-    private sealed class Recorder(HttpMessageHandler inner, List<(string, string, string, int)> calls) : DelegatingHandler(inner)
+    /// <summary>Keeps what the plugin sends to the stand-in; fails the call while offline.</summary>
+    private sealed class Recorder(HttpMessageHandler inner, List<(string, string, string, int)> calls, Func<bool> offline) : DelegatingHandler(inner)
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
+            if (offline())
+                throw new HttpRequestException("Connection refused");
             var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
             var response = await base.SendAsync(request, cancellationToken);
             lock (calls)
