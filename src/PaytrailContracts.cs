@@ -42,10 +42,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment
 
 namespace MelveVo.Plugin.Payments.PaytrailPayment.Domain
 {
-	/// <summary>
-	/// BeforePayment takes the implicit value 0 and AfterPayment is set to 2, so no member has the
-	/// value 1.
-	/// </summary>
+	/// <summary>When the nopCommerce order is placed: before the payment, or after Paytrail reports it paid.</summary>
 	public enum CreateOrderMode
 	{
 		BeforePayment,
@@ -53,8 +50,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Domain
 	}
 
 	/// <summary>
-	/// Returned by both ProcessCallbackAsync and ProcessRefundCallbackAsync; with no explicit
-	/// values the members are 0, 1 and 2 in declaration order.
+	/// Returned by both ProcessCallbackAsync and ProcessRefundCallbackAsync.
 	/// </summary>
 	public enum PaytrailCallbackResult
 	{
@@ -76,29 +72,22 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Domain
 		Failed,
 		/// <summary>Paid but order already processed (duplicate callback).</summary>
 		Final,
-		/// <summary>
-		/// These two members have no doc comments. Numbering continues from Paid = 0, so InProgress
-		/// is 4 and NotPaid is 5, and inserting a member above them would shift both values.
-		/// </summary>
+		/// <summary>Another request is confirming the payment and no order exists yet.</summary>
 		InProgress,
+		/// <summary>Not paid: the payment is new or failed.</summary>
 		NotPaid
 	}
 
 	/// <summary>Whether order line items are sent to Paytrail.</summary>
 	public enum PaytrailItemsMode
 	{
-		/// <summary>
-		/// None is 0, so a field of this type that was never set reads as None.
-		/// </summary>
+		/// <summary>No items are sent.</summary>
 		None,
 		Detailed,
 		Summary
 	}
 
-	/// <summary>
-	/// Requested is 0 and the other members step by 10, leaving gaps; a cast integer such as 5
-	/// names no member.
-	/// </summary>
+	/// <summary>State of a Paytrail refund.</summary>
 	public enum PaytrailRefundStatus
 	{
 		Requested,
@@ -114,10 +103,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Domain
 		Created,
 		/// <summary>Paytrail created; awaiting payment/callback.</summary>
 		Pending = 10,
-		/// <summary>
-		/// Together with Created = 0 and Pending = 10, the members step by 10 up to Refunded = 80,
-		/// so an integer between steps, such as 15, names no member.
-		/// </summary>
+		/// <summary>Paid at Paytrail.</summary>
 		Paid = 20,
 		Failed = 30,
 		OrderFailed = 40,
@@ -211,9 +197,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 		Task<IList<string>> GetCartWarningsAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, PaytrailPaymentSettings settings);
 
 		/// <summary>
-		/// Has no doc comment. Its quote is the first argument of CreatePaymentForCartAsync, which
-		/// also takes the cart, customer and store, so the two calls work as a pair on the same
-		/// cart.
+		/// Prices the cart for after-payment checkout; the quote is passed to CreatePaymentForCartAsync
+		/// with the same cart.
 		/// </summary>
 		Task<Domain.PaytrailCartQuote> BuildCartQuoteAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, PaytrailPaymentSettings settings);
 
@@ -300,8 +285,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 		Task<IList<Domain.PaytrailTransaction>> GetStalePendingTransactionsAsync(DateTime createdBeforeUtc, int maxCount);
 
 		/// <summary>
-		/// Takes the same kind of creation-time cutoff as GetStalePendingTransactionsAsync but no
-		/// maximum count, and returns an int.
+		/// Marks Created and Error transactions created before the given time as Expired; returns how
+		/// many.
 		/// </summary>
 		Task<int> ExpireTransactionsAsync(DateTime createdBeforeUtc);
 
