@@ -90,30 +90,30 @@ public static class PaytrailDefaults
         public static string CartEmpty => "MelveVo.Paytrail.Error.CartEmpty";
     }
 
-    // Refund callback: query names (R), result query name (S), result values and note fragments (A)
-    public static class R
+    // Refund callback: query names, result query name, result values and note fragments
+    public static class RefundQuery
     {
         public static string RefundStampParam => "checkout-stamp";
         public static string RefundTransactionIdParam => "checkout-transaction-id";
     }
 
-    public static class S
+    public static class RefundResultQuery
     {
         public static string ResultParam => "checkout-status";
     }
 
-    public static class A
+    public static class RefundResult
     {
         public static string Ok => "ok";
         public static string Fail => "fail";
         public static string Cancel => "cancel";
-        public static string OkMsg => "Refund completed by Paytrail.";
-        public static string FailMsgP => "Refund not completed by Paytrail (status '";
-        public static string FailMsgS => "').";
-        public static string RePfx => "Paytrail refund ";
-        public static string RePfxO => ":";
-        public static string RePfxL => " - refund result received from Paytrail.";
-        public static string RePfxR => " was rejected by Paytrail after it was booked: check the refunded amount of the order.";
+        public static string OkMessage => "Refund completed by Paytrail.";
+        public static string FailMessagePrefix => "Refund not completed by Paytrail (status '";
+        public static string FailMessageSuffix => "').";
+        public static string NotePrefix => "Paytrail refund ";
+        public static string NoteStampSeparator => ":";
+        public static string NoteReceivedSuffix => " - refund result received from Paytrail.";
+        public static string NoteRejectedSuffix => " was rejected by Paytrail after it was booked: check the refunded amount of the order.";
     }
 
     // Redirect handler

@@ -31,15 +31,15 @@ public partial class PaytrailPaymentManager
     {
         if (query == null)
             return PaytrailCallbackResult.BadRequest;
-        var refundStampR = query[PaytrailDefaults.R.RefundStampParam].ToString();
-        var returningRefund = await _paytrailTransactionService.GetRefundByStampAsync(refundStampR);
+        var refundStamp = query[PaytrailDefaults.RefundQuery.RefundStampParam].ToString();
+        var returningRefund = await _paytrailTransactionService.GetRefundByStampAsync(refundStamp);
         if (returningRefund == null)
         {
-            returningRefund = await _paytrailTransactionService.GetRefundByRefundTransactionIdAsync(query[PaytrailDefaults.R.RefundTransactionIdParam].ToString());
+            returningRefund = await _paytrailTransactionService.GetRefundByRefundTransactionIdAsync(query[PaytrailDefaults.RefundQuery.RefundTransactionIdParam].ToString());
         }
         if (returningRefund == null)
         {
-            await LogDebugAsync($"Paytrail refund return: unknown refund stamp '{refundStampR}'.");
+            await LogDebugAsync($"Paytrail refund return: unknown refund stamp '{refundStamp}'.");
             return PaytrailCallbackResult.Ok;
         }
         var returningSettings = await LoadSettingsAsync(returningRefund.StoreId);
@@ -47,7 +47,7 @@ public partial class PaytrailPaymentManager
             return PaytrailCallbackResult.Ok;
         if (!await VerifyQueryAsync(query, returningSettings))
         {
-            var invalidMessage = $"Paytrail refund return: invalid checksum for '{refundStampR}'. Keys: " +
+            var invalidMessage = $"Paytrail refund return: invalid checksum for '{refundStamp}'. Keys: " +
                 string.Join(", ", query.Select(q => $"{q.Key}={q.Value}"));
             await _logger.WarningAsync(invalidMessage);
             await LogDebugAsync(invalidMessage);
@@ -66,19 +66,19 @@ public partial class PaytrailPaymentManager
         returningRefund = await _paytrailTransactionService.GetRefundByStampAsync(returningRefund.RefundStamp) ?? returningRefund;
         if (returningRefund.Status == PaytrailRefundStatus.Completed || returningRefund.Status == PaytrailRefundStatus.Rejected)
             return PaytrailCallbackResult.Ok;
-        var resultR = query[PaytrailDefaults.S.ResultParam].ToString();
-        var resultStatusR = (resultR ?? "").Trim().ToLowerInvariant();
+        var resultValue = query[PaytrailDefaults.RefundResultQuery.ResultParam].ToString();
+        var resultStatus = (resultValue ?? "").Trim().ToLowerInvariant();
         var amountText = PaytrailAmount.Format(returningRefund.Amount);
         if (string.IsNullOrWhiteSpace(returningRefund.RefundTransactionId))
         {
-            var refundTxn = query[PaytrailDefaults.R.RefundTransactionIdParam].ToString();
-            if (!string.IsNullOrWhiteSpace(refundTxn))
-                returningRefund.RefundTransactionId = refundTxn.Trim();
+            var refundTransactionId = query[PaytrailDefaults.RefundQuery.RefundTransactionIdParam].ToString();
+            if (!string.IsNullOrWhiteSpace(refundTransactionId))
+                returningRefund.RefundTransactionId = refundTransactionId.Trim();
         }
-        if (resultStatusR == PaytrailDefaults.A.Ok)
+        if (resultStatus == PaytrailDefaults.RefundResult.Ok)
         {
             returningRefund.Status = PaytrailRefundStatus.Completed;
-            returningRefund.Message = PaytrailDefaults.A.OkMsg;
+            returningRefund.Message = PaytrailDefaults.RefundResult.OkMessage;
             await _paytrailTransactionService.UpdateRefundAsync(returningRefund);
             if (returningRefund.Automatic)
             {
@@ -91,13 +91,13 @@ public partial class PaytrailPaymentManager
             else if (returningOrder != null)
             {
                 await SaveOrderNoteAsync(returningOrder,
-                    $"{BuildRefundNoteHeader(returningRefund)} {amountText}{PaytrailDefaults.A.RePfxL}");
+                    $"{BuildRefundNoteHeader(returningRefund)} {amountText}{PaytrailDefaults.RefundResult.NoteReceivedSuffix}");
             }
         }
-        else if (resultStatusR == PaytrailDefaults.A.Fail || string.Equals(result, PaytrailDefaults.A.Cancel, StringComparison.OrdinalIgnoreCase))
+        else if (resultStatus == PaytrailDefaults.RefundResult.Fail || string.Equals(result, PaytrailDefaults.RefundResult.Cancel, StringComparison.OrdinalIgnoreCase))
         {
             returningRefund.Status = PaytrailRefundStatus.Rejected;
-            returningRefund.Message = $"{PaytrailDefaults.A.FailMsgP}{resultStatusR}{PaytrailDefaults.A.FailMsgS}";
+            returningRefund.Message = $"{PaytrailDefaults.RefundResult.FailMessagePrefix}{resultStatus}{PaytrailDefaults.RefundResult.FailMessageSuffix}";
             await _paytrailTransactionService.UpdateRefundAsync(returningRefund);
             if (returningRefund.Automatic)
             {
@@ -106,17 +106,17 @@ public partial class PaytrailPaymentManager
             else if (returningRefund.Booked && returningOrder != null)
             {
                 await SaveOrderNoteAsync(returningOrder,
-                    $"{PaytrailDefaults.A.RePfx}{returningRefund.RefundStamp}{PaytrailDefaults.A.RePfxO} {amountText}{PaytrailDefaults.A.RePfxR}", true);
+                    $"{PaytrailDefaults.RefundResult.NotePrefix}{returningRefund.RefundStamp}{PaytrailDefaults.RefundResult.NoteStampSeparator} {amountText}{PaytrailDefaults.RefundResult.NoteRejectedSuffix}", true);
             }
             else if (returningOrder != null)
             {
                 await SaveOrderNoteAsync(returningOrder,
-                    $"{PaytrailDefaults.A.RePfx}{returningRefund.RefundStamp}{PaytrailDefaults.A.RePfxO} {amountText}{PaytrailDefaults.A.RePfxL}");
+                    $"{PaytrailDefaults.RefundResult.NotePrefix}{returningRefund.RefundStamp}{PaytrailDefaults.RefundResult.NoteStampSeparator} {amountText}{PaytrailDefaults.RefundResult.NoteReceivedSuffix}");
             }
         }
         else
         {
-            await LogDebugAsync($"Paytrail refund return: refund '{returningRefund.RefundStamp}' has unhandled status '{resultStatusR}'.");
+            await LogDebugAsync($"Paytrail refund return: refund '{returningRefund.RefundStamp}' has unhandled status '{resultStatus}'.");
         }
         return PaytrailCallbackResult.Ok;
     }
@@ -126,7 +126,7 @@ public partial class PaytrailPaymentManager
     /// </summary>
     private static string BuildRefundNoteHeader(PaytrailRefund refund)
     {
-        return $"{PaytrailDefaults.A.RePfx}{refund.RefundStamp}{PaytrailDefaults.A.RePfxO}";
+        return $"{PaytrailDefaults.RefundResult.NotePrefix}{refund.RefundStamp}{PaytrailDefaults.RefundResult.NoteStampSeparator}";
     }
     #endregion
 }
