@@ -7,9 +7,9 @@ public static class PluginLog
     public const int ReleaseVersion = 100; //1.00
 
     public static string SystemName { get { return "MelveVo.PaytrailPayment"; } }
-    public static string SystemName2 { get { return "MelveVo.Plugin.Payments.PaytrailPayment"; } }
-    public static string SystemName2All { get { return $"{SystemName2}.dll"; } }
-    public static string SystemName3 { get { return "Payments.PaytrailPayment"; } }
+    public static string AssemblyName { get { return "MelveVo.Plugin.Payments.PaytrailPayment"; } }
+    public static string AssemblyFileName { get { return $"{AssemblyName}.dll"; } }
+    public static string FolderName { get { return "Payments.PaytrailPayment"; } }
     public static string Folder { get { return "~/Plugins/Payments.PaytrailPayment/"; } }
     public static string LogName { get { return $"[{SystemName}]"; } }
 
