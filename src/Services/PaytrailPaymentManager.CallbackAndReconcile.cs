@@ -362,9 +362,9 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         }
 
         /// <summary>
-        /// Builds a reference from the order guid and a new random guid, cut to 41 characters, so each call gives a new stamp.
+        /// Builds a stamp from the order guid and a new random guid, cut to 41 characters, so each call gives a new stamp.
         /// </summary>
-        private static string GetReferenceNumber(Guid paytrailOrderId)
+        private static string BuildStamp(Guid paytrailOrderId)
         {
             return $"{paytrailOrderId:N}{Guid.NewGuid():N}".Substring(0, 41);
         }

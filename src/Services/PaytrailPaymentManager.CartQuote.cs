@@ -170,7 +170,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         {
             try
             {
-                quote.Snapshot = await BuildSnapshotItemsAsync(cart, customer, store, quote.LanguageId, quote.CurrencyCode);
+                quote.Snapshot = await PrepareSnapshotForCartAsync(cart, customer, store, quote.LanguageId, quote.CurrencyCode);
             }
             catch (Exception ex)
             {

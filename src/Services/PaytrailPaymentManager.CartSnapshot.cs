@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
     {
         #region Methods
 
-        public async Task<PaytrailCartSnapshot> BuildSnapshotItemsAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, int languageId, string currencyCode)
+        public async Task<PaytrailCartSnapshot> PrepareSnapshotForCartAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, int languageId, string currencyCode)
         {
             if (cart == null || !cart.Any()) throw new NopException("Cart is empty");
 

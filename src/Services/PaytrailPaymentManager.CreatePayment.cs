@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 OrderGuid = order.OrderGuid,
                 OrderId = order.Id,
                 Mode = CreateOrderMode.BeforePayment,
-                Stamp = GetReferenceNumber(order.OrderGuid),
+                Stamp = BuildStamp(order.OrderGuid),
                 Reference = PaytrailTextHelper.Truncate(order.CustomOrderNumber, PaytrailDefaults.ReferenceMaxLength) ?? order.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Amount = amountMinor,
                 CurrencyCode = PaytrailDefaults.Currency,
@@ -149,7 +149,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 OrderGuid = quote.OrderGuid,
                 OrderId = 0,
                 Mode = CreateOrderMode.AfterPayment,
-                Stamp = GetReferenceNumber(quote.OrderGuid),
+                Stamp = BuildStamp(quote.OrderGuid),
                 Reference = GetMerchantReference(quote.OrderGuid),
                 Amount = quote.AmountMinor,
                 CurrencyCode = PaytrailDefaults.Currency,
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 catch (PaytrailException exception) when (exception.IsValidation && transaction.ItemsMode == PaytrailItemsMode.Detailed)
                 {
                     await _logger.WarningAsync($"Paytrail rejected the item lines of {GetTransactionLabel(transaction)}, sending a summary line instead. {exception.Message}");
-                    request.Items = ItemsBuilder(transaction, snapshot, summaryText);
+                    request.Items = BuildSummaryItems(transaction, snapshot, summaryText);
                     transaction.ItemsMode = PaytrailItemsMode.Summary;
                     response = await _client.CreatePaymentAsync(credentials, request);
                 }

@@ -28,7 +28,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
         if (snapshot == null)
         {
-            request.Items = ItemsBuilder(transaction, snapshot, summaryText);
+            request.Items = BuildSummaryItems(transaction, snapshot, summaryText);
             transaction.ItemsMode = PaytrailItemsMode.Summary;
             return;
         }
@@ -44,7 +44,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             if (string.Equals(providerId, PaytrailCodes.ProviderPayPal,
                     StringComparison.OrdinalIgnoreCase) && PaytrailItemBuilder.HasNegative(items))
             {
-                request.Items = ItemsBuilder(transaction, snapshot, summaryText);
+                request.Items = BuildSummaryItems(transaction, snapshot, summaryText);
                 transaction.ItemsMode = PaytrailItemsMode.Summary;
                 return;
             }
@@ -58,7 +58,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 $"Paytrail items were disabled for order {snapshot.Label}, payment create continues without them. {exception.Message}",
                 exception);
 
-            request.Items = ItemsBuilder(transaction, snapshot, summaryText);
+            request.Items = BuildSummaryItems(transaction, snapshot, summaryText);
             transaction.ItemsMode = PaytrailItemsMode.Summary;
         }
     }
@@ -66,7 +66,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     /// <summary>
     /// The one-line item list: the whole amount as a summary line with the cart's dominant VAT rate.
     /// </summary>
-    private static List<PaytrailItem> ItemsBuilder(PaytrailTransaction transaction, PaytrailCartSnapshot snapshot, string summaryText)
+    private static List<PaytrailItem> BuildSummaryItems(PaytrailTransaction transaction, PaytrailCartSnapshot snapshot, string summaryText)
     {
         return new List<PaytrailItem>
         {
@@ -105,7 +105,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         await _paytrailTransactionService.UpdateRefundAsync(refund);
     }
 
-    public async Task<PaytrailAddress> CreateBillingAddressAsync(Address address)
+    public async Task<PaytrailAddress> CreatePaytrailAddressAsync(Address address)
     {
         if (address == null)
             return null;

@@ -49,8 +49,8 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 CompanyName = PaytrailTextHelper.Truncate(billingAddress?.Company, PaytrailDefaults.CompanyNameMaxLength),
                 VatId = PaytrailTextHelper.Truncate(customer?.VatNumber, 50)
             },
-            InvoicingAddress = await CreateBillingAddressAsync(billingAddress),
-            DeliveryAddress = await CreateBillingAddressAsync(shippingAddress),
+            InvoicingAddress = await CreatePaytrailAddressAsync(billingAddress),
+            DeliveryAddress = await CreatePaytrailAddressAsync(shippingAddress),
             RedirectUrls = redirectUrls
         };
 
