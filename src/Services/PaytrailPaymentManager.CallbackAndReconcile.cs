@@ -404,10 +404,10 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         private async Task<string> GetFormattedOrderTotalAsync(IList<ShoppingCartItem> cart,
             Customer customer, int storeId, decimal orderTotal, string currencyCode)
         {
-            var sciOrderTotal = PaytrailAmount.ToMinor(orderTotal);
+            var orderTotalMinor = PaytrailAmount.ToMinor(orderTotal);
             await LogDebugAsync(
-                $"Paytrail order total calculated: {orderTotal:0.00} {currencyCode} ({sciOrderTotal} minor units) for customer {customer?.Id}, store {storeId}, {cart?.Count ?? 0} cart item(s).");
-            return await GetPaytrailAmountAsync(sciOrderTotal);
+                $"Paytrail order total calculated: {orderTotal:0.00} {currencyCode} ({orderTotalMinor} minor units) for customer {customer?.Id}, store {storeId}, {cart?.Count ?? 0} cart item(s).");
+            return await GetPaytrailAmountAsync(orderTotalMinor);
         }
 
         private async Task<PaytrailAddress> PreparePaytrailAddressAsync(Address address)

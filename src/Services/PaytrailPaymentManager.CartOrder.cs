@@ -98,7 +98,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     private async Task<long> GetOrderAmountInMinorUnitsAsync(PaytrailTransaction transaction, Order order)
     {
         var currency = await GetPrimaryStoreCurrencyAsync();
-        var primaryCurrency = await this._currencyService.GetCurrencyByCodeAsync(PaytrailDefaults.Currency) ?? currency;
+        var chargeCurrency = await this._currencyService.GetCurrencyByCodeAsync(PaytrailDefaults.Currency) ?? currency;
 
         var amount = order.OrderTotal;
 
@@ -111,7 +111,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             amount = amount * rate;
         }
 
-        amount = await RoundAmountAsync(amount, primaryCurrency);
+        amount = await RoundAmountAsync(amount, chargeCurrency);
         return PaytrailAmount.ToMinor(amount);
     }
 }

@@ -66,9 +66,9 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
         if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
+            var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
             warnings.Add(string.Format(await GetResourceAsync("The minimum order total amount is {0}"),
-                await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+                await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
         }
 
         var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
@@ -179,20 +179,20 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
             }
         }
 
-        var reuse = await _paytrailTransactionService.GetReusableAfterPaymentTransactionAsync(
+        var reusableTransaction = await _paytrailTransactionService.GetReusableAfterPaymentTransactionAsync(
             customer.Id,
             store.Id,
             quote.Fingerprint,
             DateTime.UtcNow.AddMinutes(-PaytrailDefaults.OrderGuidReuseMinutes));
 
         // An OrderGuid that already belongs to a placed order cannot be reused; start a fresh session.
-        if (reuse != null && await _orderService.GetOrderByGuidAsync(reuse.OrderGuid) != null)
+        if (reusableTransaction != null && await _orderService.GetOrderByGuidAsync(reusableTransaction.OrderGuid) != null)
         {
-            reuse = null;
+            reusableTransaction = null;
         }
 
-        quote.OrderGuid = reuse?.OrderGuid ?? Guid.NewGuid();
-        quote.Reused = reuse != null;
+        quote.OrderGuid = reusableTransaction?.OrderGuid ?? Guid.NewGuid();
+        quote.Reused = reusableTransaction != null;
 
         if (_debugMode)
         {

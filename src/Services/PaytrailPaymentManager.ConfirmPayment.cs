@@ -180,8 +180,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     var resolvedOrderFailNote = new StringBuilder();
                     resolvedOrderFailNote.AppendLine($"Paytrail {GetTransactionLabel(transaction)}: order creation failed. Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}. Paytrail status {data.Status}.\nCustomer {transaction.CustomerId}, order guid {transaction.OrderGuid}, store {transaction.StoreId}.\nOrder attempts: {transaction.OrderAttempts}/{PaytrailDefaults.MaxOrderAttempts}, source {source}.");
 
-                    foreach (var w in systemNotes)
-                        resolvedOrderFailNote.AppendLine($"Note: {w}");
+                    foreach (var systemNote in systemNotes)
+                        resolvedOrderFailNote.AppendLine($"Note: {systemNote}");
 
                     var refunded = false;
 
@@ -213,20 +213,20 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             if (!string.Equals(nopOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
             {
-                var orderPaymentMethodNopOrderNotes = $"Paytrail {GetTransactionLabel(transaction)}: Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}. Nop.Commerce order {nopOrder.Id} but the payment method is '{nopOrder.PaymentMethodSystemName}' with no order record. Manual refund of transaction to be considered.";
+                var otherPaymentMethodNote = $"Paytrail {GetTransactionLabel(transaction)}: Amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)}. Nop.Commerce order {nopOrder.Id} but the payment method is '{nopOrder.PaymentMethodSystemName}' with no order record. Manual refund of transaction to be considered.";
 
-                await _logger.WarningAsync($"{PluginLog.LogName} {orderPaymentMethodNopOrderNotes}");
+                await _logger.WarningAsync($"{PluginLog.LogName} {otherPaymentMethodNote}");
 
                 transaction.Status = PaytrailTransactionStatus.Duplicate;
                 transaction.PaytrailStatus = data.Status;
-                transaction.Note = orderPaymentMethodNopOrderNotes;
+                transaction.Note = otherPaymentMethodNote;
                 transaction.OrderId = nopOrder.Id;
 
                 await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
-                await SaveOrderNoteAsync(nopOrder, orderPaymentMethodNopOrderNotes);
+                await SaveOrderNoteAsync(nopOrder, otherPaymentMethodNote);
 
-                return PaytrailConfirmResult.Final(orderPaymentMethodNopOrderNotes, nopOrder);
+                return PaytrailConfirmResult.Final(otherPaymentMethodNote, nopOrder);
             }
 
             var paidByOtherTransaction = (await _paytrailTransactionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid))
@@ -329,14 +329,14 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             }
             else
             {
-                var markasPaid = transaction.Mode == CreateOrderMode.AfterPayment ? " Mark the order as paid manually after checking." : "";
-                await SaveOrderNoteAsync(nopOrder, $"Paytrail {GetTransactionLabel(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)} but order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.Currency)}{markasPaid}.", true, false);
+                var markAsPaidHint = transaction.Mode == CreateOrderMode.AfterPayment ? " Mark the order as paid manually after checking." : "";
+                await SaveOrderNoteAsync(nopOrder, $"Paytrail {GetTransactionLabel(transaction)}: transaction amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)} but order amount {PaytrailAmount.Format(orderTotal, PaytrailDefaults.Currency)}{markAsPaidHint}.", true, false);
             }
 
             if (_debugMode)
             {
-                var doneNote = new object[5] { transaction.Stamp, nopOrder.Id, orderTotal, transaction.Amount, (await _orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus };
-                await LogDebugAsync(string.Format("Paytrail recovery done. Stamp {0}, order {1}, orderTotal {2}, expected {3}, PaymentStatus {4}.", doneNote));
+                var doneArgs = new object[] { transaction.Stamp, nopOrder.Id, orderTotal, transaction.Amount, (await _orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus };
+                await LogDebugAsync(string.Format("Paytrail recovery done. Stamp {0}, order {1}, orderTotal {2}, expected {3}, PaymentStatus {4}.", doneArgs));
             }
 
             return PaytrailConfirmResult.Paid(nopOrder);

@@ -60,10 +60,10 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
 
         if (order.RedeemedRewardPointsEntryId != null)
         {
-            var rph = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
+            var rewardPointsHistory = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
 
-            if (rph != null && rph.UsedAmount > 0)
-                snapshot.RewardPointsAmount = rph.UsedAmount;
+            if (rewardPointsHistory != null && rewardPointsHistory.UsedAmount > 0)
+                snapshot.RewardPointsAmount = rewardPointsHistory.UsedAmount;
         }
 
         return snapshot;
