@@ -157,7 +157,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             if (!await VerifyQueryAsync(query, settings))
             {
                 // Log the received params so a failure can be diagnosed without re-deploying with debug on.
-                var receivedParams = string.Join(", ", query.Select(q => $"{q.Key}={(string)q.Value}"));
+                var receivedParams = string.Join(", ", query.Select(q => $"{q.Key}={q.Value}"));
                 var badSignatureMessage = $"Paytrail callback failed signature verification for stamp {stamp}. Received params: {receivedParams}";
                 await _logger.WarningAsync(badSignatureMessage, null, null);
                 await LogDebugAsync(badSignatureMessage);
@@ -270,7 +270,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     await _paytrailTransactionService.UpdateTransactionAsync(transaction);
 
                     var message = $"Marked as unpaid: Paytrail transaction {GetTransactionLabel(transaction)} for amount {PaytrailAmount.Format(transaction.Amount, PaytrailDefaults.Currency)} is still {transaction.PaytrailStatus} after {PaytrailDefaults.ReconcilePendingMaxAgeDays} days.";
-                    await _logger.WarningAsync($"{message}", null, null);
+                    await _logger.WarningAsync(message, null, null);
 
                     var order = await GetTransactionOrderAsync(transaction);
                     if (order != null)
@@ -355,7 +355,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             //Log the exact product ids of the order so the offending item can be identified straight away.
             var cart = await _shoppingCartService.GetShoppingCartAsync(await _workContext.GetCurrentCustomerAsync(), ShoppingCartType.ShoppingCart, (await _storeContext.GetCurrentStoreAsync()).Id);
-            var productIds = cart == null ? "unknown" : string.Join(", ", cart.Select(item => $"{item.ProductId}(qty {item.Quantity})"));
+            var productIds = cart == null ? PaytrailDefaults.Unknown : string.Join(", ", cart.Select(item => $"{item.ProductId}(qty {item.Quantity})"));
             await _pluginLogger.LogInformation($"Order placement rejected: currency {currency.CurrencyCode} is not supported by Paytrail (only {PaytrailDefaults.Currency}). Order product id(s): {productIds}. Set the store's primary currency to EUR to allow placing the order.");
 
             throw new NopException(await GetResourceAsync("Plugins.Payments.PaytrailPayment.UnsupportedCurrency"));
@@ -388,7 +388,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             var languages = await _languageService.GetAllLanguagesAsync(showHidden: true, storeId: (await _storeContext.GetCurrentStoreAsync()).Id);
             return languages.FirstOrDefault(current => current.Published)
                 ?? languages.FirstOrDefault()
-                ?? throw new NopException($"No published Paytrail language option found for payment provider.");
+                ?? throw new NopException("No published Paytrail language option found for payment provider.");
         }
 
         /// <summary>

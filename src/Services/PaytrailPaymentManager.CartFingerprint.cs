@@ -13,7 +13,6 @@ using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Directory;
 using Nop.Services.Orders;
 using Nop.Services.Tax;
 using Address = Nop.Core.Domain.Common.Address;

@@ -59,8 +59,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
     {
         ArgumentNullException.ThrowIfNull(transaction);
 
-        var normalizedTransactionId = string.IsNullOrWhiteSpace(transactionId) ? transaction.PaytrailTransactionId : transactionId.Trim();
-        transactionId = normalizedTransactionId;
+        transactionId = string.IsNullOrWhiteSpace(transactionId) ? transaction.PaytrailTransactionId : transactionId.Trim();
         if (string.IsNullOrWhiteSpace(transactionId))
             return null;
 

@@ -44,7 +44,6 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             ArgumentNullException.ThrowIfNull(customer, "Customer is null");
             ArgumentNullException.ThrowIfNull(store, "Store is null");
 
-            // START: Code to get cart totals
             var model = new PaytrailCartSnapshot
             {
                 IsCart = true,
@@ -62,9 +61,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
                 var subTotal = await _shoppingCartService.GetSubTotalAsync(item, true);
 
-                var items = model.Items;
-
-                items.Add(new PaytrailSnapshotItem
+                model.Items.Add(new PaytrailSnapshotItem
                 {
                     Reference = item.Id,
                     ProductId = product.Id,

@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             var storeSettings = await LoadSettingsAsync(transaction.StoreId);
 
             if (_debugMode)
-                await LogDebugAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: {transaction.Status} ({transaction.Mode.ToString()}).\nPaytrail status {data.Status} from {data.Origin}, TransactionId {data.TransactionId}, amount {PaytrailAmount.Format(data.Amount, PaytrailDefaults.Currency)}, provider {data.Provider}");
+                await LogDebugAsync($"Processing payment confirmation from {source}.\nStamp {transaction.Stamp}: {transaction.Status} ({transaction.Mode}).\nPaytrail status {data.Status} from {data.Origin}, TransactionId {data.TransactionId}, amount {PaytrailAmount.Format(data.Amount, PaytrailDefaults.Currency)}, provider {data.Provider}");
 
             switch (transaction.Status)
             {
@@ -44,9 +44,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                     return PaytrailConfirmResult.Paid(await GetTransactionOrderAsync(transaction));
                 case PaytrailTransactionStatus.Duplicate:
                 case PaytrailTransactionStatus.Refunded:
-                    var existingNote = transaction.Note;
-
-                    return PaytrailConfirmResult.Final(existingNote, await GetTransactionOrderAsync(transaction));
+                    return PaytrailConfirmResult.Final(transaction.Note, await GetTransactionOrderAsync(transaction));
                 case PaytrailTransactionStatus.OrderFailed:
                     if (transaction.OrderAttempts >= PaytrailDefaults.MaxOrderAttempts)
                         return PaytrailConfirmResult.Failed([transaction.Note], false);

@@ -23,7 +23,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager {
         return Math.Round(amount, 2, MidpointRounding.AwayFromZero);
     }
 
-    private async Task<T> ExecuteWithPluginContextAsync<T>(Customer customer, int languageId, int currencyId, System.Func<Task<T>> action){
+    private async Task<T> ExecuteWithPluginContextAsync<T>(Customer customer, int languageId, int currencyId, Func<Task<T>> action){
         Customer previousCustomer = await _workContext.GetCurrentCustomerAsync();
         bool restoreCustomer = previousCustomer == null || previousCustomer.Id != customer.Id;
 

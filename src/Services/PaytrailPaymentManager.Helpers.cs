@@ -35,7 +35,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
 
             // The billing address e-mail comes first and the customer e-mail second, and either
             // may be null.
-            return PaytrailTextHelper.PickEmail(new string[] { billingAddress?.Email, customer?.Email });
+            return PaytrailTextHelper.PickEmail(billingAddress?.Email, customer?.Email);
         }
 
         private async Task<decimal> GetEuroRateAsync(Order order, decimal transactionRate)

@@ -28,7 +28,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         if (paid)
         {
             order.CaptureTransactionId = transaction.PaytrailTransactionId;
-            order.CaptureTransactionResult = PaytrailTextHelper.Truncate(transaction.Reference, 200);
+            order.CaptureTransactionResult = PaytrailTextHelper.Truncate(transaction.Reference, PaytrailDefaults.ReferenceMaxLength);
         }
 
         await _orderService.UpdateOrderAsync(order);

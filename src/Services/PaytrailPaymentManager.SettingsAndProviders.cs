@@ -131,7 +131,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
         var amountMinor = PaytrailAmount.ToMinor(amount);
 
         if (_debugMode)
-            await LogDebugAsync($"Paytrail VerboseDebug: order #{order.Id}, total={order.OrderTotal}, currency='{order.CustomerCurrencyCode}', rate={order.CurrencyRate}, multiCurrency={settings.SupportMultiCurrency}, chargeMinor={PaytrailAmount.Format(amountMinor, "EUR")}, rate={currencyRate}");
+            await LogDebugAsync($"Paytrail VerboseDebug: order #{order.Id}, total={order.OrderTotal}, currency='{order.CustomerCurrencyCode}', rate={order.CurrencyRate}, multiCurrency={settings.SupportMultiCurrency}, chargeMinor={PaytrailAmount.Format(amountMinor, PaytrailDefaults.Currency)}, rate={currencyRate}");
 
         //verify that the amount can be charged
         var error = await ValidateAmountAsync(amountMinor);
@@ -170,7 +170,7 @@ public partial class PaytrailPaymentManager : IPaytrailPaymentManager
                 await _client.GetGroupedProvidersAsync(credentials, amountMinor > 0 ? amountMinor : null, language));
 
             if (_debugMode)
-                await LogDebugAsync($"Paytrail VerboseDebug: payment methods loaded {PaytrailAmount.Format(amountMinor, "EUR")} ({language}): {string.Join(", ", (response?.Providers ?? new List<PaytrailProvider>()).Select(p => p.Id).Distinct())}");
+                await LogDebugAsync($"Paytrail VerboseDebug: payment methods loaded {PaytrailAmount.Format(amountMinor, PaytrailDefaults.Currency)} ({language}): {string.Join(", ", (response?.Providers ?? new List<PaytrailProvider>()).Select(p => p.Id).Distinct())}");
 
             return response ?? new PaytrailGroupedProvidersResponse();
         }
