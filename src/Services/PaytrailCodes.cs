@@ -79,8 +79,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
             // "mobile" entry, so only lowercase entries in GroupOrder can ever be found.
             var normalized = (group ?? "").Trim().ToLowerInvariant();
             var index = Array.IndexOf(PaytrailDefaults.GroupOrder, normalized);
-            // An unknown group gets the list length: with three entries, known groups rank 0 to 2
-            // and every other group ranks 3, tied among themselves.
+            // An unknown group gets the list length, so it sorts after every known group, tied
+            // with the other unknown groups.
             return index >= 0 ? index : PaytrailDefaults.GroupOrder.Length;
         }
 

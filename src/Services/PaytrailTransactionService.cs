@@ -162,9 +162,9 @@ public class PaytrailTransactionService : IPaytrailTransactionService
         if (customerId <= 0 || string.IsNullOrWhiteSpace(fingerprint))
             return null;
 
-        var modeId = 2;
-        var created = 0;
-        var failed = 30;
+        var modeId = (int)CreateOrderMode.AfterPayment;
+        var created = (int)PaytrailTransactionStatus.Created;
+        var failed = (int)PaytrailTransactionStatus.Failed;
 
         return await _transactionRepository.Table
             .Where(t => t.CustomerId == customerId
@@ -191,9 +191,9 @@ public class PaytrailTransactionService : IPaytrailTransactionService
         //  * created payments known at the gateway, since fromUtc;
         //  * pending payments known at the gateway, since pendingFromUtc;
         //  * failed orders with retries left, since fromUtc.
-        var created = 0;
-        var pending = 10;
-        var orderFailed = 40;
+        var created = (int)PaytrailTransactionStatus.Created;
+        var pending = (int)PaytrailTransactionStatus.Pending;
+        var orderFailed = (int)PaytrailTransactionStatus.OrderFailed;
         var maxAttempts = PaytrailDefaults.MaxOrderAttempts;
 
         IQueryable<PaytrailTransaction> candidates = _transactionRepository.Table
@@ -213,7 +213,7 @@ public class PaytrailTransactionService : IPaytrailTransactionService
         return await candidates
             .OrderBy(t => t.UpdatedOnUtc)
             .ThenBy(t => t.Id)
-            .Take(maxCount > 0 ? maxCount : 50)
+            .Take(maxCount > 0 ? maxCount : PaytrailDefaults.ReconcileBatchSize)
             .ToListAsync();
     }
 
@@ -222,22 +222,22 @@ public class PaytrailTransactionService : IPaytrailTransactionService
         DateTime createdBeforeUtc,
         int maxCount)
     {
-        var pending = 10;
+        var pending = (int)PaytrailTransactionStatus.Pending;
 
         return await _transactionRepository.Table
             .Where(t => t.StatusId == pending
                 && t.CreatedOnUtc < createdBeforeUtc)
             .OrderBy(t => t.CreatedOnUtc)
             .ThenBy(t => t.Id)
-            .Take(maxCount > 0 ? maxCount : 50)
+            .Take(maxCount > 0 ? maxCount : PaytrailDefaults.ReconcileBatchSize)
             .ToListAsync();
     }
 
     /// <inheritdoc />
     public virtual async Task<int> ExpireTransactionsAsync(DateTime createdBeforeUtc)
     {
-        var created = 0;
-        var error = 60;
+        var created = (int)PaytrailTransactionStatus.Created;
+        var error = (int)PaytrailTransactionStatus.Error;
         var stale = await _transactionRepository.Table
             .Where(t => (t.StatusId == created || t.StatusId == error)
                 && t.CreatedOnUtc < createdBeforeUtc)
