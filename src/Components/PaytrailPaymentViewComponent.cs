@@ -110,7 +110,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Components
 
             model.RedirectionTip = await BuildTipHtmlAsync(settings, store.Id);
 
-            var viewPath = await Helpers.ResolveViewPathHelper.GetViewPathAsync(
+            var viewPath = await ResolveViewPathHelper.GetViewPathAsync(
                 PaytrailDefaults.PaymentInfoViewComponentName);
 
             LicenseStatus licenseStatus;
@@ -274,7 +274,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Components
 
                 foreach (var groupId in groupIds)
                 {
-                    var data = (providers.Groups ?? new List<PaytrailGroupData>())
+                    var data = groups
                         .FirstOrDefault(g => string.Equals(g.Id, groupId, StringComparison.OrdinalIgnoreCase));
 
                     var groupModel = new PaytrailProviderGroupModel

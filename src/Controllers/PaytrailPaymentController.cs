@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
 
         private readonly ZENDATRALogger? _zendatraLogger;
 
-        #region Construktor
+        #region Constructor
 
         public PaytrailPaymentController(
             IPaytrailPaymentManager paytrailPaymentManager,
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
 
         #endregion
 
-        #region Private Helper's
+        #region Private helpers
 
         /// <summary>
         /// Writes a debug message when debug mode is on.
@@ -161,7 +161,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
         /// <summary>
         /// Shows the pending page that reloads the return address while the payment is processed.
         /// </summary>
-        private async Task<IActionResult> RedirectToCheckoutProgressAsync(Guid orderGuid, int attempt, Order? order, bool differentCustomer)
+        private async Task<IActionResult> ShowPendingPageAsync(Guid orderGuid, int attempt, Order? order, bool differentCustomer)
         {
             var model = new PendingModel
             {
@@ -412,8 +412,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             PaytrailPaymentData? data = null;
             var noPaymentData = false;
 
-            var stampValue = Request.Query[PaytrailCodes.QueryStamp].ToString();
-            var stamp = stampValue.Trim();
+            var stamp = Request.Query[PaytrailCodes.QueryStamp].ToString().Trim();
             if (!string.IsNullOrWhiteSpace(stamp))
             {
                 var transactionByStamp = transactions.FirstOrDefault(t =>
@@ -510,7 +509,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             if (data is null)
             {
                 if (noPaymentData || string.IsNullOrWhiteSpace(transaction.PaytrailTransactionId))
-                    return await RedirectToCheckoutProgressAsync(orderGuid, attempt, order, differentCustomer);
+                    return await ShowPendingPageAsync(orderGuid, attempt, order, differentCustomer);
 
                 data = new PaytrailPaymentData
                 {
@@ -520,8 +519,8 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
                 };
             }
 
-            if (data.IsNew && !string.Equals(result, "cancel", StringComparison.OrdinalIgnoreCase))
-                return await RedirectToCheckoutProgressAsync(orderGuid, attempt, order, differentCustomer);
+            if (data.IsNew && !string.Equals(result, PaytrailCodes.ResultCancel, StringComparison.OrdinalIgnoreCase))
+                return await ShowPendingPageAsync(orderGuid, attempt, order, differentCustomer);
 
             try
             {
@@ -534,10 +533,10 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
                         if (processResult.Order is not null)
                             return await RedirectToOrderSuccessAsync(processResult.Order, differentCustomer);
 
-                        return await RedirectToCheckoutProgressAsync(orderGuid, attempt, order, differentCustomer);
+                        return await ShowPendingPageAsync(orderGuid, attempt, order, differentCustomer);
 
                     case PaytrailConfirmState.InProgress:
-                        return await RedirectToCheckoutProgressAsync(orderGuid, attempt, order, differentCustomer);
+                        return await ShowPendingPageAsync(orderGuid, attempt, order, differentCustomer);
 
                     case PaytrailConfirmState.Failed:
                         return await ShowErrorAsync(await GetFailureMessageAsync(processResult.Refunded, processResult.Warnings), backUrl, backText);
@@ -567,7 +566,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             catch (NoFoundOrderException ex)
             {
                 await LogDebugAsync($"Paytrail order was not found with return arguments., {ex.Message}");
-                return await RedirectToCheckoutProgressAsync(orderGuid, attempt, order, differentCustomer);
+                return await ShowPendingPageAsync(orderGuid, attempt, order, differentCustomer);
             }
             catch (PaytrailException ex)
             {

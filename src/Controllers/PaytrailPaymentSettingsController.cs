@@ -475,7 +475,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Controllers
             }
             catch (PaytrailException ex)
             {
-                var message = ex.CreateErrorMessage ?? "Credential not valid. The Merchant ID and Secret Key do not match to 'API accounts' data.";
+                var message = ex.AdminMessage ?? "Credential not valid. The Merchant ID and Secret Key do not match to 'API accounts' data.";
                 await LogAsync("Paytrail connection test failed: " + PaytrailTextHelper.Squash(message));
                 ErrorNotification(message, true);
             }

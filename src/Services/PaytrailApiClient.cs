@@ -55,13 +55,13 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         public virtual async Task<PaytrailGroupedProvidersResponse> GetGroupedProvidersAsync(PaytrailCredentials credentials,
             long? amount, string language)
         {
-            var q = new List<string>();
+            var queryParts = new List<string>();
             if (amount.HasValue && amount.Value > 0)
-                q.Add($"{PaytrailDefaults.QueryAmount}=" + amount.Value.ToString(CultureInfo.InvariantCulture));
+                queryParts.Add($"{PaytrailDefaults.QueryAmount}=" + amount.Value.ToString(CultureInfo.InvariantCulture));
             if (!string.IsNullOrWhiteSpace(language))
-                q.Add("language=" + Uri.EscapeDataString(language.Trim().ToUpperInvariant()));
+                queryParts.Add("language=" + Uri.EscapeDataString(language.Trim().ToUpperInvariant()));
 
-            var url = PaytrailDefaults.GroupedProvidersUrl + (q.Any() ? "?" + string.Join("&", q) : "");
+            var url = PaytrailDefaults.GroupedProvidersUrl + (queryParts.Any() ? "?" + string.Join("&", queryParts) : "");
 
             var result = await PerformRequestAsync(HttpMethod.Get, url, null, credentials, null, true);
             var data = DeserializeOrNull<PaytrailGroupedProvidersResponse>(result) ?? new PaytrailGroupedProvidersResponse();
@@ -369,14 +369,14 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
                 case JTokenType.Array:
                     var parts = meta.Children()
                         .Select(item => item is JObject o
-                            ? (o[Labels.ErrorCodeField]?.ToString() ?? o.ToString(Newtonsoft.Json.Formatting.None))
+                            ? (o[Labels.ErrorCodeField]?.ToString() ?? o.ToString(Formatting.None))
                             : item.ToString())
                         .Where(v => !string.IsNullOrWhiteSpace(v))
                         .Distinct()
                         .ToList();
                     return parts.Any() ? string.Join(", ", parts) : null;
                 case JTokenType.Object:
-                    return meta.ToString(Newtonsoft.Json.Formatting.None);
+                    return meta.ToString(Formatting.None);
                 default:
                     return meta.ToString();
             }

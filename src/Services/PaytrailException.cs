@@ -72,7 +72,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Services
         /// <summary>
         /// Gets the message to show to the admin, or null for a refused credential (the caller shows its own text).
         /// </summary>
-        public string CreateErrorMessage => IsUnauthorized ? null : Message;
+        public string AdminMessage => IsUnauthorized ? null : Message;
 
         /// <summary>
         /// Gets the HTTP status code of a Paytrail response, or StatusTransport for a transport failure.

@@ -44,7 +44,7 @@ public class ApiClientRuleTests
     {
         var (client, _) = Client(Answer(HttpStatusCode.Unauthorized, "{\"status\":\"error\",\"message\":\"Signature does not match\"}"));
         var refused = await Assert.ThrowsAsync<PaytrailException>(() => client.CreatePaymentAsync(Credentials, Payment));
-        Assert.Equal((401, true, "Signature does not match", null), (refused.Status, refused.IsUnauthorized, refused.Message, refused.CreateErrorMessage));
+        Assert.Equal((401, true, "Signature does not match", null), (refused.Status, refused.IsUnauthorized, refused.Message, refused.AdminMessage));
 
         (client, _) = Client(Answer(HttpStatusCode.BadRequest, "{\"status\":\"error\",\"message\":\"Validation failed\",\"meta\":[\"amount is missing\",\"stamp is missing\"]}"));
         var invalid = await Assert.ThrowsAsync<PaytrailException>(() => client.CreatePaymentAsync(Credentials, Payment));
