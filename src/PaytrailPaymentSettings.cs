@@ -27,9 +27,8 @@ public class PaytrailPaymentSettings : ISettings
     public string SecretKey { get; set; }
 
     /// <summary>
-    /// Gets or sets a value which determines how an order should be created in Paytrail service.
-    /// If the payment is additionally checked on the merchant's side, the most suitable mode is <see cref="CreateOrderMode.OnConfirmationNew"/>.
-    /// Otherwise, the order should be synchronously created in Paytrail service on the StartPayment step using <see cref="CreateOrderMode.OnRedirectNew"/>.
+    /// Gets or sets when the nopCommerce order is placed: on confirm, before the payment (<see cref="CreateOrderMode.BeforePayment"/>),
+    /// or after Paytrail reports the payment started on the StartPayment step paid (<see cref="CreateOrderMode.AfterPayment"/>).
     /// </summary>
     public CreateOrderMode CreateOrderMode { get; set; }
 
@@ -66,7 +65,7 @@ public class PaytrailPaymentSettings : ISettings
     public bool UseFinnishReference { get; set; }
 
     /// <summary>
-    /// Gets or sets the delay in minutes before confirming the order for safety.
+    /// Gets or sets the delay in seconds before confirming the order for safety.
     /// Just to ensure that a possible payment callback has been processed before confirming the order.
     /// </summary>
     public int CallbackDelay { get; set; }

@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Helpers
     /// </summary>
     public static class Defaults
     {
-        public const string AreasPathName = "~/Themes";
+        public const string StoreThemesPath = "~/Themes";
         public const string ViewsPathName = "Views";
         public const string ThemesPathName = "Themes";
     }

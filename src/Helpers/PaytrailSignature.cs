@@ -49,9 +49,9 @@ public static class PaytrailSignature
         if (string.IsNullOrWhiteSpace(expected) || string.IsNullOrWhiteSpace(received))
             return false;
 
-        var a = Encoding.ASCII.GetBytes(expected.Trim().ToLowerInvariant());
-        var b = Encoding.ASCII.GetBytes(received.Trim().ToLowerInvariant());
+        var expectedBytes = Encoding.ASCII.GetBytes(expected.Trim().ToLowerInvariant());
+        var receivedBytes = Encoding.ASCII.GetBytes(received.Trim().ToLowerInvariant());
 
-        return CryptographicOperations.FixedTimeEquals(a, b);
+        return CryptographicOperations.FixedTimeEquals(expectedBytes, receivedBytes);
     }
 }

@@ -21,18 +21,17 @@ namespace MelveVo.Plugin.Payments.PaytrailPayment.Helpers
 
             return await EngineContext.Current.Resolve<IStaticCacheManager>().GetAsync(
                 EngineContext.Current.Resolve<IStaticCacheManager>().PrepareKeyForDefaultCache(
-                    MelveVo.Plugin.Payments.PaytrailPayment.Infrastructure.Cache.ModelCacheEventConsumer
-                        .THEMES_PATH_CacheKey, currentThemeName, file), () =>
+                    ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file), () =>
                 {
-                    var _nopFileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
-                    var path = $"{Defaults.AreasPathName}/{currentThemeName}/Views/{file}";
-                    if (!_nopFileProvider.FileExists(_nopFileProvider.MapPath(path)))
+                    var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
+                    var path = $"{Defaults.StoreThemesPath}/{currentThemeName}/Views/{file}";
+                    if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                     {
                         path = $"{Defaults.ViewsPathName}/{file}";
-                        if (!_nopFileProvider.FileExists(_nopFileProvider.MapPath(path)))
+                        if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                         {
                             path = $"{PluginLog.Folder}{Defaults.ThemesPathName}/{currentThemeName}/Views/{file}";
-                            if (!_nopFileProvider.FileExists(_nopFileProvider.MapPath(path)))
+                            if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                             {
                                 path = $"{PluginLog.Folder}{Defaults.ViewsPathName}/{file}";
                             }
