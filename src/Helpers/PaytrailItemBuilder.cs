@@ -55,7 +55,7 @@ public static class PaytrailItemBuilder
 
         var items = new List<PaytrailItem>();
         var taxRates = snapshot.TaxRatesMinor ?? new List<long>();
-        var d = new RoundingContext(rate, taxRates);
+        var context = new RoundingContext(rate, taxRates);
 
         // totals of the listed products in the display currency
         var dispProductsIncl = 0m;
@@ -70,9 +70,9 @@ public static class PaytrailItemBuilder
             var code = string.IsNullOrWhiteSpace(cartItem.Sku) ? "PR-" + Id(cartItem.ProductId) : cartItem.Sku;
             var name = string.IsNullOrWhiteSpace(cartItem.Name) ? "Product #" + Id(cartItem.ProductId) : cartItem.Name.Trim();
 
-            var unitMinor = MinorFromDisplay(cartItem.UnitPriceInclTax, d);
-            var totalMinor = MinorFromDisplay(cartItem.PriceInclTax, d);
-            var vatMinor = VatMinorFromDisplay(cartItem.PriceInclTax, cartItem.PriceExclTax, d);
+            var unitMinor = MinorFromDisplay(cartItem.UnitPriceInclTax, context);
+            var totalMinor = MinorFromDisplay(cartItem.PriceInclTax, context);
+            var vatMinor = VatMinorFromDisplay(cartItem.PriceInclTax, cartItem.PriceExclTax, context);
 
             // keep each line's unit x units == its line total exactly
             if (Math.Abs(unitMinor * quantity - totalMinor) > quantity)
@@ -93,41 +93,41 @@ public static class PaytrailItemBuilder
         if (dispGap > 0.005m)
         {
             var dispGapExcl = Math.Max(0m, snapshot.SubTotalExclTax - dispProductsExcl);
-            items.Add(Item("OTHER", "Other order lines", MinorFromDisplay(dispGap, d), 1, VatMinorFromDisplay(dispGap, dispGapExcl, d)));
+            items.Add(Item("OTHER", "Other order lines", MinorFromDisplay(dispGap, context), 1, VatMinorFromDisplay(dispGap, dispGapExcl, context)));
         }
 
         if (snapshot.SubTotalDiscountInclTax > 0)
         {
-            items.Add(Item("DISCOUNT", "Order subtotal discount", -MinorFromDisplay(snapshot.SubTotalDiscountInclTax, d), 1,
-                VatMinorFromDisplay(snapshot.SubTotalDiscountInclTax, snapshot.SubTotalDiscountExclTax, d)));
+            items.Add(Item("DISCOUNT", "Order subtotal discount", -MinorFromDisplay(snapshot.SubTotalDiscountInclTax, context), 1,
+                VatMinorFromDisplay(snapshot.SubTotalDiscountInclTax, snapshot.SubTotalDiscountExclTax, context)));
         }
 
         if (snapshot.ShippingInclTax > 0)
         {
             items.Add(Item("SHIPPING", string.IsNullOrWhiteSpace(snapshot.ShippingMethod) ? "Shipping" : snapshot.ShippingMethod,
-                Math.Max(0, MinorFromDisplay(snapshot.ShippingInclTax, d)), 1, VatMinorFromDisplay(snapshot.ShippingInclTax, snapshot.ShippingExclTax, d)));
+                Math.Max(0, MinorFromDisplay(snapshot.ShippingInclTax, context)), 1, VatMinorFromDisplay(snapshot.ShippingInclTax, snapshot.ShippingExclTax, context)));
         }
 
         if (snapshot.PaymentFeeInclTax > 0)
         {
-            items.Add(Item("FEE", "Payment method fee", MinorFromDisplay(snapshot.PaymentFeeInclTax, d), 1,
-                VatMinorFromDisplay(snapshot.PaymentFeeInclTax, snapshot.PaymentFeeExclTax, d)));
+            items.Add(Item("FEE", "Payment method fee", MinorFromDisplay(snapshot.PaymentFeeInclTax, context), 1,
+                VatMinorFromDisplay(snapshot.PaymentFeeInclTax, snapshot.PaymentFeeExclTax, context)));
         }
 
         if (snapshot.OrderDiscount > 0)
         {
-            items.Add(Item("ORDERDISCOUNT", "Order total discount", -MinorFromDisplay(snapshot.OrderDiscount, d), 1, 0));
+            items.Add(Item("ORDERDISCOUNT", "Order total discount", -MinorFromDisplay(snapshot.OrderDiscount, context), 1, 0));
         }
 
         foreach (var giftCard in snapshot.GiftCards ?? new List<decimal>())
         {
             if (giftCard > 0)
-                items.Add(Item("GIFTCARD", "Gift card", -MinorFromDisplay(giftCard, d), 1, 0));
+                items.Add(Item("GIFTCARD", "Gift card", -MinorFromDisplay(giftCard, context), 1, 0));
         }
 
         if (snapshot.RewardPointsAmount > 0)
         {
-            items.Add(Item("REWARDPOINTS", "Reward points", -MinorFromDisplay(snapshot.RewardPointsAmount, d), 1, 0));
+            items.Add(Item("REWARDPOINTS", "Reward points", -MinorFromDisplay(snapshot.RewardPointsAmount, context), 1, 0));
         }
 
         // absorb the difference between the target order total and the converted item total
@@ -174,20 +174,20 @@ public static class PaytrailItemBuilder
         return (items ?? Enumerable.Empty<PaytrailItem>()).Any(i => i != null && i.UnitPrice < 0);
     }
 
-    private static long MinorFromDisplay(decimal value, RoundingContext d) => PaytrailAmount.ToMinor(value * d.rate);
+    private static long MinorFromDisplay(decimal value, RoundingContext context) => PaytrailAmount.ToMinor(value * context.Rate);
 
-    private static long VatMinorFromDisplay(decimal incl, decimal excl, RoundingContext d)
-        => PaytrailAmount.VatPercentMinor(incl, excl, d.taxRates);
+    private static long VatMinorFromDisplay(decimal incl, decimal excl, RoundingContext context)
+        => PaytrailAmount.VatPercentMinor(incl, excl, context.TaxRates);
 
     private readonly struct RoundingContext
     {
         public RoundingContext(decimal rate, IList<long> taxRates)
         {
-            this.rate = rate;
-            this.taxRates = taxRates;
+            Rate = rate;
+            TaxRates = taxRates;
         }
 
-        public decimal rate { get; }
-        public IList<long> taxRates { get; }
+        public decimal Rate { get; }
+        public IList<long> TaxRates { get; }
     }
 }
