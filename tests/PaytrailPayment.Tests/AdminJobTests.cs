@@ -1,4 +1,4 @@
-// Jobs J1-J6 of the plugin: install, the admin configure page and its actions, the licence.
+// The plugin's admin jobs: install, the admin configure page and its actions, the licence.
 using System.Net;
 using MelveVo.Plugin.Payments.PaytrailPayment;
 using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
@@ -67,7 +67,7 @@ public class AdminJobTests
     });
 
     [Fact]
-    public async Task J1_first_start_installs_schema_settings_resources_and_task_and_uninstall_removes_them()
+    public async Task first_start_installs_schema_settings_resources_and_task_and_uninstall_removes_them()
     {
         await using var store = await Store.StartAsync();
         var database = store.Services.GetRequiredService<PluginInstaller>().ConnectionString;
@@ -96,7 +96,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task J2_configure_page_shows_settings_masked_secret_callbacks_providers_licence_and_notices()
+    public async Task configure_page_shows_settings_masked_secret_callbacks_providers_licence_and_notices()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.SecretKey = "MySecretKey123");
@@ -116,7 +116,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task J3_save_stores_settings_for_the_store_scope_keeps_blank_secret_filters_providers_caps_delay_and_saves_tip()
+    public async Task save_stores_settings_for_the_store_scope_keeps_blank_secret_filters_providers_caps_delay_and_saves_tip()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.SecretKey = "KeptSecret99");
@@ -154,7 +154,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task J4_test_connection_saves_working_credentials_and_reports_methods_but_saves_nothing_when_refused()
+    public async Task test_connection_saves_working_credentials_and_reports_methods_but_saves_nothing_when_refused()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => (s.MerchantId, s.SecretKey) = (111, "OldSecret"));
@@ -178,7 +178,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task J5_log_file_downloads_the_plugins_debug_lines_and_clear_empties_it()
+    public async Task log_file_downloads_the_plugins_debug_lines_and_clear_empties_it()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.showDebugInfo = true);
@@ -195,7 +195,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task J6_licence_refusal_is_shown_on_configure_trial_and_warnings_but_checkout_is_not_blocked()
+    public async Task licence_refusal_is_shown_on_configure_trial_and_warnings_but_checkout_is_not_blocked()
     {
         await using var store = await Store.StartAsync();
 

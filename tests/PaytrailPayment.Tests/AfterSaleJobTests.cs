@@ -1,4 +1,4 @@
-// Jobs J12-J15 of the plugin: the reconciliation task, admin refunds, refund callbacks and automatic refunds.
+// The plugin's after-sale jobs: the reconciliation task, admin refunds, refund callbacks and automatic refunds.
 using System.Net;
 using MelveVo.Plugin.Payments.PaytrailPayment;
 using MelveVo.Plugin.Payments.PaytrailPayment.Domain;
@@ -12,7 +12,7 @@ namespace PaytrailPayment.Tests;
 public class AfterSaleJobTests
 {
     [Fact]
-    public async Task J12_reconciliation_task_confirms_a_payment_whose_result_never_arrived()
+    public async Task reconciliation_task_confirms_a_payment_whose_result_never_arrived()
     {
         await using var store = await Store.StartAsync();
         var (order, hostedPage) = await store.CheckoutToPaytrail();
@@ -31,7 +31,7 @@ public class AfterSaleJobTests
     }
 
     [Fact]
-    public async Task J13_admin_partial_refund_reaches_paytrail_is_recorded_and_booked_and_a_refusal_is_shown()
+    public async Task admin_partial_refund_reaches_paytrail_is_recorded_and_booked_and_a_refusal_is_shown()
     {
         await using var store = await Store.StartAsync();
         var order = await store.PaidOrder();
@@ -63,7 +63,7 @@ public class AfterSaleJobTests
     }
 
     [Fact]
-    public async Task J14_refund_callback_completes_a_pending_refund_and_a_bad_signature_is_400()
+    public async Task refund_callback_completes_a_pending_refund_and_a_bad_signature_is_400()
     {
         await using var store = await Store.StartAsync();
         store.Paytrail.RefundStatus = "pending";
@@ -90,7 +90,7 @@ public class AfterSaleJobTests
     }
 
     [Fact]
-    public async Task J15_a_second_paid_payment_of_a_paid_order_is_refunded_automatically()
+    public async Task a_second_paid_payment_of_a_paid_order_is_refunded_automatically()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.AutoRefundUnusedPayments = true);

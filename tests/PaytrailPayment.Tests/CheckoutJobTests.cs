@@ -1,4 +1,4 @@
-// Jobs J7-J11 and J16-J18 of the plugin: checkout payment info, the two checkout modes, the return from Paytrail,
+// The plugin's checkout jobs: checkout payment info, the two checkout modes, the return from Paytrail,
 // the payment callback, the items sent, the additional fee and the provider form.
 using System.Net;
 using System.Text.Json;
@@ -25,7 +25,7 @@ public class CheckoutJobTests
     private static string TransactionIdOf(Uri hostedPage) => hostedPage.Segments[2].TrimEnd('/');
 
     [Fact]
-    public async Task J7_payment_info_shows_tip_and_methods_for_the_cart_amount_pay_button_and_terms_after_payment_and_missing_credentials()
+    public async Task payment_info_shows_tip_and_methods_for_the_cart_amount_pay_button_and_terms_after_payment_and_missing_credentials()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.RedirectionTip = "Pay with your bank");
@@ -55,7 +55,7 @@ public class CheckoutJobTests
     }
 
     [Fact]
-    public async Task J8_before_payment_confirm_places_a_pending_order_creates_the_payment_and_sends_the_customer_to_paytrail()
+    public async Task before_payment_confirm_places_a_pending_order_creates_the_payment_and_sends_the_customer_to_paytrail()
     {
         await using var store = await Store.StartAsync();
 
@@ -80,7 +80,7 @@ public class CheckoutJobTests
     }
 
     [Fact]
-    public async Task J9_after_payment_start_checks_terms_creates_a_cart_payment_and_reuses_the_order_guid()
+    public async Task after_payment_start_checks_terms_creates_a_cart_payment_and_reuses_the_order_guid()
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.CreateOrderMode = CreateOrderMode.AfterPayment);
@@ -109,7 +109,7 @@ public class CheckoutJobTests
     [Theory]
     [InlineData(CreateOrderMode.BeforePayment)]
     [InlineData(CreateOrderMode.AfterPayment)]
-    public async Task J10_paid_return_marks_the_order_paid_with_notes_and_shows_checkout_completed(CreateOrderMode mode)
+    public async Task paid_return_marks_the_order_paid_with_notes_and_shows_checkout_completed(CreateOrderMode mode)
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => s.CreateOrderMode = mode);
@@ -134,7 +134,7 @@ public class CheckoutJobTests
     }
 
     [Fact]
-    public async Task J10_cancelled_return_shows_the_error_page_and_an_unsettled_return_the_refreshing_pending_page()
+    public async Task cancelled_return_shows_the_error_page_and_an_unsettled_return_the_refreshing_pending_page()
     {
         await using var store = await Store.StartAsync();
         var (order, hostedPage) = await store.CheckoutToPaytrail();
@@ -151,7 +151,7 @@ public class CheckoutJobTests
     }
 
     [Fact]
-    public async Task J11_signed_callback_confirms_the_payment_bad_signature_is_400_busy_is_503_unknown_stamp_is_200()
+    public async Task signed_callback_confirms_the_payment_bad_signature_is_400_busy_is_503_unknown_stamp_is_200()
     {
         await using var store = await Store.StartAsync();
         var (order, hostedPage) = await store.CheckoutToPaytrail();
@@ -181,7 +181,7 @@ public class CheckoutJobTests
     }
 
     [Fact]
-    public async Task J16_items_sum_exactly_to_the_amount_and_a_refused_item_list_falls_back_to_the_summary_line()
+    public async Task items_sum_exactly_to_the_amount_and_a_refused_item_list_falls_back_to_the_summary_line()
     {
         await using var store = await Store.StartAsync();
         var (order, _) = await store.CheckoutToPaytrail();
@@ -216,7 +216,7 @@ public class CheckoutJobTests
     [Theory]
     [InlineData(5, false, "5.00", 7815)]
     [InlineData(10, true, "7.32", 8047)] // 10 % of 73.15
-    public async Task J17_additional_fee_is_added_to_the_order_total_and_charged(int fee, bool percentage, string shownFee, long charged)
+    public async Task additional_fee_is_added_to_the_order_total_and_charged(int fee, bool percentage, string shownFee, long charged)
     {
         await using var store = await Store.StartAsync();
         await store.Settings(s => (s.AdditionalFee, s.AdditionalFeePercentage) = (fee, percentage));
@@ -231,7 +231,7 @@ public class CheckoutJobTests
     }
 
     [Fact]
-    public async Task J18_chosen_provider_gets_a_form_that_posts_its_signed_parameters_to_its_url()
+    public async Task chosen_provider_gets_a_form_that_posts_its_signed_parameters_to_its_url()
     {
         await using var store = await Store.StartAsync();
 
